@@ -3,6 +3,7 @@ using System.Globalization;
 using App.Caching;
 using J1939Frames;
 using Resources;
+using DisplayValue = Alerts.ParameterReading;
 
 namespace Alerts
 {
@@ -68,7 +69,7 @@ namespace Alerts
             PowerState state = m.VongQuay.TrangThai;
             // Drops the latch when the power state is TatMay, or when session seconds run
             // backwards because a new session started, so a stale flag never carries over.
-            if (state == PowerState.TatMay || m.GiayPhien < _acQuyGiay) _acQuyThap = false;
+            if (state == PowerState.DaTat || m.GiayPhien < _acQuyGiay) _acQuyThap = false;
             // Restarts the recovery timer unless the flag is latched and the power state is
             // unchanged, so the 15 s must be counted within a single state.
             if (!_acQuyThap || state != _acQuyTrangThai) _acQuyTrenTu = -1d;
@@ -76,7 +77,7 @@ namespace Alerts
             _acQuyTrangThai = state;
             // In the TatMay state the flag is never raised. The timestamp and state are still
             // recorded above, so the next call compares against this one.
-            if (state == PowerState.TatMay) return false;
+            if (state == PowerState.DaTat) return false;
             // A running engine is held to the higher 11.9 V limit; every other non-off state uses
             // 10.5 V. For example, 11.5 V trips the flag while running but not otherwise.
             double threshold = (state == PowerState.DangNo) ? 11.9 : 10.5;
@@ -581,7 +582,7 @@ namespace Alerts
             }
             // Green while running, grey in every other live state. Playback always uses its own
             // colour and returns above.
-            color = running ? IndicatorColor.Xanh : IndicatorColor.Xam;
+            color = running ? IndicatorColor.Xanh : IndicatorColor.Mo;
             if (stopped && !m.GhiMo)
                 return Formatter.Localize(StringTable.GetString3221(), StringTable.GetString3222());
             return text;

@@ -7,6 +7,7 @@ namespace Alerts
     {
         So = 0,
         Chu = 1,
-        Khong = 2
+        Khong = 2,
+        Trong = 3
     }
 }

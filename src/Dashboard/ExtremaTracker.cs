@@ -6,12 +6,12 @@ namespace Dashboard;
 /// </summary>
 struct ExtremaTracker
 {
-    TracePoint _first;
-    TracePoint _last;
-    TracePoint _min, _max;
+    SamplePoint _first;
+    SamplePoint _last;
+    SamplePoint _min, _max;
     bool _has, _break;
 
-    public void Add(TracePoint s, bool gap)
+    public void Add(SamplePoint s, bool gap)
     {
         // The gap flag of the first point in a bucket is kept for the whole bucket, so a break is
         // drawn before it.
@@ -42,6 +42,6 @@ struct ExtremaTracker
         _has = false;
     }
 
-    static void Append(System.Collections.Generic.List<BandPoint> dest, TracePoint s, bool gap) =>
+    static void Append(System.Collections.Generic.List<BandPoint> dest, SamplePoint s, bool gap) =>
         dest.Add(new BandPoint(s.Time, s.Value.Value, gap));
 }

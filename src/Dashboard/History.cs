@@ -142,7 +142,7 @@ internal static class TraceReader
 
     static void Scan( string dir, Func<bool> stop, List<TraceEntry> result )
     {
-        var root = dir + @"\captures";
+        var root = Path.Combine( dir, "captures" );
         if( !Directory.Exists( root ) )
             return;
         try

@@ -4,7 +4,7 @@ namespace Dashboard;
 /// Snapshot of one signal series for charting; Min and Max are null when no value has been seen.
 /// </summary>
 sealed record class SeriesSnapshot(
-    App.Caching.SeriesKey Key,
+    App.Caching.SignalReference Key,
     J1939Frames.SignalReading Seed,
     J1939Frames.SignalReading Latest,
     double? Min,

@@ -17,7 +17,7 @@ using Resources;
 namespace Dashboard;
 internal sealed class SignalDashboardView:UserControl,IResultSink
 {
- readonly Dictionary<SeriesKey,SignalRow>_rows;readonly Dictionary<SeriesKey,int>_colors;readonly Dictionary<SeriesKey,SignalReading>_available;
+ readonly Dictionary<SignalReference,SignalRow>_rows;readonly Dictionary<SignalReference,int>_colors;readonly Dictionary<SignalReference,SignalReading>_available;
  readonly Stopwatch _timer;
  readonly TextBox _search;readonly ComboBox _sources,_preset,_signals,_window;readonly Button _pin,_pinPreset;
  readonly TextBlock _browseStatus,_watchStatus,_cabinStatus,_regenerationScope;readonly StackPanel _watch;
@@ -80,8 +80,8 @@ internal sealed class SignalDashboardView:UserControl,IResultSink
  }
  void UpdateCatalogue(Snapshot? data)
  {
-  var previousData=_lastData;_lastData=data;var next=new Dictionary<SeriesKey,SignalReading>();
-  if(data!=null)foreach(var p in data.Readings)next[new SeriesKey(p)]=p;
+  var previousData=_lastData;_lastData=data;var next=new Dictionary<SignalReference,SignalReading>();
+  if(data!=null)foreach(var p in data.Readings)next[new SignalReference(p)]=p;
   // The catalogue counts as changed when the number of keys differs, a key is new, or a key's
   // ComponentId moved. Keys that only disappear are covered by the count check, because next never
   // has more entries than it can match.
@@ -93,7 +93,7 @@ internal sealed class SignalDashboardView:UserControl,IResultSink
   if(!catalogueChanged&&previousData!=null&&data!=null&&previousData.Nguon.SequenceEqual(data.Nguon))return;
   // Sources come from the snapshot's source list first. Sources that appear only on readings are
   // added with TryAdd, so an explicit source entry keeps its ComponentId.
-  var sources=new Dictionary<SourceKey,string>();if(data!=null){foreach(var p in data.Nguon)sources[new SourceKey(p)]=p.ComponentId;foreach(var p in data.Readings)sources.TryAdd(new SourceKey(p.Nguon),p.Nguon.ComponentId);}
+  var sources=new Dictionary<BusSource,string>();if(data!=null){foreach(var p in data.Nguon)sources[new BusSource(p)]=p.ComponentId;foreach(var p in data.Readings)sources.TryAdd(new BusSource(p.Nguon),p.Nguon.ComponentId);}
   // Index 0 is always the "all sources" entry with a default key. The real sources are sorted
   // case-insensitively by label after it.
   var options=new List<SourceOption>{new(default,StringTable.GetString5233())};options.AddRange(sources.Select(p=>new SourceOption(p.Key,p.Key.Label+ComponentSuffix(p.Value))).OrderBy(p=>p.Label,StringComparer.OrdinalIgnoreCase));
@@ -120,7 +120,7 @@ internal sealed class SignalDashboardView:UserControl,IResultSink
   var pinned=_session?.Monitor.GetSeriesKeys().ToHashSet()??[];
   // Signals that are already pinned are left out, so the same series can never be offered twice.
   var option=_available.Where(p=>(source==null||p.Key.Source==source.Value)&&!pinned.Contains(p.Key))
-   .Where(p=>cabinPreset?cabin!=null&&cabin.Dong.Any(q=>q.Mau.HasValue&&q.Tin.Matches(p.Value,cabin.Nguon)):SignalPresets.Includes(preset,p.Key))
+   .Where(p=>cabinPreset?cabin!=null&&cabin.Dong.Any(q=>q.Mau.HasValue&&q.Tin.Matches(p.Value,cabin.Nguon)):SignalFilter.Matches(preset,p.Key))
    .Select(p=>new SignalOption(p.Key,DisplayName(p.Key)+StringTable.GetString152()+p.Key.Code+StringTable.GetString152()+p.Key.Source.Label+ComponentSuffix(p.Value.Nguon.ComponentId)))
    .Where(p=>MatchesSearch(p,terms))
    .OrderBy(p=>p.Label,StringComparer.OrdinalIgnoreCase).ToList();
@@ -156,14 +156,14 @@ internal sealed class SignalDashboardView:UserControl,IResultSink
  /// matching the SystemGroup values.
  /// </summary>
  SystemGroup SelectedPreset=>(SystemGroup)Math.Max(0,_preset.SelectedIndex);
- static bool IsCabinPreset(SystemGroup p)=>p is SystemGroup.CabPower or SystemGroup.CabEscape;
+ static bool IsCabinPreset(SystemGroup p)=>p is SystemGroup.CabPower or SystemGroup.BrakeCruisePto;
  EvidenceCapture.CaptureResult? EvaluateCabin(SystemGroup preset)
  {
   // Cabin evaluation exists only for sessions flagged as test runs. All other sessions give null,
   // which is described as unavailable.
   if(_session?.ActiveSession?.ChayThu!=true)return null;
   var anh=_session.CurrentSample;var vin=VehicleIdentityParser.Parse(anh?.Vin,true);
-  return EvidenceCapture.Evaluate(_lastData,vin,preset==SystemGroup.CabPower?ControlFunction.CongSuat:ControlFunction.ThoatHiem,_session.Monitor.ResolvePlaybackMs(anh));
+  return EvidenceCapture.Evaluate(_lastData,vin,preset==SystemGroup.CabPower?ControlFunction.CabPower:ControlFunction.BrakeCruisePto,_session.Monitor.ResolvePlaybackMs(anh));
  }
  static string DescribeCabin(EvidenceCapture.CaptureResult? cabin)=>cabin==null?StringTable.GetString5239():cabin.PhamVi switch{
   SensorStatus.KhacCauHinh=>StringTable.GetString5240(),SensorStatus.NhieuKenh=>StringTable.GetString5241(),SensorStatus.ChuaXacDinh=>StringTable.GetString5242(),
@@ -178,7 +178,7 @@ internal sealed class SignalDashboardView:UserControl,IResultSink
   // candidate fits in the free slots. No partial pin is attempted.
   _pinPreset.IsVisible=preset;_pinPreset.IsEnabled=preset&&candidates>0&&candidates<=available;
   _pinPreset.Content=candidates>available&&preset?StringTable.GetString5246():StringTable.GetString5245()+candidates+StringTable.GetString8();}
- void PinSignals(IEnumerable<SeriesKey> keys)
+ void PinSignals(IEnumerable<SignalReference> keys)
  {
   if(_session==null)return;var preset=SelectedPreset;
   var cabinPreset=IsCabinPreset(preset);var cabin=cabinPreset?EvaluateCabin(preset):null;
@@ -277,7 +277,7 @@ internal sealed class SignalDashboardView:UserControl,IResultSink
   // pending.
   _exporting=true;UpdateExportState();
   try{
-   using var file=await top.StorageProvider.SaveFilePickerAsync(new(){Title=StringTable.GetString5413(),SuggestedFileName=string.Concat(StringTable.GetString5414(),capture.Id.Substring(0,8),StringTable.GetString5415(),marker.Index.ToString(),StringTable.GetString5416()),
+   using var file=await top.StorageProvider.SaveFilePickerAsync(new(){Title=StringTable.GetString5413(),SuggestedFileName=string.Concat(StringTable.GetString5414(),capture.Id.Substring(0,8),StringTable.GetString5415(),marker.id.ToString(),StringTable.GetString5416()),
     DefaultExtension=StringTable.GetString5417(),FileTypeChoices=[new(StringTable.GetString5418()){Patterns=[StringTable.GetString5419()]}],ShowOverwritePrompt=true});
    if(file==null)return;
    // Local paths are written through WriteFileAtomic on a worker thread. Non-local storage falls
@@ -290,7 +290,7 @@ internal sealed class SignalDashboardView:UserControl,IResultSink
   finally{_exporting=false;UpdateExportState();}
  }
  static string ComponentSuffix(string s)=>string.IsNullOrWhiteSpace(s)?StringTable.GetString9():StringTable.GetString152()+s;
- static string DisplayName(SeriesKey key)=>UnitFormatter.FormatSignal(key.Signal);
+ static string DisplayName(SignalReference key)=>UnitFormatter.FormatSignal(key.Signal);
  static NumericUpDown CreateSecondsInput(int value)=>new(){Value=value,Minimum=0,Maximum=300,Increment=1,Width=105,VerticalAlignment=VerticalAlignment.Center,FormatString=StringTable.GetString182()};
  static T WithName<T>(T control,string name)where T:Control{Avalonia.Automation.AutomationProperties.SetName(control,name);return control;}
  static TextBlock CreateText(string role,string? text=null)=>new(){Text=text,TextWrapping=TextWrapping.Wrap,Classes={role}};
@@ -311,7 +311,7 @@ internal sealed class SignalDashboardView:UserControl,IResultSink
  sealed class SignalRow:Border
  {
   readonly TextBlock _title,_value,_stats,_source;readonly int _color;
-  public SignalRow(SeriesKey key,int color,Action unpin)
+  public SignalRow(SignalReference key,int color,Action unpin)
   {
    _title=CreateText(StringTable.GetString4528());_value=CreateText(StringTable.GetString4528());_stats=CreateText(StringTable.GetString4551());_source=CreateText(StringTable.GetString4551());
    _color=color;
@@ -330,7 +330,7 @@ internal sealed class SignalDashboardView:UserControl,IResultSink
    _source.Text=item.Key.Source.Label+ComponentSuffix(sample.Nguon.ComponentId);
    // A latest sample that is stamped after the window end, which can happen during playback, shows
    // no value and is classified as expired.
-   var value=sample.ThoiDiemMs<=toMs?SampleValues.Current(sample):null;var state=value.HasValue?sample.Classify(toMs,item.FreshMs):DataFreshness.HetHan;
+   var value=sample.ThoiDiemMs<=toMs?SamplePoint.FiniteValueOf(sample):null;var state=value.HasValue?sample.Classify(toMs,item.FreshMs):DataFreshness.HetHan;
    var stale=sample.ThoiDiemMs<=toMs?(sample.AgeMs(toMs)/1000.0).ToString(StringTable.GetString187())+StringTable.GetString5403():StringTable.GetString5402();
    _value.Text=(value.HasValue?FormatValue(value.Value,sample)+(unit==StringTable.GetString4562()?StringTable.GetString9():StringTable.GetString247()+unit):StringTable.GetString5404())+StringTable.GetString152()+(state==DataFreshness.Cu?StringTable.GetString5405():StringTable.GetString9())+stale;
    _value.Foreground=RenderHelpers.ResolveBrush(this,state==DataFreshness.Cu?StringTable.GetString4508():StringTable.GetString4501());
@@ -346,6 +346,6 @@ internal sealed class SignalDashboardView:UserControl,IResultSink
   }
  }
  readonly record struct WindowOption(int Seconds){public override string ToString()=>string.Concat(StringTable.GetString5398(),Seconds.ToString(),StringTable.GetString158());}
- internal readonly record struct SourceOption(SourceKey? Key,string Label){public override string ToString()=>Label;}
- internal readonly record struct SignalOption(SeriesKey Key,string Label){public override string ToString()=>Label;}
+ internal readonly record struct SourceOption(BusSource? Key,string Label){public override string ToString()=>Label;}
+ internal readonly record struct SignalOption(SignalReference Key,string Label){public override string ToString()=>Label;}
 }

@@ -7,6 +7,7 @@ namespace J1939Frames
     {
         Tot = 0,
         Cu = 1,
-        KhongHopLe = 2
+        KhongHopLe = 2,
+        HetHan = 3
     }
 }

@@ -45,7 +45,7 @@ namespace App.Caching {
                     string cuoi = regen ? T.GetString5397() : writing ? T.GetString5396() : T.CrashDialogHeader();
                     try {
                         try {
-                            await ConfirmDialog.ShowAsync(ActiveWindow(), AppInfo.Ten, cuoi + T.DetailSeparator() + detail, id);
+                            await ConfirmDialog.ShowAsync(ActiveWindow(), AppInfo.Name, cuoi + T.DetailSeparator() + detail, id);
                         }
                         catch { }
                     }
@@ -71,7 +71,7 @@ namespace App.Caching {
                 try {
                     if (OperatingSystem.IsWindows()) {
                         DaBaoLoi(
-                            0, Xem(cuoi) + T.DetailSeparator() + Formatter.Format(T.ExitNoticeFormat(), T.ExitNoticeArg()), AppInfo.Ten, 0x40000u | 0x10u);
+                            0, Xem(cuoi) + T.DetailSeparator() + Formatter.Format(T.ExitNoticeFormat(), T.ExitNoticeArg()), AppInfo.Name, 0x40000u | 0x10u);
                     }
                 } catch { }
             };
@@ -108,7 +108,7 @@ namespace App.Caching {
                 Avalonia.Threading.Dispatcher.UIThread.Post(async () => {
                     try {
                         try {
-                            await ConfirmDialog.ShowAsync(ActiveWindow(), AppInfo.Ten, chu, reportId);
+                            await ConfirmDialog.ShowAsync(ActiveWindow(), AppInfo.Name, chu, reportId);
                         }
                         catch { }
                     }

@@ -16,7 +16,7 @@ internal sealed class SessionRecorder2
 {
     public const int WatchLimit = 6;
     readonly object _gate = new();
-    readonly Dictionary<SeriesKey, SeriesBuffer> _series = new();
+    readonly Dictionary<SignalReference, SeriesBuffer> _series = new();
     CaptureSession? _bom;
     Action<SignalReading>? _receive;
     SessionRecorder? _active;
@@ -64,10 +64,10 @@ internal sealed class SessionRecorder2
             // Every series is invalidated whenever materialized samples arrive, even if no updates
             // are given.
             foreach (var series in _series.Values)
-                series.Invalidate();
+                series.Reset();
             if (updates is not null)
                 foreach (var x in updates.Readings)
-                    if (_series.TryGetValue(new SeriesKey(x), out var watched))
+                    if (_series.TryGetValue(new SignalReference(x), out var watched))
                         watched.Add(x);
         }
     }
@@ -82,7 +82,7 @@ internal sealed class SessionRecorder2
     {
         // Non-finite timing cannot be ordered/indexed.
         if (c.Nguon is null || !double.IsFinite(c.ThoiDiemMs) || (ok is not null && !ok(c))) return false;
-        var key = new SeriesKey(c);
+        var key = new SignalReference(c);
         var series = new SeriesBuffer(c, at, ok);
         lock (_gate)
         {
@@ -95,12 +95,12 @@ internal sealed class SessionRecorder2
         }
     }
 
-    public SeriesKey[] GetSeriesKeys()
+    public SignalReference[] GetSeriesKeys()
     {
         lock (_gate) return _series.Keys.ToArray();
     }
 
-    public void RemoveSeries(SeriesKey c)
+    public void RemoveSeries(SignalReference c)
     {
         lock (_gate) { _series.Remove(c); UpdateSubscription(); }
     }
@@ -109,8 +109,8 @@ internal sealed class SessionRecorder2
     {
         // Slices are taken under the lock and filtered outside it, keeping the locked section
         // short.
-        SeriesSlice[] series; lock (_gate) series = _series.Values.Select(static x => x.Slice()).ToArray();
-        return series.Select(x => x.Between(c, d)).ToArray();
+        SeriesSlice[] series; lock (_gate) series = _series.Values.Select(static x => x.Snapshot()).ToArray();
+        return series.Select(x => x.Build(c, d)).ToArray();
     }
 
     /// Reason a run cannot start yet, or null when it can.
@@ -120,7 +120,7 @@ internal sealed class SessionRecorder2
         : c?.VongQuay is { Rpm: { }, MocMauMs: { } mau, TuoiMauMs: { } tuoi } v
             && tuoi < 3000
             && c.MocDuLieuMs - mau < 3000
-            && v.TrangThai != PowerState.KhongRoVongQuay
+            && v.TrangThai != PowerState.ChuaXacDinh
             && c.DuLieuKenh is not null
         ? null : T.NoEngineDataReason();
 
@@ -241,7 +241,7 @@ internal sealed class SessionRecorder2
         {
             if (!ReferenceEquals(c, _bom)) return;
             _active?.Record(at);
-            if (_series.Count > 0 && _series.TryGetValue(new SeriesKey(at), out var s)) s.Add(at);
+            if (_series.Count > 0 && _series.TryGetValue(new SignalReference(at), out var s)) s.Add(at);
         }
     }
 }

@@ -17,7 +17,7 @@ internal sealed class TimeBandChart : Control
 {
     private static readonly string[] ColorKeys = { StringTable.aRq(), StringTable.aRs(), StringTable.aRr(), StringTable.aRT(), StringTable.aRS(), StringTable.aRo() };
     private double _start, _end;
-    private readonly Dictionary<SeriesKey, int> _colors = new();
+    private readonly Dictionary<SignalReference, int> _colors = new();
     private static double KhoangCach => 88;
     private static double ChieuCocX => 4;
     private SeriesSnapshot[][] _bands = Array.Empty<SeriesSnapshot[]>();
@@ -45,7 +45,7 @@ internal sealed class TimeBandChart : Control
         return UnitConverter.A(v, reading.Unit == StringTable.Fz() ? StringTable.kM() : (reading.Unit ?? StringTable.GetString9()));
     }
 
-    internal void SetData(SeriesSnapshot[] snapshots, IReadOnlyDictionary<SeriesKey, int> colors, Marker[] markers, double start, double end)
+    internal void SetData(SeriesSnapshot[] snapshots, IReadOnlyDictionary<SignalReference, int> colors, Marker[] markers, double start, double end)
     {
         // There is one band per distinct unit label, in first-seen order.
         _bands = snapshots.GroupBy(s => GetUnitLabel(s.Seed)).Select(g => g.ToArray()).ToArray();

@@ -71,8 +71,8 @@ public partial class MainWindow : Window
         NutNgat.Click += async (_, _) => await ConfirmStopAsync();
         ActualThemeVariantChanged += (_, _) => CapNhatNut();
         Updater.CoTheCai = CoTheCai;
-        Phien.AddHeartbeat(CapNhatGiaoDien);
-        Phien.AddStateChanged(CapNhatTheoTrangThai);
+        Phien.Nhip += CapNhatGiaoDien;
+        Phien.DoiTrangThai += CapNhatTheoTrangThai;
         HienThiMan(StringTable.TagStartScreen());
         CapNhatNut();
         Opened += (_, _) => KhoiTao();
@@ -172,7 +172,7 @@ public partial class MainWindow : Window
                 // is reset and the dashboard with its monitor is shown again.
                 if (!_discardMonitorOnClose)
                 {
-                    Phien.CancelStop();
+                    Phien.ResetClosing();
                     _dongThat = false;
                     _choDong = null;
                     if (_titleBeforeSessionClose != null) Title = _titleBeforeSessionClose;
@@ -204,7 +204,7 @@ public partial class MainWindow : Window
         // A repeated close request while the stop timer already runs is only cancelled again, so
         // BeginStop and the title suffix are applied once.
         if (_choDong != null) return true;
-        Phien.BeginStop();
+        Phien.BeginClose();
         IsEnabled = false;
         // The title is kept so a close abandoned after a failed monitor save can restore it
         // without the closing suffix.
@@ -484,7 +484,7 @@ public partial class MainWindow : Window
     internal async Task ConfirmStopAsync()
     {
         if (!RunChecks.CanStop(Phien.ActiveSession) || Phien.NgatTay) return;
-        if (!await ConfirmDialog.ShowAsync(this, AppInfo.Ten, UiResources.HoiNgat, null)) return;
+        if (!await ConfirmDialog.ShowAsync(this, AppInfo.Name, UiResources.HoiNgat, null)) return;
         Phien.Halt();
         RefreshStatusUi();
     }
@@ -587,7 +587,7 @@ public partial class MainWindow : Window
     private void MainWindow_Closing(object? s, WindowClosingEventArgs e)
     {
         if (HandleSessionCloseRequest(e)) return;
-        Phien.Monitor.Note(StringTable.MonitorClosingNote(), null);
+        Phien.Monitor.EndRun(StringTable.MonitorClosingNote(), null);
         // Closing waits for pending monitor data unless Windows is shutting down or the user
         // already chose to discard it after a failed save.
         if (e.CloseReason != WindowCloseReason.OSShutdown && !_discardMonitorOnClose)
