@@ -1,3 +1,5 @@
+using System.Diagnostics;
+
 namespace J1939Frames;
 
 /// <summary>What a finished run leaves: its note, its report file and its folder.</summary>
@@ -11,7 +13,7 @@ internal sealed class SessionResult
 /// <summary>The state of a replay as the replay bar shows it.</summary>
 internal sealed class Replay2
 {
-    public bool Paused, Loading, Seeking, AtEnd;
+    public bool Paused, Loading = true, Seeking, AtEnd;
     public double Speed = 1, DurationMs, PositionMs;
     public int SkippedRows;
     public List<Dashboard.TraceEntry> Events = new List<Dashboard.TraceEntry>();
@@ -20,8 +22,17 @@ internal sealed class Replay2
 /// <summary>One capture: a trial run or replay of a session folder, or a live adapter connection.</summary>
 internal sealed class CaptureSession
 {
+    readonly object _gate = new object();
     readonly List<Action<SignalReading>> _restored = new List<Action<SignalReading>>();
-    Measurement _anh = new Measurement();
+    FrameDecoder? _dec;
+    SessionFolderWriter? _writer;
+    Thread? _thread;
+    volatile bool _dung;
+    DateTime _khungCuoi = DateTime.UtcNow;
+    // Replay: the frames of the log, the next one to decode and a seek waiting to be done.
+    List<(Frame F, byte[] D)> _frames = new List<(Frame, byte[])>();
+    int _next;
+    double? _seek;
 
     public bool DangChay { get; private set; }
     public bool ChayThu { get; private set; }
@@ -29,45 +40,264 @@ internal sealed class CaptureSession
     public bool AdapterReadFailed { get; private set; }
     public DeviceInfo? VendorSong { get; private set; }
     public Replay2? Replay { get; private set; }
+    /// <summary>The data position: ms from the first frame.</summary>
     public double MocPhatLaiMs { get; private set; }
+    /// <summary>The folder of this run (written for a trial or live run; the replayed one for a replay).</summary>
     public string ThuMucPhien { get; private set; } = "";
 
-    /// <summary>Seconds after which a trial or live run ends.</summary>
+    /// <summary>Session seconds after which a trial or live run ends.</summary>
     public double GhiGiayToiDa;
     /// <summary>The folder under which a run's session folder is written.</summary>
     public string GocKetQua = "";
 
     public Action<string>? TrangThai, ThatBai, KetNoiOk, VietThem;
     public Action<SessionResult>? PhienXong;
+    /// <summary>The measurement after each rebuild of a replay's state.</summary>
     public event Action<Measurement>? CaKhung;
 
     public void AddReplayRestored(Action<SignalReading> handler) { lock (_restored) _restored.Add(handler); }
     public void RemoveReplayRestored(Action<SignalReading> handler) { lock (_restored) _restored.Remove(handler); }
 
-    public Measurement Snapshot() => _anh;
-    public Measurement CurrentMeasurement() => _anh;
+    void Restored(SignalReading r)
+    {
+        Action<SignalReading>[] handlers;
+        lock (_restored) handlers = _restored.ToArray();
+        foreach (var h in handlers) h(r);
+    }
+
+    FrameDecoder NewDecoder(string id)
+    {
+        var dec = new FrameDecoder(id);
+        dec.Session.MauNhan += Restored;
+        return dec;
+    }
+
+    public Measurement Snapshot()
+    {
+        lock (_gate)
+            return _dec?.Build(Replay != null ? MocPhatLaiMs : null, (DateTime.UtcNow - _khungCuoi).TotalSeconds) ?? new Measurement();
+    }
+
+    public Measurement CurrentMeasurement() => Snapshot();
 
     public Measurement SnapshotWithReplay(out Replay2? replay)
     {
         replay = Replay;
-        return _anh;
+        return Snapshot();
     }
 
-    public void StartFolderReplay(string folder, double speed) { }
+    void Start(ThreadStart run)
+    {
+        DangChay = true;
+        _thread = new Thread(run) { IsBackground = true, Name = nameof(CaptureSession) };
+        _thread.Start();
+    }
 
-    public void StartReplay(string folder, double speed) { }
+    /// <summary>Trial run: plays a session folder's frame log at real time × speed and records it as a new run.</summary>
+    public void StartFolderReplay(string folder, double speed)
+    {
+        ChayThu = true;
+        Start(() => RunTrial(folder, speed));
+    }
+
+    void RunTrial(string folder, double speed)
+    {
+        string note = Formatter.A("hết bản ghi", "end of recording");
+        try
+        {
+            using var reader = File.OpenText(Path.Combine(folder, Resources.StringTable.GetString87()));
+            var hub = new LogHub.bbg(reader.ReadLine());
+            if (!hub.HopLe) throw new InvalidDataException(Formatter.A("Tệp khung không đúng dạng", "The frame log has no valid header"));
+            Begin(Formatter.A("Đang chạy thử ", "Trial run of ") + Path.GetFileName(Path.TrimEndingDirectorySeparator(folder)));
+            var clock = Stopwatch.StartNew();
+            double? dau = null;
+            string? line;
+            while (!_dung && (line = reader.ReadLine()) != null)
+            {
+                if (!hub.A(line, out var f, out var d)) continue;
+                dau ??= f.ThoiDiemMs;
+                if (Limit(f.ThoiDiemMs - dau.Value)) { note = Formatter.A("đủ thời gian", "time limit reached"); break; }
+                // Frames are paced by their own times, scaled by the speed.
+                while (!_dung && clock.Elapsed.TotalMilliseconds < (f.ThoiDiemMs - dau.Value) / speed)
+                    Thread.Sleep((int)Math.Clamp((f.ThoiDiemMs - dau.Value) / speed - clock.Elapsed.TotalMilliseconds, 1, 50));
+                if (_dung) break;
+                Feed(f, d);
+            }
+            if (_dung) note = Formatter.A("đã ngắt", "stopped");
+            Finish(note);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException)
+        {
+            Fail(e.Message);
+        }
+    }
+
+    /// <summary>Opens the run's session folder and reports the run as started.</summary>
+    void Begin(string status)
+    {
+        _writer = new SessionFolderWriter(GocKetQua);
+        ThuMucPhien = _writer.Folder;
+        lock (_gate)
+        {
+            _dec = NewDecoder(ThuMucPhien);
+            _dec.CodeChanged += _writer.Code;
+        }
+        KetNoiOk?.Invoke(status);
+    }
+
+    bool Limit(double ms) => GhiGiayToiDa > 0 && ms >= GhiGiayToiDa * 1000;
+
+    /// <summary>Decodes one frame of a trial or live run and writes it to the run's frame log.</summary>
+    void Feed(Frame f, byte[] d)
+    {
+        lock (_gate)
+        {
+            _dec!.Decode(f, d);
+            _khungCuoi = DateTime.UtcNow;
+            MocPhatLaiMs = _dec.MocMs;
+            _writer!.Frame(f);
+        }
+    }
+
+    /// <summary>Ends a trial or live run: the report, the step list, then the result.</summary>
+    void Finish(string note)
+    {
+        var m = Snapshot();
+        var result = new SessionResult { GhiChuGui = note, ThuMuc = ThuMucPhien };
+        try
+        {
+            lock (_gate) _writer!.Dispose();
+            _writer.Report(m);
+            result.BienBan = _writer.ReportPath;
+            VietThem?.Invoke(ThuMucPhien);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            result.GhiChuGui += " (" + e.Message + ")";
+        }
+        DangChay = false;
+        PhienXong?.Invoke(result);
+    }
+
+    void Fail(string message)
+    {
+        lock (_gate) _writer?.Dispose();
+        DangChay = false;
+        ThatBai?.Invoke(message);
+    }
+
+    /// <summary>Replay: loads a session folder and plays it with pause, speed and seek; it writes nothing.</summary>
+    public void StartReplay(string folder, double speed)
+    {
+        ChayThu = true;
+        ThuMucPhien = Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder));
+        Replay = new Replay2 { Speed = speed };
+        Start(() => RunReplay(speed));
+    }
+
+    void RunReplay(double speed)
+    {
+        var replay = Replay!;
+        try
+        {
+            using (var reader = File.OpenText(Path.Combine(ThuMucPhien, Resources.StringTable.GetString87())))
+            {
+                var hub = new LogHub.bbg(reader.ReadLine());
+                if (!hub.HopLe) throw new InvalidDataException(Formatter.A("Tệp khung không đúng dạng", "The frame log has no valid header"));
+                string? line;
+                while (!_dung && (line = reader.ReadLine()) != null)
+                    if (hub.A(line, out var f, out var d)) _frames.Add((f, d));
+                    else if (line.Length > 0) replay.SkippedRows++;
+            }
+            var events = Dashboard.TraceReader.LoadEntries(ThuMucPhien, () => _dung);
+            lock (_gate)
+            {
+                _dec = NewDecoder(ThuMucPhien);
+                replay.Events = events;
+                replay.DurationMs = _frames.Count == 0 ? 0 : _frames[^1].F.ThoiDiemMs - _frames[0].F.ThoiDiemMs;
+                replay.Loading = false;
+            }
+            KetNoiOk?.Invoke(Formatter.A("Đang phát lại ", "Replaying ") + Path.GetFileName(ThuMucPhien));
+            var clock = Stopwatch.StartNew();
+            while (!_dung)
+            {
+                double step = clock.Elapsed.TotalMilliseconds;
+                clock.Restart();
+                Measurement? rebuilt = null;
+                lock (_gate)
+                {
+                    if (_seek is double target) rebuilt = Rebuild(target);
+                    else if (!replay.Paused && !replay.AtEnd) Play(Math.Min(replay.DurationMs, MocPhatLaiMs + step * replay.Speed));
+                    replay.PositionMs = MocPhatLaiMs;
+                }
+                if (rebuilt != null) CaKhung?.Invoke(rebuilt);
+                Thread.Sleep(20);
+            }
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException)
+        {
+            replay.Loading = false;
+            Fail(e.Message);
+            return;
+        }
+        DangChay = false;
+    }
+
+    /// <summary>Decodes the frames up to a position; the end of the log pauses at its end.</summary>
+    void Play(double toMs)
+    {
+        for (; _next < _frames.Count && _frames[_next].F.ThoiDiemMs - _frames[0].F.ThoiDiemMs <= toMs; _next++)
+        {
+            _dec!.Decode(_frames[_next].F, _frames[_next].D);
+            _khungCuoi = DateTime.UtcNow;
+        }
+        MocPhatLaiMs = toMs;
+        if (_next >= _frames.Count) Replay!.AtEnd = true;
+    }
+
+    /// <summary>A seek rebuilds the state from the first frame up to the target.</summary>
+    Measurement Rebuild(double target)
+    {
+        _seek = null;
+        _dec = NewDecoder(ThuMucPhien);
+        _next = 0;
+        Replay!.AtEnd = false;
+        Play(target);
+        Replay.Seeking = false;
+        return _dec.Build(MocPhatLaiMs, 0);
+    }
+
+    public void SetReplayPaused(bool paused)
+    {
+        var replay = Replay;
+        if (replay == null) return;
+        // Play at the end starts the replay again from its beginning.
+        if (!paused && replay.AtEnd) SeekReplay(0);
+        replay.Paused = paused;
+    }
+
+    public void SetReplaySpeed(double speed)
+    {
+        if (Replay != null && speed > 0) Replay.Speed = speed;
+    }
+
+    public void SeekReplay(double ms)
+    {
+        var replay = Replay;
+        if (replay == null || replay.Loading) return;
+        lock (_gate)
+        {
+            _seek = Math.Clamp(ms, 0, replay.DurationMs);
+            replay.Seeking = true;
+        }
+    }
 
     public void ConnectLive(Alerts.VendorRecord? vendor, int deviceId, string? protocol) { }
 
-    public void SetReplayPaused(bool paused) { }
-
-    public void SetReplaySpeed(double speed) { }
-
-    public void SeekReplay(double ms) { }
-
     public void Stop() => Ngat();
 
-    public void Ngat() { }
+    /// <summary>Asks the run to end; a trial or live run still writes its folder.</summary>
+    public void Ngat() => _dung = true;
 
-    public bool WaitForExit(int milliseconds) => !DangChay;
+    public bool WaitForExit(int milliseconds) => _thread?.Join(milliseconds) ?? true;
 }
