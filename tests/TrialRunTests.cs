@@ -100,4 +100,16 @@ public class TrialRunTests
         Assert.True(folder.CanReplay);
         Assert.Equal(result.BienBan, folder.Report);
     }
+
+    [Fact]
+    public void TrialRun_EndsAtItsTimeLimit()
+    {
+        var run = new CaptureSession { GocKetQua = Pump.NewFolder(), GhiGiayToiDa = 30 };
+        SessionResult? result = null;
+        run.PhienXong = r => result = r;
+        run.StartFolderReplay(Pump.SampleFolder, 100);
+        Assert.True(run.WaitForExit(20000));
+        Assert.Equal(Formatter.A("đủ thời gian", "time limit reached"), result!.GhiChuGui);
+        Assert.InRange(run.MocPhatLaiMs, 29000, 30000);
+    }
 }

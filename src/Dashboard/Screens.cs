@@ -7,43 +7,11 @@ using Mirovia.Preview;
 
 namespace Dashboard;
 
-/// <summary>Start tab: the session status.</summary>
-internal sealed class RefreshableScreen : UserControl
-{
-    readonly MainWindow _w;
-    readonly TextBlock _status = new TextBlock { Margin = new Thickness(16), FontSize = 16 };
-
-    internal RefreshableScreen(MainWindow w)
-    {
-        _w = w;
-        Content = _status;
-    }
-
-    internal void Refresh() => _status.Text = PageCacheHelper.A(_w.Phien.ActiveSession, _w.Phien.Result);
-}
-
-internal sealed class HomeScreen : UserControl { }
-
 internal sealed class TestStepView : UserControl { }
 
 internal sealed class AboutScreen : UserControl { }
 
 internal sealed class ErrorScreen(MainWindow w) : UserControl
-{
-    readonly MainWindow _w = w;
-}
-
-internal sealed class UpdateScreen(MainWindow w) : UserControl
-{
-    readonly MainWindow _w = w;
-}
-
-internal sealed class LogScreen(MainWindow w) : UserControl
-{
-    readonly MainWindow _w = w;
-}
-
-internal sealed class ReplayScreen(MainWindow w) : UserControl
 {
     readonly MainWindow _w = w;
 }
