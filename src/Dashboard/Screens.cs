@@ -9,13 +9,6 @@ namespace Dashboard;
 
 internal sealed class TestStepView : UserControl { }
 
-internal sealed class AboutScreen : UserControl { }
-
-internal sealed class ErrorScreen(MainWindow w) : UserControl
-{
-    readonly MainWindow _w = w;
-}
-
 /// <summary>A screen for a tag that has none: the tag and a way back.</summary>
 internal sealed class UnknownScreen : UserControl
 {

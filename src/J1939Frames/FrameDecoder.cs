@@ -260,7 +260,7 @@ internal sealed class FrameDecoder
     static EcuSummary Summary(EcuRecord r) => new EcuSummary
     {
         SourceAddress = r.SourceAddress, CoName = r.CoName, Name = r.Name, Comp = r.Comp, Soft = r.Soft, CalibrationId = r.CalibrationId,
-        Khung = r.Khung, Hang = (r.Comp ?? "").Split('*')[0], ChucNang = r.CoName ? r.ChucNang : -1, Mfr = r.CoName ? r.Mfr : -1,
+        Khung = r.Khung, DisplayName = (r.Comp ?? "").Split('*').ElementAtOrDefault(1) ?? "", Hang = (r.Comp ?? "").Split('*')[0], ChucNang = r.CoName ? r.ChucNang : -1, Mfr = r.CoName ? r.Mfr : -1,
         PgnCount = r.PgnCounts.Count, Pgns = new HashSet<int>(r.PgnCounts.Keys), Dm1Lamp = r.Dm1Lamp, Kenh = r.Kenh,
         AckCounts = new Dictionary<int, int>(r.AckCounts),
     };
