@@ -7,8 +7,6 @@ using Mirovia.Preview;
 
 namespace Dashboard;
 
-internal sealed class TestStepView : UserControl { }
-
 /// <summary>A screen for a tag that has none: the tag and a way back.</summary>
 internal sealed class UnknownScreen : UserControl
 {

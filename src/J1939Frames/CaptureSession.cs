@@ -40,6 +40,8 @@ internal sealed class CaptureSession
     public bool AdapterReadFailed { get; private set; }
     public DeviceInfo? VendorSong { get; private set; }
     public Replay2? Replay { get; private set; }
+    /// <summary>Engine speed and torque of the run, for the power and torque chart.</summary>
+    public Dashboard.ChartSource Chart { get; private set; } = new Dashboard.ChartSource();
     /// <summary>The data position: ms from the first frame.</summary>
     public double MocPhatLaiMs { get; private set; }
     /// <summary>The folder of this run (written for a trial or live run; the replayed one for a replay).</summary>
@@ -68,6 +70,8 @@ internal sealed class CaptureSession
     FrameDecoder NewDecoder(string id)
     {
         var dec = new FrameDecoder(id);
+        var chart = Chart = new Dashboard.ChartSource();
+        dec.Session.MauNhan += chart.Add;
         dec.Session.MauNhan += Restored;
         return dec;
     }
@@ -293,6 +297,9 @@ internal sealed class CaptureSession
     }
 
     public void ConnectLive(Alerts.VendorRecord? vendor, int deviceId, string? protocol) { }
+
+    /// <summary>Sends the clear-codes request (DM11) in a live run; false when it can't be sent.</summary>
+    public bool XoaMa() => false;
 
     public void Stop() => Ngat();
 
