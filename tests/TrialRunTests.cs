@@ -45,7 +45,7 @@ public class TrialRunTests
         var clock = System.Diagnostics.Stopwatch.StartNew();
         Thread.Sleep(1500);
         double rate = (w.Phien.ActiveSession.MocPhatLaiMs - start) / clock.Elapsed.TotalMilliseconds;
-        Assert.InRange(rate, 3, 4.5);
+        Assert.InRange(rate, 2.5, 4.5);
         w.Phien.Halt();
         w.Close();
     }

@@ -29,6 +29,7 @@ internal sealed class CaptureSession
     Thread? _thread;
     volatile bool _dung;
     DateTime _khungCuoi = DateTime.UtcNow;
+    int _loiDoc;
     // Replay: the frames of the log, the next one to decode and a seek waiting to be done.
     List<(Frame F, byte[] D)> _frames = new List<(Frame, byte[])>();
     int _next;
@@ -79,7 +80,11 @@ internal sealed class CaptureSession
     public Measurement Snapshot()
     {
         lock (_gate)
-            return _dec?.Build(Replay != null ? MocPhatLaiMs : null, (DateTime.UtcNow - _khungCuoi).TotalSeconds) ?? new Measurement();
+        {
+            var m = _dec?.Build(Replay != null ? MocPhatLaiMs : null, (DateTime.UtcNow - _khungCuoi).TotalSeconds) ?? new Measurement();
+            m.LoiDoc = _loiDoc;
+            return m;
+        }
     }
 
     public Measurement CurrentMeasurement() => Snapshot();
@@ -296,10 +301,86 @@ internal sealed class CaptureSession
         }
     }
 
-    public void ConnectLive(Alerts.VendorRecord? vendor, int deviceId, string? protocol) { }
+    /// <summary>Live run: connects to the vehicle adapter through its vendor library and records what it reads.</summary>
+    public void ConnectLive(Alerts.VendorRecord? vendor, int deviceId, string? protocol)
+    {
+        ChayThu = false;
+        Start(() => RunLive(vendor ?? Alerts.VendorRecord.FromSettings(), deviceId < 0 ? 1 : deviceId, protocol ?? "J1939:Baud=Auto"));
+    }
 
-    /// <summary>Sends the clear-codes request (DM11) in a live run; false when it can't be sent.</summary>
-    public bool XoaMa() => false;
+    void RunLive(Alerts.VendorRecord? vendor, int deviceId, string protocol)
+    {
+        Alerts.ApiClient api;
+        try { api = new Alerts.ApiClient(vendor ?? throw new DllNotFoundException(Formatter.A("Chưa cấu hình thư viện bộ giao tiếp", "No adapter library is configured"))); }
+        catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException or BadImageFormatException or ArgumentException)
+        {
+            Fail(e.Message);
+            return;
+        }
+        using (api)
+        {
+            short client = api.Connect((short)deviceId, protocol);
+            if (client < 0 || client > 127) { Fail(api.ErrorText(client)); return; }
+            var dev = new DeviceInfo { Vendor = vendor!, Api = api, ClientId = client, DeviceName = vendor!.Name, DeviceId = deviceId, ProtocolUsed = protocol };
+            VendorSong = dev;
+            string note = Formatter.A("đã ngắt", "stopped");
+            try
+            {
+                Begin(Formatter.A("Đã kết nối ", "Connected to ") + dev.DeviceName);
+                var roll = new TimestampRollover();
+                var hoi = new PgnRequestScheduler();
+                var buf = new byte[1796];
+                double? dau = null;
+                while (!_dung)
+                {
+                    short n = api.Read(client, buf);
+                    if (n < 0)
+                    {
+                        // A read error ends the run with the adapter's message.
+                        AdapterReadFailed = true;
+                        _loiDoc = n;
+                        string loi = api.ErrorText((short)-n);
+                        lock (_gate) _writer!.Event(MocPhatLaiMs, "Mất kết nối", 0, dev.DeviceName, loi);
+                        api.Disconnect(client);
+                        Fail(loi);
+                        return;
+                    }
+                    if (n == 0 || !Alerts.ApiClient.Parse(buf, n, dev.SoKenhJ1939, out uint ts, out var f, out var d)) { Thread.Sleep(5); continue; }
+                    f.ThoiDiemMs = roll.ToElapsedSeconds(ts, 1) * 1000;
+                    dau ??= f.ThoiDiemMs;
+                    if (Limit(f.ThoiDiemMs - dau.Value)) { note = Formatter.A("đủ thời gian", "time limit reached"); break; }
+                    Feed(f, d);
+                    hoi.Poll((f.ThoiDiemMs - dau.Value) / 1000, () => !DangXoaMa,
+                        (pgn, dich) => { if (!Request(pgn, dich)) throw new IOException(Formatter.A("Bộ giao tiếp không gửi được", "The adapter did not send")); }, LogHub.Log);
+                }
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                api.Disconnect(client);
+                Fail(e.Message);
+                return;
+            }
+            api.Disconnect(client);
+            Finish(note);
+        }
+    }
+
+    /// <summary>Sends a PGN request (59904) from the tool's address (249) through the adapter.</summary>
+    bool Request(uint pgn, byte dich)
+    {
+        var dev = VendorSong;
+        if (dev == null || !DangChay) return false;
+        lock (dev) return dev.Api.Send(dev.ClientId, Alerts.ApiClient.Message(59904, 6, 249, dich, (byte)pgn, (byte)(pgn >> 8), (byte)(pgn >> 16))) == 0;
+    }
+
+    /// <summary>Sends the clear-codes request (DM11) to all in a live run; false when it can't be sent.</summary>
+    public bool XoaMa()
+    {
+        if (ChayThu) return false;
+        DangXoaMa = true;
+        try { return Request(65235, 255); }
+        finally { DangXoaMa = false; }
+    }
 
     public void Stop() => Ngat();
 
