@@ -66,7 +66,8 @@ internal static class LinkOpener
     {
         try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
         catch (Exception e) { LogHub.Log(url + ": " + e.Message); }
-        window.Close();
+        // Posted, so a window that is still opening is closed once it has opened.
+        Avalonia.Threading.Dispatcher.UIThread.Post(window.Close, Avalonia.Threading.DispatcherPriority.Background);
     }
 }
 
