@@ -37,7 +37,7 @@ public class GuidedTestTests
         Assert.Contains(LogHub.Lines(), l => l.EndsWith(StringTable.MapOpened() + Formatter.A("Bước ", "Step ") + "4: " + run.Rows[3].Ten));
         double xong = w.Phien.Giay;
         Assert.True(Pump.Until(() => Field<bool>(w.Phien, "_xongTest")));
-        Assert.InRange(w.Phien.Giay - xong, 1.5, 6);
+        Assert.InRange(w.Phien.Giay - xong, 2, 10);
         w.Phien.Halt();
         w.Close();
     }

@@ -67,7 +67,7 @@ namespace Alerts
         public bool UpdateLowVoltageFlag(double volts, Measurement m)
         {
             PowerState state = m.VongQuay.TrangThai;
-            // Drops the latch when the power state is TatMay, or when session seconds run
+            // Drops the latch when the power state is DaTat, or when session seconds run
             // backwards because a new session started, so a stale flag never carries over.
             if (state == PowerState.DaTat || m.GiayPhien < _acQuyGiay) _acQuyThap = false;
             // Restarts the recovery timer unless the flag is latched and the power state is
@@ -75,7 +75,7 @@ namespace Alerts
             if (!_acQuyThap || state != _acQuyTrangThai) _acQuyTrenTu = -1d;
             _acQuyGiay = m.GiayPhien;
             _acQuyTrangThai = state;
-            // In the TatMay state the flag is never raised. The timestamp and state are still
+            // In the DaTat state the flag is never raised. The timestamp and state are still
             // recorded above, so the next call compares against this one.
             if (state == PowerState.DaTat) return false;
             // A running engine is held to the higher 11.9 V limit; every other non-off state uses

@@ -202,7 +202,7 @@ public partial class MainWindow : Window
             return false;
         e.Cancel = true;
         // A repeated close request while the stop timer already runs is only cancelled again, so
-        // BeginStop and the title suffix are applied once.
+        // BeginClose and the title suffix are applied once.
         if (_choDong != null) return true;
         Phien.BeginClose();
         IsEnabled = false;
