@@ -48,8 +48,8 @@ internal sealed class ApiClient : IDisposable
         _error = Get<ErrorFn>("RP1210_GetErrorMsg");
     }
 
-    /// <summary>A client id from 0 to 127, or an error code above it.</summary>
-    internal short Connect(short device, string protocol) => _connect(0, device, protocol, 8192, 8192, 0);
+    /// <summary>A client id from 0 to 127, or an error code above it. The program reassembles multi-packet messages itself.</summary>
+    internal short Connect(short device, string protocol) => _connect(0, device, protocol, 8192, 8192, 1);
 
     /// <summary>The length of the message read, 0 when none waits, or a negative error code.</summary>
     internal short Read(short client, byte[] buffer) => _read(client, buffer, (short)buffer.Length, 0);

@@ -30,6 +30,7 @@ internal sealed class CaptureSession
     volatile bool _dung;
     DateTime _khungCuoi = DateTime.UtcNow;
     int _loiDoc;
+    bool _ngatApi;
     // Replay: the frames of the log, the next one to decode and a seek waiting to be done.
     List<(Frame F, byte[] D)> _frames = new List<(Frame, byte[])>();
     int _next;
@@ -176,7 +177,7 @@ internal sealed class CaptureSession
         try
         {
             lock (_gate) _writer!.Dispose();
-            _writer.Report(m);
+            _writer!.Report(m);
             result.BienBan = _writer.ReportPath;
             VietThem?.Invoke(ThuMucPhien);
         }
@@ -190,7 +191,9 @@ internal sealed class CaptureSession
 
     void Fail(string message)
     {
-        lock (_gate) _writer?.Dispose();
+        // The folder may be what failed: closing it must not throw out of the worker thread.
+        try { lock (_gate) _writer?.Dispose(); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
         DangChay = false;
         ThatBai?.Invoke(message);
     }
@@ -232,14 +235,24 @@ internal sealed class CaptureSession
             {
                 double step = clock.Elapsed.TotalMilliseconds;
                 clock.Restart();
-                Measurement? rebuilt = null;
-                lock (_gate)
+                double? seek;
+                lock (_gate) { seek = _seek; _seek = null; }
+                if (seek is double target)
                 {
-                    if (_seek is double target) rebuilt = Rebuild(target);
-                    else if (!replay.Paused && !replay.AtEnd) Play(Math.Min(replay.DurationMs, MocPhatLaiMs + step * replay.Speed));
+                    var rebuilt = Rebuild(target);
+                    if (rebuilt != null) CaKhung?.Invoke(rebuilt);
+                }
+                else lock (_gate)
+                {
+                    if (!replay.Paused && !replay.AtEnd)
+                    {
+                        MocPhatLaiMs = Math.Min(replay.DurationMs, MocPhatLaiMs + step * replay.Speed);
+                        _next = Decode(_dec!, _next, MocPhatLaiMs);
+                        // The end of the log pauses the replay at its end.
+                        replay.AtEnd = _next >= _frames.Count;
+                    }
                     replay.PositionMs = MocPhatLaiMs;
                 }
-                if (rebuilt != null) CaKhung?.Invoke(rebuilt);
                 Thread.Sleep(20);
             }
         }
@@ -252,28 +265,33 @@ internal sealed class CaptureSession
         DangChay = false;
     }
 
-    /// <summary>Decodes the frames up to a position; the end of the log pauses at its end.</summary>
-    void Play(double toMs)
+    /// <summary>Decodes the frames from one index up to a position; returns the next index.</summary>
+    int Decode(FrameDecoder dec, int next, double toMs)
     {
-        for (; _next < _frames.Count && _frames[_next].F.ThoiDiemMs - _frames[0].F.ThoiDiemMs <= toMs; _next++)
+        for (; !_dung && next < _frames.Count && _frames[next].F.ThoiDiemMs - _frames[0].F.ThoiDiemMs <= toMs; next++)
         {
-            _dec!.Decode(_frames[_next].F, _frames[_next].D);
+            dec.Decode(_frames[next].F, _frames[next].D);
             _khungCuoi = DateTime.UtcNow;
         }
-        MocPhatLaiMs = toMs;
-        if (_next >= _frames.Count) Replay!.AtEnd = true;
+        return next;
     }
 
-    /// <summary>A seek rebuilds the state from the first frame up to the target.</summary>
-    Measurement Rebuild(double target)
+    /// <summary>A seek rebuilds the state from the first frame up to the target, then takes its place.</summary>
+    Measurement? Rebuild(double target)
     {
-        _seek = null;
-        _dec = NewDecoder(ThuMucPhien);
-        _next = 0;
-        Replay!.AtEnd = false;
-        Play(target);
-        Replay.Seeking = false;
-        return _dec.Build(MocPhatLaiMs, 0);
+        var dec = NewDecoder(ThuMucPhien);
+        int next = Decode(dec, 0, target);
+        if (_dung) return null;
+        lock (_gate)
+        {
+            _dec = dec;
+            _next = next;
+            MocPhatLaiMs = target;
+            Replay!.AtEnd = next >= _frames.Count;
+            Replay.Seeking = _seek != null;
+            Replay.PositionMs = target;
+            return dec.Build(target, 0);
+        }
     }
 
     public void SetReplayPaused(bool paused)
@@ -341,7 +359,7 @@ internal sealed class CaptureSession
                         _loiDoc = n;
                         string loi = api.ErrorText((short)-n);
                         lock (_gate) _writer!.Event(MocPhatLaiMs, "Mất kết nối", 0, dev.DeviceName, loi);
-                        api.Disconnect(client);
+                        Disconnect(dev);
                         Fail(loi);
                         return;
                     }
@@ -356,12 +374,22 @@ internal sealed class CaptureSession
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
-                api.Disconnect(client);
+                Disconnect(dev);
                 Fail(e.Message);
                 return;
             }
-            api.Disconnect(client);
+            Disconnect(dev);
             Finish(note);
+        }
+    }
+
+    /// <summary>Disconnects under the device's lock, so no send can reach a closed client.</summary>
+    void Disconnect(DeviceInfo dev)
+    {
+        lock (dev)
+        {
+            _ngatApi = true;
+            dev.Api.Disconnect(dev.ClientId);
         }
     }
 
@@ -369,8 +397,8 @@ internal sealed class CaptureSession
     bool Request(uint pgn, byte dich)
     {
         var dev = VendorSong;
-        if (dev == null || !DangChay) return false;
-        lock (dev) return dev.Api.Send(dev.ClientId, Alerts.ApiClient.Message(59904, 6, 249, dich, (byte)pgn, (byte)(pgn >> 8), (byte)(pgn >> 16))) == 0;
+        if (dev == null) return false;
+        lock (dev) return !_ngatApi && dev.Api.Send(dev.ClientId, Alerts.ApiClient.Message(59904, 6, 249, dich, (byte)pgn, (byte)(pgn >> 8), (byte)(pgn >> 16))) == 0;
     }
 
     /// <summary>Sends the clear-codes request (DM11) to all in a live run; false when it can't be sent.</summary>

@@ -33,7 +33,10 @@ internal sealed class SessionFolderWriter : IDisposable
 
     /// <summary>One event; the time is in seconds, as <c>events.csv</c> keeps it.</summary>
     internal void Event(double ms, string kind, int sa, string name, string detail) =>
-        _events.WriteLine(string.Join(',', (ms / 1000).ToString("0.000", CultureInfo.InvariantCulture), kind, sa.ToString("X2"), name, detail));
+        _events.WriteLine(string.Join(',', (ms / 1000).ToString("0.000", CultureInfo.InvariantCulture), kind, sa.ToString("X2"), Quote(name), Quote(detail)));
+
+    /// <summary>A field with a comma or a quote is quoted, its quotes doubled.</summary>
+    static string Quote(string field) => field.IndexOfAny([',', '"', '\n']) < 0 ? field : "\"" + field.Replace("\"", "\"\"") + "\"";
 
     /// <summary>An active code came or went.</summary>
     internal void Code(double ms, bool came, FaultRecord f) =>
@@ -59,7 +62,7 @@ internal sealed class SessionFolderWriter : IDisposable
 
     public void Dispose()
     {
-        _frames.Dispose();
-        _events.Dispose();
+        try { _frames.Dispose(); }
+        finally { _events.Dispose(); }
     }
 }
