@@ -108,14 +108,18 @@ public class LiveTests
     {
         Adapter(60, 5);
         string root = Pump.NewFolder();
-        var w = Live(root);
-        Assert.True(Pump.Until(() => w.Phien.IsConnected));
+        var w = MainWindowTests.Open("-vendor:" + Library(), "-SessionFolderKey:" + root);
         w.SelectTab(StringTable.TagDashboardScreen());
         var dash = (DashboardView)w.ManHien!;
         dash.SetMonitorVisible(true);
         var view = Field<SignalDashboardView>(dash, "_monitor");
         var start = Field<Button>(view, "_startStop");
         var status = Field<TextBlock>(view, "_recordStatus");
+        Assert.False(start.IsEnabled);
+        Assert.Equal(StringTable.NotRunningReason(), status.Text);
+        w.Phien.Launch();
+        Assert.True(Pump.Until(() => w.Phien.IsConnected));
+        w.SelectTab(StringTable.TagDashboardScreen());
         Assert.True(Pump.Until(() => start.IsEnabled && w.Phien.CurrentSample!.VongQuay.Rpm > 0, 20));
         Assert.Equal(StringTable.GetString5252(), status.Text);
 
