@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using Alerts;
 using App.Caching;
 using Dashboard;
@@ -49,10 +50,15 @@ public class GuidedTestTests
         var w = MainWindowTests.Open("-KeyStartFolder:" + Pump.SampleFolder, "-SessionFolderKey:" + Pump.NewFolder(), "-KeyNumericSetting:2");
         w.SelectTab(StringTable.TagTestScreen());
         var view = (TestStepView)w.ManHien!;
-        Field<ToggleSwitch>(view, "_cheDo").IsChecked = true;
+        var cheDo = Field<ToggleSwitch>(view, "_cheDo");
+        Panel? knob = null;
+        Assert.True(Pump.Until(() => (knob = cheDo.GetVisualDescendants().OfType<Panel>().FirstOrDefault(p => p.Name == "PART_MovingKnobs")) is { Bounds.Width: > 0 }));
+        cheDo.IsChecked = true;
         Assert.False(DriveModeSettings.TestDuong);
         Assert.Same(view, w.ManHien);
-        Assert.False(Field<ToggleSwitch>(view, "_cheDo").IsChecked);
+        // The switch shows the kept mode, its knob included, once its move has run.
+        Pump.Until(() => false, 0.5);
+        Assert.Equal((false, 0d), (cheDo.IsChecked, Canvas.GetLeft(knob!)));
         w.Phien.Halt();
         Assert.True(Pump.Until(() => !w.Phien.ActiveSession!.DangChay));
         w.SelectTab(StringTable.TagTestScreen());

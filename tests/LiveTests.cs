@@ -159,6 +159,8 @@ public class LiveTests
         string csv = Path.Combine(root, "export.csv");
         capture.WriteFileAtomic(csv, window.first, window.last);
         Assert.Equal(window.count + 1, File.ReadAllLines(csv).Length);
+        // Once the adapter's frames stop, the engine-speed sample ages and start is refused.
+        Assert.True(Pump.Until(() => !start.IsEnabled && status.Text!.EndsWith(StringTable.NoEngineDataReason()), 30));
         w.Phien.Halt();
         w.Close();
     }

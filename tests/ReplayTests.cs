@@ -63,7 +63,8 @@ public class ReplayTests
         Assert.True(Pump.Until(() => opened.Count > 1));
         var list = opened.Last().GetLogicalDescendants().OfType<ListBox>().Single();
         var entries = list.Items.Cast<TraceEntry>().ToList();
-        Assert.Equal(new[] { "Lỗi", "Lỗi", "SPN", "Mã lỗi hết" }, entries.OrderBy(e => e.Milliseconds).Select(e => e.Kind));
+        Assert.Equal(new[] { "Lỗi", "Lỗi", "SPN", "Mã lỗi hết" }, entries.Select(e => e.Kind));
+        Assert.Equal("SPN", ((TraceEntry)list.SelectedItem!).Kind);
         list.SelectedItem = entries.Single(e => e.Kind == "Mã lỗi hết");
         Click(opened.Last().GetLogicalDescendants().OfType<Button>().First(b => b.IsDefault));
         Assert.True(Pump.Until(() => !replay.Seeking && w.Phien.CurrentSample?.MocPhatLaiMs == 80025));

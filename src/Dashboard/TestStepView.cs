@@ -29,7 +29,8 @@ internal sealed class TestStepView : UserControl, IResultSink
             if (muon == DriveModeSettings.TestDuong || TopLevel.GetTopLevel(this) is not MainWindow w) return;
             if (!w.ApplyModeChange(muon))
             {
-                _cheDo.IsChecked = DriveModeSettings.TestDuong;
+                // Set back once this handler has returned, so the switch's template follows.
+                Avalonia.Threading.Dispatcher.UIThread.Post(() => _cheDo.IsChecked = DriveModeSettings.TestDuong);
                 _thongBao.Text = Formatter.A("Không đổi chế độ khi phiên đang chạy", "The mode can't change while a run is going");
             }
         };

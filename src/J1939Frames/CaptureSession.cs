@@ -225,7 +225,7 @@ internal sealed class CaptureSession
             lock (_gate)
             {
                 _dec = NewDecoder(ThuMucPhien);
-                replay.Events = events;
+                replay.Events = events.OrderBy(e => e.Milliseconds).ToList();
                 replay.DurationMs = _frames.Count == 0 ? 0 : _frames[^1].F.ThoiDiemMs - _frames[0].F.ThoiDiemMs;
                 replay.Loading = false;
             }

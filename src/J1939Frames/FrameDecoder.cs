@@ -232,8 +232,10 @@ internal sealed class FrameDecoder
         foreach (var r in snap.Readings.Where(r => r.SignalName == EngineSpeed && r.Value.HasValue).OrderBy(r => r.ThoiDiemMs).TakeLast(1))
         {
             double rpm = r.Value!.Value;
-            m.VongQuay = new EngineReading { Rpm = rpm, MocMauMs = r.ThoiDiemMs, TuoiMauMs = r.AgeMs(MocMs), TrangThai = rpm >= 300 ? PowerState.DangNo : PowerState.DaTat };
-            m.GiayKhongRpm = r.AgeMs(MocMs) / 1000;
+            // The sample's age includes the seconds without frames.
+            double tuoi = r.AgeMs(MocMs) + secondsWithoutFrames * 1000;
+            m.VongQuay = new EngineReading { Rpm = rpm, MocMauMs = r.ThoiDiemMs, TuoiMauMs = tuoi, TrangThai = rpm >= 300 ? PowerState.DangNo : PowerState.DaTat };
+            m.GiayKhongRpm = tuoi / 1000;
         }
         m.GhiMo = secondsWithoutFrames < 3;
         foreach (var rec in _ecu.Values.OrderBy(r => r.SourceAddress))
