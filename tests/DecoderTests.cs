@@ -104,7 +104,13 @@ public class DecoderTests
         Assert.Equal(2, e.Count);
         Assert.Equal(new TraceEntry(1500, "Lỗi", "00", "SPN 100 FMI 1", "a, b"), e[0]);
         Assert.Equal(new TraceEntry(12500, "SPN", "heavy", "# node 0x00 engine", ""), e[1]);
+        string id = Guid.NewGuid().ToString("D"), capture = Directory.CreateDirectory(Path.Combine(dir, "captures", id)).FullName;
+        File.WriteAllText(Path.Combine(capture, "monitor.csv"), App.Caching.SessionRecorder.CsvHeader + "\n");
+        File.WriteAllText(Path.Combine(capture, "manifest.json"), "{\"formatVersion\":1,\"captureId\":\"" + id + "\",\"sessionDirectory\":\"" + Path.GetFileName(dir)
+            + "\",\"minimumTimeMs\":10000,\"maximumTimeMs\":60000,\"status\":\"ok\",\"captureDirectory\":\"c\",\"entityCountsTruncated\":0,\"minimalSeconds\":null,\"maximalSeconds\":null,"
+            + "\"entityCounts\":[{\"component\":3,\"seconds\":20,\"name\":\"Engine speed\"}]}");
+        Assert.Equal(new TraceEntry(20000, "SPN", id, "Engine speed", ""), TraceReader.LoadEntries(dir, () => false)[2]);
         File.WriteAllText(Path.Combine(dir, "events.csv"), "time,kind\n1.5,Lỗi,00,x,y\n");
-        Assert.Single(TraceReader.LoadEntries(dir, () => false));
+        Assert.Equal(2, TraceReader.LoadEntries(dir, () => false).Count);
     }
 }

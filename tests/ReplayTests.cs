@@ -130,4 +130,14 @@ public class ReplayTests
         w.Phien.Halt();
         w.Close();
     }
+
+    [Fact]
+    public void CabinEvidence_ClassifiesTheNewestReadingAtThePlayhead()
+    {
+        var cecu = new EcuIdentity("s", StringTable.GetString153(), 1, 49, 7, "PACCR*CECU3-NAMUX3*rev2");
+        var readings = new[] { 1000d, 9000d, 12000d }.Select(t => new SignalReading(cecu, 65271, 168, "v", "V", t, 27.5)).ToList();
+        var result = App.Caching.EvidenceCapture.Evaluate(new Snapshot("s", 12000, [cecu], readings),
+            new Alerts.VehicleProfile { Hang = "Belsanex", Model = "Mirovia_Technician", Nam = "2019" }, App.Caching.ControlFunction.CabPower, 10000);
+        Assert.Equal((App.Caching.ReadingValidity.CoMau, 9000d), (result.Dong[0].TrangThai, result.Dong[0].Mau!.Value.ThoiDiemMs));
+    }
 }

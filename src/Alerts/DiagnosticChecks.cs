@@ -485,7 +485,7 @@ namespace Alerts
             }
             int n = 0;
             // Only source addresses below 248 are counted as modules.
-            foreach (var hp in m.Hop) if (hp.SourceAddress < 248) n++;
+            if (m.Hop != null) foreach (var hp in m.Hop) if (hp.SourceAddress < 248) n++;
             if (n > 0)
             {
                 if (b.Length > 0) b.Append(StringTable.GetString152());
@@ -651,7 +651,7 @@ namespace Alerts
                 int year = ModelYear(m.Vin);
                 VehicleCatalogEntry entry = VehicleCatalog.Find(m.Vin, replay);
                 string series = entry != null && entry.Series != null && entry.Model != null
-                    ? StringTable.GetString251() + entry.Model + StringTable.GetString8() : StringTable.GetString9();
+                    ? StringTable.GetString251() + entry.Series + StringTable.GetString8() : StringTable.GetString9();
                 l1 = model + series + (year > 0
                     ? Formatter.Localize(StringTable.GetString3229(), StringTable.GetString3230()) + year.ToString()
                     : StringTable.GetString9());

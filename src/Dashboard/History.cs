@@ -185,13 +185,13 @@ internal static class TraceReader
                     {
                         if( !PropertyIs( row, "component", JsonValueKind.Number, out var cp ) ||
                             !cp.TryGetInt32( out var component ) || component <= 0 ||
-                            !Number( row, "seconds", out var seconds ) || seconds < min || seconds > max ||
+                            !Number( row, "seconds", out var seconds ) || seconds * 1000 < min || seconds * 1000 > max ||
                             !PropertyIs( row, "name", JsonValueKind.String, out var name ) )
                             continue;
                         var text = name.GetString();
                         if( text is { Length: > 0 and <= 80 } && !string.IsNullOrWhiteSpace( text ) &&
                             ids.Add( component ) )
-                            result.Add( new TraceEntry( seconds, "SPN", id, text, "" ) );
+                            result.Add( new TraceEntry( seconds * 1000, "SPN", id, text, "" ) );
                     }
                 }
                 catch( JsonException ) { }
@@ -213,10 +213,10 @@ internal static class TraceReader
             truncated < 0 )
             return false;
         // A nonzero truncated count requires numeric minimalSeconds ≤ maximalSeconds inside [min,
-        // max]; zero requires both to be JSON null.
+        // max] once scaled to ms; zero requires both to be JSON null.
         if( truncated != 0 )
             return Number( root, "minimalSeconds", out var first ) && Number( root, "maximalSeconds", out var last ) &&
-                   first >= min && last >= first && last <= max;
+                   first * 1000 >= min && last >= first && last * 1000 <= max;
         return PropertyIs( root, "minimalSeconds", JsonValueKind.Null, out _ ) && PropertyIs( root, "maximalSeconds", JsonValueKind.Null, out _ );
     }
 

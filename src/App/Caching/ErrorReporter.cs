@@ -87,7 +87,7 @@ namespace App.Caching {
         private static void Report(
             string c, Exception? d, bool e) {
             try {
-                ReportCount++;
+                System.Threading.Interlocked.Increment(ref ReportCount);
                 // The last argument asks the writer to handle the dialog itself only for the fatal
                 // path, where Report shows nothing.
                 string? reportId = ReportWriter.Write(c, d, T.GetString9(), !e);
@@ -95,6 +95,7 @@ namespace App.Caching {
                 WriteLog(c, ct);
                 if (!e) return;
 
+                lock (_gate) {
                 if (_dangHien) return;
                 // Dedup: same error as recently shown → keep the log, stay silent.
                 if (ct == _cuoi && (DateTime.UtcNow - _cuoiLuc).TotalSeconds < 30) return;
@@ -114,6 +115,7 @@ namespace App.Caching {
                     }
                     finally { _dangHien = false; }
                 });
+                }
             } catch { _dangHien = false; }
         }
 

@@ -99,10 +99,9 @@ internal static class EvidenceCapture
         // cruise and PTO switches.
         CaptureRow[] rows = (function == 0 ? NguonCabin : PhanhCruisePto).Select(signal =>
         {
-            // The first matching reading in Readings order that is at or before atMs wins. It is
-            // not necessarily the newest one.
+            // The newest matching reading at or before atMs wins.
             if (source is not null)
-                foreach (SignalReading reading in snapshot!.Readings)
+                foreach (SignalReading reading in snapshot!.Readings.OrderByDescending(x => x.ThoiDiemMs))
                     if (reading.ThoiDiemMs <= atMs && signal.Matches(reading, source))
                         return new CaptureRow(signal, reading, ClassifyReading(reading, atMs, signal.ToiDaMs));
             // Rows with no source or no matching reading are reported as not observed. They are

@@ -187,7 +187,7 @@ internal sealed class ReplayFolder {
                     }
                 }
                 if (!i) {
-                    return FrameStatus.Partial;
+                    return FrameStatus.Unreadable;
                 }
             }
             // The result comes from two flags: any line that parsed and any line that failed. Both

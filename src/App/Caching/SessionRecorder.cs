@@ -100,8 +100,8 @@ internal sealed class SessionRecorder
     internal void CloseAt(double time, string reason)
     {
         if (EndReason is not null) return;
-        double lastMarker = _markers.Count == 0 ? Start : _markers[^1].time_ms;
-        // End never falls before the latest sample or last marker, and it stays within Start to
+        double lastMarker = _markers.Count == 0 ? Start : _markers.Max(x => x.time_ms);
+        // End never falls before the latest sample or latest marker, and it stays within Start to
         // Deadline. For example, Start 0, time 5000, samples up to 7000 and a marker at 6000 give
         // End 7000.
         End = Math.Clamp(Math.Max(Math.Max(time, _largestTime ?? Start), lastMarker), Start, Deadline);

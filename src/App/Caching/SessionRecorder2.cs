@@ -173,9 +173,9 @@ internal sealed class SessionRecorder2
         if (_bom?.DangChay != true || _bom.VendorSong is null) { EndRun(T.StopReason(), at); return; }
         // The run closes at its deadline rather than at the current time, so late ticks do not
         // lengthen it.
-        lock (_gate) if (_active.EndReason is null && at >= _active.Deadline)
+        lock (_gate) if (_active is { EndReason: null } && at >= _active.Deadline)
                 _active.CloseAt(_active.Deadline, T.DeadlineReason());
-        if (_active.EndReason is not null) EndRun(_active.EndReason, at);
+        if (_active?.EndReason is { } reason) EndRun(reason, at);
     }
 
     static bool HasReadError(Measurement? c) => c is not null && LogHub.IsReadFault((short)c.LoiDoc);

@@ -230,7 +230,7 @@ public sealed class DongHoX : Control, IGradeInfo
         // light theme (alpha 40) than on the dark one (alpha 90).
         g.DrawGeometry(RenderHelpers.Brush(Color.FromArgb((byte)(sang ? 40 : 90), 0, 0, 0)), null,
             NeedleShape(t1 + new Point(bongO, bongO), t2 + new Point(bongO, bongO), t3 + new Point(bongO, bongO)));
-        IBrush kimB = RenderHelpers.Brush(model.Co ? tY : needleColor);
+        IBrush kimB = RenderHelpers.Brush(model.Co ? AdjustColorForAlert(tY) : needleColor);
         g.DrawGeometry(kimB, null, NeedleShape(t1, t2, t3));
         // The counterweight dot sits opposite the tip, 16% of the arc radius behind the centre.
         g.DrawEllipse(kimB, null, new Point(center.X - Math.Cos(th) * rv, center.Y - Math.Sin(th) * rv), bi, bi);
