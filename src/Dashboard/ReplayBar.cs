@@ -45,7 +45,7 @@ namespace Dashboard
             AutomationProperties.SetName(_position, Formatter.A("Replay position", "Konum"));
             // Toggles pause on the session's own replay; a null session or replay makes the click
             // do nothing.
-            _play.Click += (_, _) => { CaptureSession? state = _owner?.Phien.ActiveSession; Replay2? replay = state?.Replay; if (replay != null) state!.SetReplayPaused(!replay.Paused); };
+            _play.Click += (_, _) => { CaptureSession? state = _owner?.Phien.ActiveSession; ReplayState? replay = state?.Replay; if (replay != null) state!.SetReplayPaused(!replay.Paused); };
             _speed.SelectionChanged += (_, _) => { if (!_setting && _speed.SelectedIndex >= 0) _owner?.Phien.ActiveSession?.SetReplaySpeed(_rates[_speed.SelectedIndex]); };
             // Registered for handled events too, since the slider's own thumb handling may mark
             // pointer events as handled before this sees them.
@@ -76,7 +76,7 @@ namespace Dashboard
         private void SeekToSlider() { if (!_setting) _owner?.Phien.ActiveSession?.SeekReplay(_position.Value); }
         internal void UpdateFromWindow(MainWindow owner)
         {
-            _owner = owner; CaptureSession? state = owner.Phien.ActiveSession; Replay2? replay = owner.Phien.ReplayHien ?? state?.Replay;
+            _owner = owner; CaptureSession? state = owner.Phien.ActiveSession; ReplayState? replay = owner.Phien.ReplayHien ?? state?.Replay;
             // A new session resets the drag flag so a drag begun on the old capture cannot freeze
             // the slider for the new one.
             if (!ReferenceEquals(_seen, state)) { _seen = state; _pointer = false; }
@@ -108,7 +108,7 @@ namespace Dashboard
         private static Button CreateButton(string content) { Button button = new() { Content = content }; button.Classes.Add("subtle"); return button; }
         private async Task ShowTimelineAsync()
         {
-            CaptureSession? state = _owner!.Phien.ActiveSession; Replay2? replay = state?.Replay; if (replay == null) return;
+            CaptureSession? state = _owner!.Phien.ActiveSession; ReplayState? replay = state?.Replay; if (replay == null) return;
             // Playback is paused while the dialog is open so the preselected event still matches
             // the position.
             state!.SetReplayPaused(true);

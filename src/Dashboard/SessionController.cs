@@ -70,11 +70,11 @@ sealed class SessionController
 
     public bool DangXemReplay => XemReplay && (ActiveSession?.DangChay ?? false);
 
-    public Replay2 ReplayHien { get; private set; }
+    public ReplayState ReplayHien { get; private set; }
 
     public int ErrorCount { get; private set; }
 
-    public SessionRecorder2 Monitor { get; } = new SessionRecorder2();
+    public RecordingMonitor Monitor { get; } = new RecordingMonitor();
 
     public string TrangThai { get; private set; } = StringTable.GetString9();
 
@@ -293,7 +293,7 @@ sealed class SessionController
     void ProcessFrame()
     {
         if (ActiveSession == null) return;
-        Replay2? frameOut = null;
+        ReplayState? frameOut = null;
         var sample = XemReplay ? ActiveSession.SnapshotWithReplay(out frameOut)
                           : ActiveSession.Snapshot();
         CurrentSample = sample;

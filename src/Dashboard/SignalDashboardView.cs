@@ -234,7 +234,7 @@ internal sealed class SignalDashboardView:UserControl,IResultSink
  void UpdateRecordingState()
  {
   var monitor=_session?.Monitor;var status=monitor?.GetRunState();bool on=status?.Item1==true;bool saving=monitor?.Saving==true;var error=monitor?.SaveError;
-  var blocked=SessionRecorder2.CheckReadiness(_session?.CurrentSample,_session?.MonitorLive==true);
+  var blocked=RecordingMonitor.CheckReadiness(_session?.CurrentSample,_session?.MonitorLive==true);
   // Stop is always allowed during a run. Start is blocked while saving, after a save error, or
   // when readiness reports a reason. Markers are capped below 32 per run.
   _startStop.Content=on?StringTable.GetString5251():StringTable.GetString5211();_startStop.IsEnabled=on||(!saving&&error==null&&blocked==null);_mark.IsEnabled=on&&status!.Value.Item4.Length<32;

@@ -11,7 +11,7 @@ internal sealed class SessionResult
 }
 
 /// <summary>The state of a replay as the replay bar shows it.</summary>
-internal sealed class Replay2
+internal sealed class ReplayState
 {
     public bool Paused, Loading = true, Seeking, AtEnd;
     public double Speed = 1, DurationMs, PositionMs;
@@ -41,7 +41,7 @@ internal sealed class CaptureSession
     public bool DangXoaMa { get; private set; }
     public bool AdapterReadFailed { get; private set; }
     public DeviceInfo? VendorSong { get; private set; }
-    public Replay2? Replay { get; private set; }
+    public ReplayState? Replay { get; private set; }
     /// <summary>Engine speed and torque of the run, for the power and torque chart.</summary>
     public Dashboard.ChartSource Chart { get; private set; } = new Dashboard.ChartSource();
     /// <summary>The data position: ms from the first frame.</summary>
@@ -90,7 +90,7 @@ internal sealed class CaptureSession
 
     public Measurement CurrentMeasurement() => Snapshot();
 
-    public Measurement SnapshotWithReplay(out Replay2? replay)
+    public Measurement SnapshotWithReplay(out ReplayState? replay)
     {
         replay = Replay;
         return Snapshot();
@@ -203,7 +203,7 @@ internal sealed class CaptureSession
     {
         ChayThu = true;
         ThuMucPhien = Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder));
-        Replay = new Replay2 { Speed = speed };
+        Replay = new ReplayState { Speed = speed };
         Start(() => RunReplay(speed));
     }
 

@@ -6,7 +6,7 @@ using J1939Frames;
 namespace App.Caching;
 
 /// <summary>The start-up trace; the list is also the lock for writing it out.</summary>
-internal static class Diagnostics2
+internal static class StartupTrace
 {
     internal static readonly List<string> Dong = new List<string>();
 

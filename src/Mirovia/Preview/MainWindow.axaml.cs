@@ -46,7 +46,7 @@ public partial class MainWindow : Window
         foreach (var o in HangTab.Children)
             if (o is RadioButton r && (string?)r.Tag == StringTable.TagErrorScreen()) r.IsVisible = false;
 
-        Diagnostics2.Log(StringTable.TraceStartup());
+        StartupTrace.Log(StringTable.TraceStartup());
 
         // Kích thước cửa sổ đã lưu; không có → phóng to.
         var kt = Settings.SettingsStore.Get(StringTable.KeyWindowSize(), StringTable.GetString9());
@@ -519,11 +519,11 @@ public partial class MainWindow : Window
         {
             string tep = Settings.SettingsStore.Get(StringTable.KeyMemoryLog(), StringTable.DefaultMemoryLog());
             var p = Process.GetCurrentProcess();
-            lock (Diagnostics2.Dong)
+            lock (StartupTrace.Dong)
             {
                 // Working set and private memory are logged in MiB (bytes divided by 1048576); any
                 // write failure is ignored and the window still closes.
-                File.AppendAllText(tep, string.Join(StringTable.GetString247(), Diagnostics2.Dong)
+                File.AppendAllText(tep, string.Join(StringTable.GetString247(), StartupTrace.Dong)
                     + StringTable.MemoryLogWorkingSet() + (p.WorkingSet64 / 1048576).ToString()
                     + StringTable.MemoryLogPrivate() + (p.PrivateMemorySize64 / 1048576).ToString()
                     + Environment.NewLine);
@@ -571,7 +571,7 @@ public partial class MainWindow : Window
             LinkOpener.Open(this, Settings.SettingsStore.Get(StringTable.KeyOpenLink(), StringTable.DefaultOpenLink()));
             return;
         }
-        Diagnostics2.Log(StringTable.TraceOpened());
+        StartupTrace.Log(StringTable.TraceOpened());
         RequestAnimationFrame(SauKhungHinhDau);
         if (Settings.SettingsStore.Has(StringTable.KeyStartFolder()))
             StartSessionFromFolder(Settings.SettingsStore.Get(StringTable.KeyStartFolder(), FindDataDirectory()), ReadNumericSetting());
@@ -579,7 +579,7 @@ public partial class MainWindow : Window
 
     private void SauKhungHinhDau(TimeSpan _)
     {
-        Diagnostics2.Log(StringTable.TraceFirstFrame());
+        StartupTrace.Log(StringTable.TraceFirstFrame());
         if (Settings.SettingsStore.Has(StringTable.KeyMemoryLog()))
             GhiBoNhoRoiDong();
     }

@@ -12,7 +12,7 @@ using Dashboard;
 using T = global::Resources.StringTable;
 
 /// <summary>Watched signal series and engine-run captures for the current capture session.</summary>
-internal sealed class SessionRecorder2
+internal sealed class RecordingMonitor
 {
     public const int WatchLimit = 6;
     readonly object _gate = new();
