@@ -6,14 +6,14 @@ namespace Mirovia.Tests;
 
 public class DecoderTests
 {
-    static readonly LogHub.bbg Reader = new(LogHub.bbg.Header);
+    static readonly LogHub.FrameLogReader Reader = new(LogHub.FrameLogReader.Header);
 
     static FrameDecoder Decode(params string[] lines)
     {
         var dec = new FrameDecoder("test");
         foreach (var line in lines)
         {
-            Assert.True(Reader.A(line, out var f, out var d), line);
+            Assert.True(Reader.TryParseLine(line, out var f, out var d), line);
             dec.Decode(f, d);
         }
         return dec;
@@ -22,17 +22,17 @@ public class DecoderTests
     [Fact]
     public void FrameLines_ParseIdAndData_AndRejectBadLines()
     {
-        Assert.True(Reader.A("1250.5,2,0CF00400,FFFF7DA01AFFFFFF", out var f, out var d));
+        Assert.True(Reader.TryParseLine("1250.5,2,0CF00400,FFFF7DA01AFFFFFF", out var f, out var d));
         Assert.Equal((1250.5, 2, 61444, 0, 255, "3", 8), (f.ThoiDiemMs, f.Kenh, f.ParameterGroupNumber, f.SourceAddress, f.DestinationAddress, f.UuTien, d.Length));
         Assert.Equal(0x1A, d[4]);
-        Assert.True(Reader.A("0,1,18EA0021,ECFE00", out f, out d));
+        Assert.True(Reader.TryParseLine("0,1,18EA0021,ECFE00", out f, out d));
         Assert.Equal((59904, 0x21, 0x00, 3), (f.ParameterGroupNumber, f.SourceAddress, f.DestinationAddress, d.Length));
         foreach (var bad in new[] { "", "1,1,0CF00400", "x,1,0CF00400,00", "-1,1,0CF00400,00", "1,9,0CF00400,00", "1,1,3FFFFFFF,00",
                      "1,1,0CF00400,0", "1,1,0CF00400,ZZ", "1,1,0CF00400,000102030405060708", "1,1,0CF00400,00,00" })
-            Assert.False(Reader.A(bad, out _, out _), bad);
-        Assert.True(new LogHub.bbg("time_ms,channel,can_id,data").HopLe);
-        Assert.False(new LogHub.bbg("time,channel,id,data").HopLe);
-        Assert.False(new LogHub.bbg(null!).HopLe);
+            Assert.False(Reader.TryParseLine(bad, out _, out _), bad);
+        Assert.True(new LogHub.FrameLogReader("time_ms,channel,can_id,data").HopLe);
+        Assert.False(new LogHub.FrameLogReader("time,channel,id,data").HopLe);
+        Assert.False(new LogHub.FrameLogReader(null!).HopLe);
     }
 
     [Fact]
@@ -70,7 +70,7 @@ public class DecoderTests
                      "0,1,1CECFF00,200A000200CAFE00", "1,1,1CEBFF00,0104FF64000101E1", "2,1,1CEBFF00,02061202FFFFFFFF",
                      "1000,1,18FECA00,04FF64000101FFFF" })
         {
-            Assert.True(Reader.A(line, out var f, out var d));
+            Assert.True(Reader.TryParseLine(line, out var f, out var d));
             dec.Decode(f, d);
             if (line.StartsWith("2,")) Assert.Equal(new[] { (100, 1, 1), (1761, 18, 2) }, dec.Build(null, 0).DsLoi.Select(x => (x.Spn, x.Fmi, x.SoLan)));
         }

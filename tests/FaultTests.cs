@@ -42,14 +42,14 @@ public class FaultTests
         var screen = (AboutScreen)w.ManHien!;
         var grid = Field<Grid>(screen, "_bang");
         Assert.Equal(4, grid.RowDefinitions.Count);
-        Assert.Equal(PageCacheHelper.A(), Row(grid, 0));
+        Assert.Equal(PageCacheHelper.FaultTableHeaders(), Row(grid, 0));
         var first = Row(grid, 1);
         Assert.Equal(StringTable.aPV(), first[0]);
         Assert.Equal("Engine #1", first[1]);
         Assert.EndsWith("SA 00", first[2]);
         Assert.Equal(new[] { "100", "1", "1" }, first[3..6]);
         Assert.StartsWith("Engine oil pressure", first[6]);
-        Assert.Contains(Z.a(1), first[6]);
+        Assert.Contains(FaultLookup.FmiMeaning(1), first[6]);
         Assert.Equal((StringTable.aPv(), "110"), (Row(grid, 3)[0], Row(grid, 3)[3]));
         Assert.StartsWith("2" + StringTable.aPM(), Field<TextBlock>(screen, "_tom").Text);
 
@@ -76,7 +76,7 @@ public class FaultTests
                 screen, default, 0, new Avalonia.Input.PointerPointProperties(), Avalonia.Input.KeyModifiers.None) { RoutedEvent = Avalonia.Input.InputElement.PointerPressedEvent });
         var detail = Assert.IsType<ErrorScreen>(w.ManHien);
         var row = screen.Bang!.Dong[0];
-        var ct = PageCacheHelper.B(row);
+        var ct = PageCacheHelper.BuildDetail(row);
         var fields = Field<Grid>(detail, "_truong").Children.OfType<TextBlock>().Select(t => t.Text).ToList();
         Assert.Contains(ct.DongMa, fields);
         Assert.Contains(ct.NghiaFmi, fields);
@@ -84,8 +84,8 @@ public class FaultTests
         Assert.NotNull(row.Ff);
         Assert.True(Field<Grid>(detail, "_ff").IsVisible);
         var ff = Field<Grid>(detail, "_ff").Children.OfType<TextBlock>().Select(t => t.Text).ToList();
-        Assert.Contains(PageCacheHelper.A(row.Ff)[0], ff);
-        Assert.Equal(PageCacheHelper.b(row), Field<TextBlock>(detail, "_ghiChu").Text);
+        Assert.Contains(PageCacheHelper.FreezeFrameValues(row.Ff)[0], ff);
+        Assert.Equal(PageCacheHelper.FreezeFrameNote(row), Field<TextBlock>(detail, "_ghiChu").Text);
         Click(detail.GetLogicalDescendants().OfType<Button>().First());
         Assert.Equal(StringTable.TagStartScreen(), w.TenManHien);
 
@@ -126,28 +126,28 @@ public class FaultTests
     [Fact]
     public void Lamps_BlinkWhenTheFlashBitsSaySo()
     {
-        var card = Bc.A(new aZ { Sa = 0 }, new EcuSummary { Dm1Lamp = 0x40 | 0xC0 << 8 }, new(), new(), false);
+        var card = CardBuilder.BuildCard(new AlertSource { Sa = 0 }, new EcuSummary { Dm1Lamp = 0x40 | 0xC0 << 8 }, new(), new(), false);
         Assert.Equal(Alerts.SwitchState.Bat, card.Den[0].Status);
         Assert.False(card.Den[0].Nhay);
-        card = Bc.A(new aZ { Sa = 0 }, new EcuSummary { Dm1Lamp = 0x40 | 0x00 << 8 }, new(), new(), false);
+        card = CardBuilder.BuildCard(new AlertSource { Sa = 0 }, new EcuSummary { Dm1Lamp = 0x40 | 0x00 << 8 }, new(), new(), false);
         Assert.True(card.Den[0].Nhay);
-        Assert.Empty(Bc.A(new Measurement { Hop = { new EcuSummary { Dm1Lamp = 0xFF } } }));
+        Assert.Empty(CardBuilder.FindAlertSources(new Measurement { Hop = { new EcuSummary { Dm1Lamp = 0xFF } } }));
     }
 
     [Fact]
     public void FmiAndAddressLookups_UsePublicJ1939Names()
     {
-        Assert.Equal("Dữ liệu hợp lệ nhưng trên ngưỡng bình thường – mức nặng nhất", Z.a(0));
-        Assert.NotEqual(Z.a(20), Z.a(21));
-        Assert.Equal(Z.a(22), Z.a(30));
-        Assert.NotEqual(Z.a(30), Z.a(31));
-        Assert.Equal("Engine #1", @as.Ten(0));
-        Assert.Equal("Cab controller – primary", @as.Ten(49));
-        Assert.Equal("Off-board diagnostic tool #1", @as.Ten(249));
-        Assert.Equal("", @as.Ten(200));
-        Assert.Equal("Engine oil pressure", Z.A(100, ""));
-        Assert.Null(Z.A(9999, ""));
-        Assert.False(Z.a("DEMO"));
+        Assert.Equal("Dữ liệu hợp lệ nhưng trên ngưỡng bình thường – mức nặng nhất", FaultLookup.FmiMeaning(0));
+        Assert.NotEqual(FaultLookup.FmiMeaning(20), FaultLookup.FmiMeaning(21));
+        Assert.Equal(FaultLookup.FmiMeaning(22), FaultLookup.FmiMeaning(30));
+        Assert.NotEqual(FaultLookup.FmiMeaning(30), FaultLookup.FmiMeaning(31));
+        Assert.Equal("Engine #1", ModuleNames.Ten(0));
+        Assert.Equal("Cab controller – primary", ModuleNames.Ten(49));
+        Assert.Equal("Off-board diagnostic tool #1", ModuleNames.Ten(249));
+        Assert.Equal("", ModuleNames.Ten(200));
+        Assert.Equal("Engine oil pressure", FaultLookup.SpnName(100, ""));
+        Assert.Null(FaultLookup.SpnName(9999, ""));
+        Assert.False(FaultLookup.IsKnownBrand("DEMO"));
     }
 
     [Fact]
@@ -157,13 +157,13 @@ public class FaultTests
         {
             DsLoi = { new FaultRecord { Sa = 3, Spn = 5 }, new FaultRecord { Sa = 0, Spn = 9 }, new FaultRecord { Sa = 0, Spn = 2 } },
             DsLoiCu = { new FaultRecord { Sa = 0, Spn = 1 } },
-            OemFaults = { new t { Sa = 0, St = 1, Ma = "held" }, new t { Sa = 0, St = 0, Ma = "done" } },
+            OemFaults = { new OemFault { Sa = 0, St = 1, Ma = "held" }, new OemFault { Sa = 0, St = 0, Ma = "done" } },
         };
-        var bang = PageCacheHelper.A(m, -1);
-        Assert.Equal(new[] { (0, 2, 0), (0, 9, 0), (3, 5, 0), (0, 1, 1), (0, -1, 0), (0, -1, 1) }, bang.Dong.Select(d => (d.L.Sa, d.L.Spn, d.Tt)));
+        var bang = PageCacheHelper.BuildFaultTable(m, -1);
+        Assert.Equal(new[] { (0, 2, 0), (0, 9, 0), (3, 5, 0), (0, 1, 1), (0, -1, 0), (0, -1, 1) }, bang.Dong.Select(d => (d.Loi.Sa, d.Loi.Spn, d.Tt)));
         Assert.Equal(new[] { "done", "held" }, bang.Dong.Where(d => d.Oem != null).Select(d => d.MaTra));
         Assert.StartsWith(StringTable.aPP(), bang.Tom);
-        Assert.Single(PageCacheHelper.A(m, 3).Dong);
+        Assert.Single(PageCacheHelper.BuildFaultTable(m, 3).Dong);
     }
 
     [Fact]
@@ -175,7 +175,7 @@ public class FaultTests
             if (ack is int a) h.AckCounts[65229] = a;
             var m = new Measurement { Hop = { h }, DsLoi = { new FaultRecord { Sa = 0, Spn = 100, Fmi = 1 } } };
             if (ff) m.Ff.Add(new ExtendedFault { Sa = 0, Spn = 7, Fmi = 7 });
-            return PageCacheHelper.A(m, -1).Dong[0].Dm4;
+            return PageCacheHelper.BuildFaultTable(m, -1).Dong[0].Dm4;
         }
         Assert.Equal(DataAvailability.ChuaCoDuLieu, For(0, false));
         Assert.Equal(DataAvailability.KhongHoTro, For(1, false));

@@ -153,13 +153,13 @@ public class GuidedTestTests
         foreach (var rpm in new[] { 1010.0, 1050, 1090, 250 }) Add(FrameDecoder.EngineSpeed, rpm);
         Add(FrameDecoder.ActualTorque, 100);
         Add(FrameDecoder.EngineSpeed, 1980);
-        var d = ChartData.A(source);
+        var d = ChartData.FromSource(source);
         Assert.Equal(2, d.Diem.Count);
         Assert.Equal((1050, 1000, true), (d.Diem[0].Rpm, d.Diem[0].Nm, d.Diem[0].DuMau));
         Assert.Equal(1000 * 1050 * Math.PI / 30 / 1000, d.Diem[0].Kw, 6);
         Assert.False(d.Diem[1].DuMau);
         Assert.Equal(1050, d.RpmDinh);
         Assert.Equal(new[] { 1000, 1500, 2000 }, d.MocRpm);
-        Assert.Equal(0.5, d.A(1500));
+        Assert.Equal(0.5, d.RpmFraction(1500));
     }
 }

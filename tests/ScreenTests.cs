@@ -59,15 +59,15 @@ public class ScreenTests
     [Fact]
     public void SessionStatus_CoversNoneStoppedLiveAndTrial()
     {
-        Assert.Equal(StringTable.aPB(), PageCacheHelper.A((CaptureSession?)null, null));
-        Assert.Equal(StringTable.aPC(), PageCacheHelper.A(new CaptureSession(), null));
+        Assert.Equal(StringTable.aPB(), PageCacheHelper.SessionStatusText((CaptureSession?)null, null));
+        Assert.Equal(StringTable.aPC(), PageCacheHelper.SessionStatusText(new CaptureSession(), null));
         var trial = new CaptureSession { GocKetQua = Pump.NewFolder() };
         trial.StartFolderReplay(Pump.SampleFolder, 1);
-        Assert.Equal(StringTable.aPG(), PageCacheHelper.A(trial, null));
+        Assert.Equal(StringTable.aPG(), PageCacheHelper.SessionStatusText(trial, null));
         trial.Ngat();
         trial.WaitForExit(5000);
-        Assert.Equal(StringTable.aPF(), PageCacheHelper.A(trial, null));
-        Assert.Equal(StringTable.aPE(), PageCacheHelper.A(trial, new SessionResult()));
+        Assert.Equal(StringTable.aPF(), PageCacheHelper.SessionStatusText(trial, null));
+        Assert.Equal(StringTable.aPE(), PageCacheHelper.SessionStatusText(trial, new SessionResult()));
     }
 
     [AvaloniaFact]

@@ -99,7 +99,7 @@ public class TrialRunTests
         Assert.Equal(ReplayFolder.FrameStatus.Available, folder.Frames);
         Assert.True(folder.CanReplay);
         Assert.Equal(result.BienBan, folder.Report);
-        File.WriteAllLines(Path.Combine(result.ThuMuc, StringTable.GetString87()), new[] { LogHub.bbg.Header }.Concat(Enumerable.Repeat("not a frame", 200)));
+        File.WriteAllLines(Path.Combine(result.ThuMuc, StringTable.GetString87()), new[] { LogHub.FrameLogReader.Header }.Concat(Enumerable.Repeat("not a frame", 200)));
         folder = ReplayFolder.Open(result.ThuMuc, Pump.SampleFolder, CancellationToken.None);
         Assert.Equal(ReplayFolder.FrameStatus.Unreadable, folder.Frames);
         Assert.False(folder.CanReplay);

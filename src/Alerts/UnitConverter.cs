@@ -34,7 +34,7 @@ internal static class UnitFormatter
 
     internal static string Format(string name) => FormatSignal(name);
 
-    internal static void A(string signal, double value, string unit, out string valueText, out string unitText)
+    internal static void FormatValue(string signal, double value, string unit, out string valueText, out string unitText)
     {
         valueText = UnitConverter.Convert(value, unit).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
         unitText = UnitConverter.UnitLabel(unit);

@@ -11,7 +11,7 @@ using Resources;
 namespace Dashboard;
 
 /// <summary>A source address with active lamps or codes.</summary>
-internal sealed class aZ
+internal sealed class AlertSource
 {
     public int Sa;
 }
@@ -25,7 +25,7 @@ internal sealed class CardModel
 }
 
 /// <summary>Builds the dashboard cards from a measurement.</summary>
-internal static class Bc
+internal static class CardBuilder
 {
     /// <summary>The DM1 lamps by their bit position in the lamp byte, high bits first.</summary>
     static readonly (int Shift, WarningType Hinh, AlertLevel Muc, string Vi, string En)[] Lamps =
@@ -39,20 +39,20 @@ internal static class Bc
     static bool AnyLampOn(int lamp) => lamp >= 0 && Lamps.Any(l => (lamp >> l.Shift & 3) == 1);
 
     /// <summary>One entry per source with a lamp on or an active code, by address.</summary>
-    internal static List<aZ> A(Measurement m) =>
+    internal static List<AlertSource> FindAlertSources(Measurement m) =>
         m.Hop.Where(h => AnyLampOn(h.Dm1Lamp)).Select(h => h.SourceAddress).Concat(m.DsLoi.Select(f => f.Sa))
-            .Distinct().OrderBy(sa => sa).Select(sa => new aZ { Sa = sa }).ToList();
+            .Distinct().OrderBy(sa => sa).Select(sa => new AlertSource { Sa = sa }).ToList();
 
-    internal static string A() => Formatter.A("Không có đèn báo hay mã lỗi đang bật", "No active lamps or codes");
+    internal static string NoAlertsText() => Formatter.A("Không có đèn báo hay mã lỗi đang bật", "No active lamps or codes");
 
-    internal static void A(Measurement m, int sa, out EcuSummary summary, out Dictionary<string, double> values, out Dictionary<string, string> texts)
+    internal static void GetCardData(Measurement m, int sa, out EcuSummary summary, out Dictionary<string, double> values, out Dictionary<string, string> texts)
     {
         summary = m.Hop.FirstOrDefault(h => h.SourceAddress == sa) ?? new EcuSummary { SourceAddress = sa };
         values = m.GtHop.TryGetValue(sa, out var v) ? v : new Dictionary<string, double>();
-        texts = m.DsLoi.Where(f => f.Sa == sa).ToDictionary(f => f.Khoa, f => "SPN " + f.Spn + " · FMI " + f.Fmi + " · " + Z.a(f.Fmi) + " (" + f.SoLan + ")");
+        texts = m.DsLoi.Where(f => f.Sa == sa).ToDictionary(f => f.Khoa, f => "SPN " + f.Spn + " · FMI " + f.Fmi + " · " + FaultLookup.FmiMeaning(f.Fmi) + " (" + f.SoLan + ")");
     }
 
-    internal static CardModel A(aZ alert, EcuSummary summary, Dictionary<string, double> values, Dictionary<string, string> texts, bool compact)
+    internal static CardModel BuildCard(AlertSource alert, EcuSummary summary, Dictionary<string, double> values, Dictionary<string, string> texts, bool compact)
     {
         int lamp = summary.Dm1Lamp;
         var den = Lamps.Select(l =>
@@ -61,7 +61,7 @@ internal static class Bc
             var tt = state == 1 ? SwitchState.Bat : state == 0 ? SwitchState.Tat : SwitchState.KhongCo;
             return new WarningEntry { Hinh = l.Hinh, Status = tt, Level = l.Muc, Text = Formatter.A(l.Vi, l.En), Nhay = tt == SwitchState.Bat && flash < 2 };
         }).ToArray();
-        string ten = string.Join(" · ", new[] { @as.a(summary), @as.B(summary), s.C(alert.Sa) }.Where(x => x.Length > 0));
+        string ten = string.Join(" · ", new[] { ModuleNames.RoleName(summary), ModuleNames.ModelName(summary), SourceAddresses.Label(alert.Sa) }.Where(x => x.Length > 0));
         return new CardModel { Ten = ten, Den = den, Ma = compact ? texts.Values.Take(3).ToList() : texts.Values.ToList() };
     }
 }
@@ -86,7 +86,7 @@ internal sealed class CardView : Border
         Child = new StackPanel { Spacing = 6, Children = { _ten, _den, _ma } };
     }
 
-    internal void A(CardModel model, double width)
+    internal void Show(CardModel model, double width)
     {
         Width = width;
         _ten.Text = model.Ten;

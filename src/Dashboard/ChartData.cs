@@ -44,7 +44,7 @@ internal sealed class ChartData
     public double RpmDinh;
     double _rpmMin, _rpmMax = 1, _kwMax = 1, _nmMax = 1;
 
-    internal static ChartData A(ChartSource? source)
+    internal static ChartData FromSource(ChartSource? source)
     {
         var (mau, chuan) = source?.Copy() ?? (new List<(double, double)>(), null);
         if (mau.Count == 0) return new ChartData { ChuTrong = Formatter.A("Chưa có dữ liệu vòng tua và mô-men", "No engine speed and torque data yet") };
@@ -75,9 +75,9 @@ internal sealed class ChartData
     }
 
     /// <summary>Engine speed as a fraction of the axis.</summary>
-    internal double A(double rpm) => (rpm - _rpmMin) / Math.Max(1, _rpmMax - _rpmMin);
+    internal double RpmFraction(double rpm) => (rpm - _rpmMin) / Math.Max(1, _rpmMax - _rpmMin);
     /// <summary>Power as a fraction of the left axis.</summary>
-    internal double a(double kw) => kw / _kwMax;
+    internal double PowerFraction(double kw) => kw / _kwMax;
     /// <summary>Torque as a fraction of the right axis.</summary>
-    internal double B(double nm) => nm / _nmMax;
+    internal double TorqueFraction(double nm) => nm / _nmMax;
 }

@@ -110,8 +110,8 @@ internal sealed class DashboardView : UserControl, IResultSink
         Measurement sample = session.CurrentSample;
         // With no current sample the list is empty, the empty-state text shows, and every card is
         // hidden.
-        List<aZ> alerts = ((sample != null) ? Bc.A(sample) : new List<aZ>());
-        _trong.Text = Bc.A();
+        List<AlertSource> alerts = ((sample != null) ? CardBuilder.FindAlertSources(sample) : new List<AlertSource>());
+        _trong.Text = CardBuilder.NoAlertsText();
         _trong.IsVisible = alerts.Count == 0;
         string countText = StringTable.aZF() + alerts.Count;
         // Assigning only on change avoids a text update on every identical refresh.
@@ -139,8 +139,8 @@ internal sealed class DashboardView : UserControl, IResultSink
             }
             if (shown)
             {
-                Bc.A(sample, alerts[i].Sa, out EcuSummary summary, out Dictionary<string, double> values, out Dictionary<string, string> texts);
-                _the[i].A(Bc.A(alerts[i], summary, values, texts, false), width);
+                CardBuilder.GetCardData(sample, alerts[i].Sa, out EcuSummary summary, out Dictionary<string, double> values, out Dictionary<string, string> texts);
+                _the[i].Show(CardBuilder.BuildCard(alerts[i], summary, values, texts, false), width);
             }
         }
     }

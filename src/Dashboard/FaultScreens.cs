@@ -32,7 +32,7 @@ internal sealed class AboutScreen : UserControl, IResultSink
         };
     }
 
-    internal BK? Bang { get; private set; }
+    internal FaultTable? Bang { get; private set; }
 
     public void Handle(SessionController session)
     {
@@ -42,30 +42,30 @@ internal sealed class AboutScreen : UserControl, IResultSink
         {
             var chon = _loc.SelectedItem as int? ?? -1;
             _loc.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<int>((sa, _) =>
-                new TextBlock { Text = sa < 0 ? PageCacheHelper.a()[0] : s.C(sa) + " " + @as.Ten(sa) });
+                new TextBlock { Text = sa < 0 ? PageCacheHelper.SourceFilterLabels()[0] : SourceAddresses.Label(sa) + " " + ModuleNames.Ten(sa) });
             _loc.ItemsSource = nguon;
             _loc.SelectedItem = nguon.Contains(chon) ? chon : -1;
         }
-        var bang = PageCacheHelper.A(m, _loc.SelectedItem as int? ?? -1);
+        var bang = PageCacheHelper.BuildFaultTable(m, _loc.SelectedItem as int? ?? -1);
         Bang = bang;
         _tom.Text = bang.Tom;
-        string khoa = bang.Tom + string.Join("|", bang.Dong.Select(d => d.L.Khoa + d.NoiDung + d.L.NhanSoLan));
+        string khoa = bang.Tom + string.Join("|", bang.Dong.Select(d => d.Loi.Khoa + d.NoiDung + d.Loi.NhanSoLan));
         if (khoa == _khoa) return;
         _khoa = khoa;
         _trong.IsVisible = bang.Dong.Count == 0;
         _bang.Children.Clear();
         _bang.RowDefinitions.Clear();
         if (bang.Dong.Count == 0) return;
-        AddRow(PageCacheHelper.A(), FontWeight.SemiBold, null);
+        AddRow(PageCacheHelper.FaultTableHeaders(), FontWeight.SemiBold, null);
         foreach (var dong in bang.Dong)
         {
-            PageCacheHelper.A(dong, out string vaiTro, out string maSa);
-            string[] so = PageCacheHelper.a(dong);
-            AddRow([PageCacheHelper.A(dong), vaiTro, maSa, so[0], so[1], so[2], dong.NoiDung, dong.Hang], FontWeight.Normal, dong);
+            PageCacheHelper.RoleAndModule(dong, out string vaiTro, out string maSa);
+            string[] so = PageCacheHelper.NumberCells(dong);
+            AddRow([PageCacheHelper.StatusText(dong), vaiTro, maSa, so[0], so[1], so[2], dong.NoiDung, dong.Hang], FontWeight.Normal, dong);
         }
     }
 
-    void AddRow(string[] cells, FontWeight weight, BJ? dong)
+    void AddRow(string[] cells, FontWeight weight, FaultRow? dong)
     {
         int r = _bang.RowDefinitions.Count;
         _bang.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
@@ -83,7 +83,7 @@ internal sealed class AboutScreen : UserControl, IResultSink
     }
 
     /// <summary>Shows the detail of one row on the error screen.</summary>
-    internal void Open(BJ dong)
+    internal void Open(FaultRow dong)
     {
         if (TopLevel.GetTopLevel(this) is not MainWindow w) return;
         w.NavigateTo(global::Resources.StringTable.TagErrorScreen());
@@ -106,9 +106,9 @@ internal sealed class ErrorScreen : UserControl
         Content = new ScrollViewer { Content = new StackPanel { Margin = new Thickness(16), Spacing = 12, Children = { back, _truong, _ffTieuDe, _ff, _ghiChu } } };
     }
 
-    internal void Show(BJ dong)
+    internal void Show(FaultRow dong)
     {
-        var ct = PageCacheHelper.B(dong);
+        var ct = PageCacheHelper.BuildDetail(dong);
         _truong.Children.Clear();
         _truong.RowDefinitions.Clear();
         (string, string)[] truong =
@@ -123,13 +123,13 @@ internal sealed class ErrorScreen : UserControl
         _ffTieuDe.IsVisible = _ff.IsVisible = dong.Ff != null;
         if (dong.Ff != null)
         {
-            string[] tieuDe = PageCacheHelper.B(), dongFf = PageCacheHelper.A(dong.Ff);
+            string[] tieuDe = PageCacheHelper.FreezeFrameHeaders(), dongFf = PageCacheHelper.FreezeFrameValues(dong.Ff);
             _ff.ColumnDefinitions = new ColumnDefinitions(string.Join(",", tieuDe.Select(_ => "Auto")));
             for (int c = 0; c < tieuDe.Length; c++) Add(_ff, 0, tieuDe[c], dongFf[c], c);
             _ff.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
-            Add(_ff, 2, PageCacheHelper.a(dong.Ff), "", 0);
+            Add(_ff, 2, PageCacheHelper.OccurrenceText(dong.Ff), "", 0);
         }
-        _ghiChu.Text = PageCacheHelper.b(dong);
+        _ghiChu.Text = PageCacheHelper.FreezeFrameNote(dong);
     }
 
     /// <summary>A label and its value: side by side in a row, or one above the other in a column.</summary>

@@ -16,14 +16,14 @@ internal sealed class ScatterChart : ChartBase
     /// <summary>
     /// Starts from the no-source chart data, so Render never sees a null chart.
     /// </summary>
-    private ChartData _bd = ChartData.A((ChartSource?)null);
+    private ChartData _bd = ChartData.FromSource(null);
     internal ChartData Data => _bd;
 
-    public void LoadSource(ChartSource c) { _bd = ChartData.A(c); InvalidateVisual(); }
+    public void LoadSource(ChartSource c) { _bd = ChartData.FromSource(c); InvalidateVisual(); }
     /// <summary>
     /// A null argument falls back to the same no-source chart data as the initial state.
     /// </summary>
-    internal void SetData(ChartData c) { _bd = c ?? ChartData.A((ChartSource?)null); InvalidateVisual(); }
+    internal void SetData(ChartData c) { _bd = c ?? ChartData.FromSource(null); InvalidateVisual(); }
 
     public override void Render(DrawingContext context)
     {
@@ -111,9 +111,9 @@ internal sealed class ScatterChart : ChartBase
         // These local functions capture the plot rectangle. data.A, data.a and data.B are expected
         // to return fractions of the axis span, so 0 maps to the bottom or left edge and 1 to the
         // top or right edge.
-        double MapX(double value) { return plotLeft + data.A(value) * vungW; }
-        double MapY(double value) { return plotTop + (vungH - data.a(value) * vungH); }
-        double MapSecondaryY(double value) { return plotTop + (vungH - data.B(value) * vungH); }
+        double MapX(double value) { return plotLeft + data.RpmFraction(value) * vungW; }
+        double MapY(double value) { return plotTop + (vungH - data.PowerFraction(value) * vungH); }
+        double MapSecondaryY(double value) { return plotTop + (vungH - data.TorqueFraction(value) * vungH); }
     }
 
     private static void DrawSeries(DrawingContext context, List<DataPoint> points, Func<double, double> mapX, Func<double, double> mapY, IBrush brush, bool useKw)

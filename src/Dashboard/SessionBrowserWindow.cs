@@ -115,10 +115,10 @@ sealed class SessionBrowserWindow : Window {
             // Shell execute opens the report with whatever program the system associates with the
             // file.
             try{Process.Start(new ProcessStartInfo(report){UseShellExecute=true});}
-            catch(Exception ex){await MessageDialog.A(this,Title,ex.Message);}
+            catch(Exception ex){await MessageDialog.ShowAsync(this,Title,ex.Message);}
         }
         async void CompareWork() {
-            if(Selected is {} current&&_before is {} before)await MessageDialog.A(this,Formatter.A(StringTable.GetString5281(),StringTable.GetString5282()),Comparison(before,current));}
+            if(Selected is {} current&&_before is {} before)await MessageDialog.ShowAsync(this,Formatter.A(StringTable.GetString5281(),StringTable.GetString5282()),Comparison(before,current));}
         // Closing cancels the shared token, so a scan or folder open still running finds it
         // cancelled and leaves the controls alone. The source is disposed only here, after that
         // cancel.

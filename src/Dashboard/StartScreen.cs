@@ -34,7 +34,7 @@ internal sealed class RefreshableScreen : UserControl
 
     internal void Refresh()
     {
-        _status.Text = PageCacheHelper.A(_w.Phien.ActiveSession, _w.Phien.Result);
+        _status.Text = PageCacheHelper.SessionStatusText(_w.Phien.ActiveSession, _w.Phien.Result);
         _detail.Text = _w.Phien.TrangThai;
         _sample.IsEnabled = MainWindow.FindDataDirectory().Length > 0;
     }

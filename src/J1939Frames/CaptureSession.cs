@@ -116,7 +116,7 @@ internal sealed class CaptureSession
         try
         {
             using var reader = File.OpenText(Path.Combine(folder, Resources.StringTable.GetString87()));
-            var hub = new LogHub.bbg(reader.ReadLine());
+            var hub = new LogHub.FrameLogReader(reader.ReadLine());
             if (!hub.HopLe) throw new InvalidDataException(Formatter.A("Tệp khung không đúng dạng", "The frame log has no valid header"));
             Begin(Formatter.A("Đang chạy thử ", "Trial run of ") + Path.GetFileName(Path.TrimEndingDirectorySeparator(folder)));
             var clock = Stopwatch.StartNew();
@@ -124,7 +124,7 @@ internal sealed class CaptureSession
             string? line;
             while (!_dung && (line = reader.ReadLine()) != null)
             {
-                if (!hub.A(line, out var f, out var d)) continue;
+                if (!hub.TryParseLine(line, out var f, out var d)) continue;
                 dau ??= f.ThoiDiemMs;
                 if (Limit(f.ThoiDiemMs - dau.Value)) { note = Formatter.A("đủ thời gian", "time limit reached"); break; }
                 // Frames are paced by their own times, scaled by the speed.
@@ -214,11 +214,11 @@ internal sealed class CaptureSession
         {
             using (var reader = File.OpenText(Path.Combine(ThuMucPhien, Resources.StringTable.GetString87())))
             {
-                var hub = new LogHub.bbg(reader.ReadLine());
+                var hub = new LogHub.FrameLogReader(reader.ReadLine());
                 if (!hub.HopLe) throw new InvalidDataException(Formatter.A("Tệp khung không đúng dạng", "The frame log has no valid header"));
                 string? line;
                 while (!_dung && (line = reader.ReadLine()) != null)
-                    if (hub.A(line, out var f, out var d)) _frames.Add((f, d));
+                    if (hub.TryParseLine(line, out var f, out var d)) _frames.Add((f, d));
                     else if (line.Length > 0) replay.SkippedRows++;
             }
             var events = Dashboard.TraceReader.LoadEntries(ThuMucPhien, () => _dung);

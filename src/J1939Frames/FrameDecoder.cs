@@ -182,7 +182,7 @@ internal sealed class FrameDecoder
         return top == 0xFE ? (raw, false) : top > 0xFA ? null : (raw, true);
     }
 
-    static string Text(byte[] data, int start) => Q.a(data, start, data.Length - start).Trim();
+    static string Text(byte[] data, int start) => AsciiText.Read(data, start, data.Length - start).Trim();
 
     static List<FaultRecord> Codes(int sa, byte[] data, HashSet<string> keys)
     {

@@ -10,7 +10,7 @@ internal static class LogHub
     static readonly Queue<string> _lines = new Queue<string>();
 
     /// <summary>Sends a PGN request to a destination address.</summary>
-    internal delegate void bbd(uint pgn, byte destination);
+    internal delegate void PgnRequestSender(uint pgn, byte destination);
 
     /// <summary>Periodic PGN requests are sent only while this is on.</summary>
     internal static bool HoiPgnDinhKy = true;
@@ -64,16 +64,16 @@ internal static class LogHub
     internal static string A(byte[] data, int offset, int length) => Convert.ToHexString(data, offset, length);
 
     /// <summary>Reads the lines of a frame log: <c>time_ms,channel,can_id,data</c>.</summary>
-    internal sealed class bbg
+    internal sealed class FrameLogReader
     {
         internal const string Header = "time_ms,channel,can_id,data";
 
         public bool HopLe { get; }
 
-        public bbg(string header) { HopLe = header?.Trim() == Header; }
+        public FrameLogReader(string header) { HopLe = header?.Trim() == Header; }
 
         /// <summary>Fills a frame from one line; false for a line that is not a frame.</summary>
-        public bool A(string line, out Frame frame, out byte[] data)
+        public bool TryParseLine(string line, out Frame frame, out byte[] data)
         {
             frame = null!;
             data = Array.Empty<byte>();

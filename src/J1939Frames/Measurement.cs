@@ -21,7 +21,7 @@ internal sealed class Measurement
     public List<FaultRecord> DsLoiVv = new List<FaultRecord>();
     public List<ExtendedFault> Ff = new List<ExtendedFault>();
     public List<EcuSummary> Hop = new List<EcuSummary>();
-    public List<App.Caching.t> OemFaults = new List<App.Caching.t>();
+    public List<App.Caching.OemFault> OemFaults = new List<App.Caching.OemFault>();
     public Dictionary<int, string> HangHop = new Dictionary<int, string>();
     public string OemReadStatus;
     public string Vin, SoMay, MaEcm, MaCal, PhienBanPm, HopSo, DauXuong;

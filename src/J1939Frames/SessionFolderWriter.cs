@@ -23,7 +23,7 @@ internal sealed class SessionFolderWriter : IDisposable
         Directory.CreateDirectory(folder);
         File.WriteAllText(Path.Combine(folder, T.DataMarkerFile()), "");
         _frames = new StreamWriter(Path.Combine(folder, T.GetString87()));
-        _frames.WriteLine(LogHub.bbg.Header);
+        _frames.WriteLine(LogHub.FrameLogReader.Header);
         _events = new StreamWriter(Path.Combine(folder, "events.csv"));
         _events.WriteLine("time_ms,kind,source,name,detail");
     }

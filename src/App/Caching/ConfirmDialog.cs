@@ -42,5 +42,5 @@ internal static class ConfirmDialog
 /// <summary>A message with OK only.</summary>
 internal static class MessageDialog
 {
-    internal static Task A(Window owner, string title, string text) => ConfirmDialog.Show(owner, title, text, false);
+    internal static Task ShowAsync(Window owner, string title, string text) => ConfirmDialog.Show(owner, title, text, false);
 }

@@ -3,14 +3,14 @@ using J1939Frames;
 namespace App.Caching;
 
 /// <summary>One entry that a code's lookup finds: code, description, brand, source and lamp.</summary>
-internal sealed class y
+internal sealed class FaultCodeEntry
 {
     public string Ma = "", MoTa = "", Hang = "", Nguon = "", Den = "";
     public int Muc;
 }
 
 /// <summary>An OEM fault read outside DM1/DM2.</summary>
-internal sealed class t
+internal sealed class OemFault
 {
     public int Sa, St, Count;
     public string Hang, Ma, MoTa;
@@ -21,7 +21,7 @@ internal sealed class t
 /// Fault-code lookups from public J1939 data: the FMI meanings (J1939-73) and the names of the SPNs
 /// that the decoder knows. There are no brand tables, so brand lookups find nothing.
 /// </summary>
-internal static class Z
+internal static class FaultLookup
 {
     static readonly (string Vi, string En)[] Fmi =
     [
@@ -49,41 +49,41 @@ internal static class Z
         ("Dữ liệu trôi xuống thấp", "Data drifted low"),
     ];
 
-    internal static string A(string hang, int spn) => "";
+    internal static string BrandSpnName(string hang, int spn) => "";
     /// <summary>The name of an SPN that the decoder knows, or null.</summary>
-    internal static string A(int spn, string hang) => FrameDecoder.Table.FirstOrDefault(s => s.Number == spn).Name;
-    internal static List<y> A(int spn, int fmi, string hang) => new List<y>();
-    internal static int A(y v) => v.Muc;
-    internal static string B(string hang) => "";
-    internal static bool a(string hang) => false;
+    internal static string SpnName(int spn, string hang) => FrameDecoder.Table.FirstOrDefault(s => s.Number == spn).Name;
+    internal static List<FaultCodeEntry> FindEntries(int spn, int fmi, string hang) => new List<FaultCodeEntry>();
+    internal static int LevelOf(FaultCodeEntry v) => v.Muc;
+    internal static string BrandName(string hang) => "";
+    internal static bool IsKnownBrand(string hang) => false;
 
     /// <summary>The meaning of an FMI: 0–21 as defined, 22–30 reserved, 31 condition exists.</summary>
-    internal static string a(int fmi) =>
+    internal static string FmiMeaning(int fmi) =>
         fmi >= 0 && fmi < Fmi.Length ? Formatter.A(Fmi[fmi].Vi, Fmi[fmi].En)
         : fmi == 31 ? Formatter.A("Tình trạng đang tồn tại", "Condition exists")
         : Formatter.A("Dành riêng", "Reserved");
 
-    internal static string b(string hang) => "";
-    internal static string c(string den) => den;
+    internal static string BrandCodePrefix(string hang) => "";
+    internal static string LampText(string den) => den;
 }
 
 /// <summary>OEM fault status.</summary>
-internal static class U
+internal static class OemFaultStatus
 {
-    internal static bool a(int st) => st == 0;
-    internal static string A(int st) => a(st) ? Formatter.A("Đang có", "Active") : Formatter.A("Đã lưu", "Stored");
+    internal static bool IsActive(int st) => st == 0;
+    internal static string StatusLabel(int st) => IsActive(st) ? Formatter.A("Đang có", "Active") : Formatter.A("Đã lưu", "Stored");
 }
 
 /// <summary>Source addresses: the label with its number; no SID tables.</summary>
-internal static class s
+internal static class SourceAddresses
 {
-    internal static string b(int sa) => "";
-    internal static string A(string he, int sid) => null;
-    internal static string C(int sa) => "SA " + sa.ToString("X2");
+    internal static string SystemOf(int sa) => "";
+    internal static string SidName(string he, int sid) => null;
+    internal static string Label(int sa) => "SA " + sa.ToString("X2");
 }
 
 /// <summary>Module names: the component's model, and the role from the J1939 preferred addresses.</summary>
-internal static class @as
+internal static class ModuleNames
 {
     static readonly string[] Preferred =
     [
@@ -115,32 +115,32 @@ internal static class @as
     internal static string Ten(int sa) => sa >= 0 && sa < Preferred.Length ? Preferred[sa]
         : sa switch { 248 => "File server / printer", 249 => "Off-board diagnostic tool #1", 250 => "Off-board diagnostic tool #2", 251 => "On-board data logger", _ => "" };
 
-    internal static string B(EcuSummary h) => h.DisplayName ?? "";
-    internal static string a(EcuSummary h) => Ten(h.SourceAddress);
+    internal static string ModelName(EcuSummary h) => h.DisplayName ?? "";
+    internal static string RoleName(EcuSummary h) => Ten(h.SourceAddress);
 }
 
 /// <summary>The fault table of one page: rows and summary.</summary>
-internal sealed class BK
+internal sealed class FaultTable
 {
     public int LocSa, SoDang, SoLuu, SoVv, SoFf;
     public string Tom = "";
-    public List<BJ> Dong = new List<BJ>();
+    public List<FaultRow> Dong = new List<FaultRow>();
 }
 
 /// <summary>One row of the fault table.</summary>
-internal sealed class BJ
+internal sealed class FaultRow
 {
-    public FaultRecord L;
-    public t Oem;
+    public FaultRecord Loi;
+    public OemFault Oem;
     public int Tt, Muc;
     public string Hang, TenHop, VaiTro, MaTra, NoiDung;
-    public List<y> Uv = new List<y>();
+    public List<FaultCodeEntry> Uv = new List<FaultCodeEntry>();
     public ExtendedFault Ff;
     public DataAvailability Dm4;
 }
 
 /// <summary>The detail of one fault row.</summary>
-internal sealed class Bk
+internal sealed class FaultDetail
 {
     public string DongMa, NghiaFmi, MoTa, Nhan, DongHop;
     public int Muc;

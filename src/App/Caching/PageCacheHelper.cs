@@ -13,7 +13,7 @@ namespace App.Caching {
         /// </summary>
         public static string TieuDeTrang { get { return Formatter.A(StringTable.aPA(), StringTable.aPa()); } }
 
-        public static string A(CaptureSession st, SessionResult hs) {
+        public static string SessionStatusText(CaptureSession st, SessionResult hs) {
             if (st == null) return Formatter.A(StringTable.aPB(), StringTable.aPb());
             if (st.ChayThu) return hs != null ? Formatter.A(StringTable.aPE(), StringTable.aPe()) : (st.DangChay ? Formatter.A(StringTable.aPG(), StringTable.aPg()) : Formatter.A(StringTable.aPF(), StringTable.aPf()));
             return st.DangChay ? Formatter.A(StringTable.aPD(), StringTable.aPd()) : Formatter.A(StringTable.aPC(), StringTable.aPc());
@@ -26,7 +26,7 @@ namespace App.Caching {
         /// </summary>
         /// <param name="sa">Mã phiên cần xem, truyền âm để xem tất cả.</param>
         /// <returns>Vừa bảng cho lưới vừa chuỗi tóm tắt.</returns>
-        public static BK A(Measurement source, int sa) {
+        public static FaultTable BuildFaultTable(Measurement source, int sa) {
             // A null source is replaced by an empty measurement so the method still returns a
             // result with zero counts; the lists on it are also defaulted when null.
             if (source == null) {
@@ -45,10 +45,10 @@ namespace App.Caching {
             // With no DauXuong value the brand line shows a different fallback text than when one
             // is present but no brand matched.
             bool chuaBao = source.DauXuong == null;
-            Func<FaultRecord, string> hangCua = x => A(source, x);
+            Func<FaultRecord, string> hangCua = x => FaultBrand(source, x);
             Func<int, string> boxName = diaChi => {
                 foreach (EcuSummary h in source.Hop) {
-                    if (h.SourceAddress == diaChi) return @as.B(h);
+                    if (h.SourceAddress == diaChi) return ModuleNames.ModelName(h);
                 }
                 // Address 0 with no matching unit gets its own fixed name; every other unmatched
                 // address gets GetString9.
@@ -58,7 +58,7 @@ namespace App.Caching {
                 foreach (EcuSummary h in source.Hop) {
                     // Units whose display name starts with the ED prefix use their bracketed name
                     // with the brackets trimmed as the role.
-                    if (h.SourceAddress == diaChi) return (h.DisplayName ?? StringTable.GetString9()).StartsWith(StringTable.ED()) ? @as.B(h).Trim('[', ']') : @as.a(h);
+                    if (h.SourceAddress == diaChi) return (h.DisplayName ?? StringTable.GetString9()).StartsWith(StringTable.ED()) ? ModuleNames.ModelName(h).Trim('[', ']') : ModuleNames.RoleName(h);
                 }
                 return diaChi == 0 ? Formatter.A(StringTable.aFt(), StringTable.aFU()) : StringTable.GetString9();
             };
@@ -91,13 +91,13 @@ namespace App.Caching {
             List<string> hang = new List<string>();
             foreach (FaultRecord l in danh) {
                 string ma = hangCua(l);
-                if (Z.a(ma)) {
-                    string ten = Z.B(ma);
+                if (FaultLookup.IsKnownBrand(ma)) {
+                    string ten = FaultLookup.BrandName(ma);
                     if (!hang.Contains(ten)) hang.Add(ten);
                 }
             }
             string hangNhom = hang.Count > 0 ? Formatter.A(StringTable.aPK(), StringTable.aPk()) + string.Join(StringTable.GetString228(), hang.ToArray()) : (chuaBao ? Formatter.A(StringTable.aPJ(), StringTable.aPj()) : Formatter.A(StringTable.aPI(), StringTable.aPi()));
-            BK ketQua = new BK();
+            FaultTable ketQua = new FaultTable();
             // Any negative filter is normalised to -1, meaning all units.
             ketQua.LocSa = sa >= 0 ? sa : -1;
             ketQua.Tom = (sa >= 0 ? Formatter.A(StringTable.aPL(), StringTable.aPl()) + sa.ToString(StringTable.GetString165()) + StringTable.GetString152() : StringTable.GetString9())
@@ -105,7 +105,7 @@ namespace App.Caching {
                 + (cu.Count > 0 ? StringTable.akE() + cu.Count.ToString() + Formatter.A(StringTable.aPn(), StringTable.aKv()) : StringTable.GetString9())
                 + (voVong.Count > 0 ? StringTable.akE() + voVong.Count.ToString() + Formatter.A(StringTable.aPO(), StringTable.aPO()) : StringTable.GetString9())
                 + (ffTheoKhoa.Count > 0 ? StringTable.akE() + ffTheoKhoa.Count.ToString() + StringTable.aPo() : StringTable.GetString9());
-            List<BJ> dong = new List<BJ>();
+            List<FaultRow> dong = new List<FaultRow>();
             Action<List<FaultRecord>, int> them = (ngon, tt) => {
                 // The sort works on a copy, so the caller's filtered lists keep their order and
                 // are never reordered in place.
@@ -114,19 +114,19 @@ namespace App.Caching {
                 // stored and pending codes skip the level and sort only by address then SPN. The
                 // level is recomputed for every comparison, so each compare looks up the entries
                 // twice.
-                if (tt == 0) ds.Sort((p, q) => { int a = A(p, hangCua(p)), b = A(q, hangCua(q)); return a != b ? b.CompareTo(a) : (p.Sa != q.Sa ? p.Sa.CompareTo(q.Sa) : p.Spn.CompareTo(q.Spn)); });
+                if (tt == 0) ds.Sort((p, q) => { int a = MaxLevel(p, hangCua(p)), b = MaxLevel(q, hangCua(q)); return a != b ? b.CompareTo(a) : (p.Sa != q.Sa ? p.Sa.CompareTo(q.Sa) : p.Spn.CompareTo(q.Spn)); });
                 else ds.Sort((p, q) => p.Sa != q.Sa ? p.Sa.CompareTo(q.Sa) : p.Spn.CompareTo(q.Spn));
                 foreach (FaultRecord loi in ds) {
                     string ma = hangCua(loi);
-                    List<y> thienTruoc = a(loi, ma);
-                    BJ dongHang = new BJ();
-                    dongHang.L = loi;
+                    List<FaultCodeEntry> thienTruoc = LookupEntries(loi, ma);
+                    FaultRow dongHang = new FaultRow();
+                    dongHang.Loi = loi;
                     dongHang.Tt = tt;
                     dongHang.Hang = ma;
                     dongHang.Uv = thienTruoc;
                     dongHang.TenHop = boxName(loi.Sa);
                     dongHang.VaiTro = boxRole(loi.Sa);
-                    foreach (y v in thienTruoc) dongHang.Muc = Math.Max(dongHang.Muc, Z.A(v));
+                    foreach (FaultCodeEntry v in thienTruoc) dongHang.Muc = Math.Max(dongHang.Muc, FaultLookup.LevelOf(v));
                     // Codes flagged La1587 never get snapshot data or a DM4 availability; both
                     // fields stay at their defaults for those rows.
                     if (!loi.La1587) {
@@ -138,8 +138,8 @@ namespace App.Caching {
                             dongHang.Dm4 = DataAvailability.ChuaCoDuLieu;
                         }
                     }
-                    dongHang.MaTra = loi.La1587 ? StringTable.GetString154() + (thienTruoc.Count > 0 ? StringTable.GetString152() + A(thienTruoc, ma, loi.Spn) : StringTable.GetString9()) : A(thienTruoc, ma, loi.Spn);
-                    dongHang.NoiDung = A(loi, thienTruoc, ma);
+                    dongHang.MaTra = loi.La1587 ? StringTable.GetString154() + (thienTruoc.Count > 0 ? StringTable.GetString152() + LookupCodeText(thienTruoc, ma, loi.Spn) : StringTable.GetString9()) : LookupCodeText(thienTruoc, ma, loi.Spn);
+                    dongHang.NoiDung = RowDescription(loi, thienTruoc, ma);
                     dong.Add(dongHang);
                 }
             };
@@ -149,23 +149,23 @@ namespace App.Caching {
             them(cu, 1);
             them(voVong, 2);
             int buocThu = 0;
-            List<BJ> canXep = new List<BJ>();
-            // OEM faults are split by U.a on their status: those go straight into the list with Tt
+            List<FaultRow> canXep = new List<FaultRow>();
+            // OEM faults are split by OemFaultStatus.IsActive on their status: those go straight into the list with Tt
             // 0 and are counted, the rest are held in canXep and appended after them, so within
             // the OEM block the first group always precedes the second.
-            foreach (t oem in source.OemFaults) {
+            foreach (OemFault oem in source.OemFaults) {
                 if (sa >= 0 && oem.Sa != sa) continue;
-                bool daXong = U.a(oem.St);
+                bool daXong = OemFaultStatus.IsActive(oem.St);
                 // OEM rows carry a placeholder record with SPN and FMI of -1 so the shared row
                 // code can still read the address from L.
-                BJ dongOem = new BJ {
+                FaultRow dongOem = new FaultRow {
                     Oem = oem,
-                    L = new FaultRecord { Sa = oem.Sa, Spn = -1, Fmi = -1 },
+                    Loi = new FaultRecord { Sa = oem.Sa, Spn = -1, Fmi = -1 },
                     Tt = daXong ? 0 : 1,
                     Hang = oem.Hang,
-                    TenHop = A(source, oem),
+                    TenHop = OemModuleName(source, oem),
                     MaTra = oem.Ma,
-                    NoiDung = A(oem) + StringTable.GetString152() + U.A(oem.St)
+                    NoiDung = OemDescription(oem) + StringTable.GetString152() + OemFaultStatus.StatusLabel(oem.St)
                 };
                 if (daXong) { buocThu++; dong.Add(dongOem); } else canXep.Add(dongOem);
             }
@@ -190,7 +190,7 @@ namespace App.Caching {
         /// <summary>
         /// Tên hộp trên dòng OEM Fault.
         /// </summary>
-        private static string A(Measurement k, t l) {
+        private static string OemModuleName(Measurement k, OemFault l) {
             string hang = null;
             if (k.HangHop != null) k.HangHop.TryGetValue(l.Sa, out hang);
             string hangBan = string.IsNullOrEmpty(l.Hang) ? hang : l.Hang;
@@ -199,17 +199,17 @@ namespace App.Caching {
                 // When the OEM fault names a brand, a unit is skipped unless that brand equals the
                 // mapped brand, or the unit's own brand when no mapping exists.
                 if (!string.IsNullOrEmpty(l.Hang) && l.Hang != (hang ?? h.Hang)) continue;
-                string noiDung = @as.B(h).Trim();
+                string noiDung = ModuleNames.ModelName(h).Trim();
                 // Names starting with ED are passed over so that a real unit name is preferred; if
                 // none is found the brand's name, then a generic label, is used.
                 if (noiDung.Length > 0 && !noiDung.StartsWith(StringTable.ED(), StringComparison.Ordinal)) return noiDung;
             }
             if (hangBan == StringTable.GetString283() && l.Sa == 0) return StringTable.aPS();
-            string ten = Z.B(hangBan);
+            string ten = FaultLookup.BrandName(hangBan);
             return ten.Length > 0 ? ten : Formatter.A(StringTable.aPs(), StringTable.aPT());
         }
 
-        private static string A(t l) {
+        private static string OemDescription(OemFault l) {
             if (!string.IsNullOrEmpty(l.MoTa)) return l.MoTa;
             return Formatter.A(StringTable.aPt(), StringTable.aPU());
         }
@@ -217,7 +217,7 @@ namespace App.Caching {
         /// <summary>
         /// Tên hãng của hộp có mã lỗi.
         /// </summary>
-        public static string A(Measurement k, FaultRecord l) {
+        public static string FaultBrand(Measurement k, FaultRecord l) {
             string hang;
             // An entry in the brand map wins only when it is non-empty; otherwise address 0 gets
             // the QS brand just when DauXuong starts with one of two prefixes, ignoring case.
@@ -229,66 +229,66 @@ namespace App.Caching {
         /// <summary>
         /// Chuỗi hiện lên dòng Vấn đề.
         /// </summary>
-        public static string A(List<y> thienTruoc, string ma, int spn) {
+        public static string LookupCodeText(List<FaultCodeEntry> thienTruoc, string ma, int spn) {
             if (thienTruoc.Count == 0) {
-                string ngon = Z.A(ma, spn);
+                string ngon = FaultLookup.BrandSpnName(ma, spn);
                 if (ngon.Length > 0) return ngon;
-                string vm = Z.B(ma);
+                string vm = FaultLookup.BrandName(ma);
                 return vm.Length > 0 ? vm + Formatter.A(StringTable.wl(), StringTable.wM()) : StringTable.aDc();
             }
             List<string> ma1 = new List<string>();
-            foreach (y v in thienTruoc) {
+            foreach (FaultCodeEntry v in thienTruoc) {
                 if (!string.IsNullOrEmpty(v.Ma) && !ma1.Contains(v.Ma)) ma1.Add(v.Ma);
             }
             // When none of the entries has a code, only the brand name is shown; duplicate codes
             // are listed once, in first-seen order.
-            if (ma1.Count == 0) return Z.B(thienTruoc[0].Hang);
-            // The je suffix is added only when more than one code is joined; A(string, out int)
+            if (ma1.Count == 0) return FaultLookup.BrandName(thienTruoc[0].Hang);
+            // The je suffix is added only when more than one code is joined; StripBrandSuffix
             // relies on it to count brands.
-            return Z.b(thienTruoc[0].Hang) + string.Join(StringTable.jE(), ma1.ToArray()) + (ma1.Count > 1 ? StringTable.je() : StringTable.GetString9());
+            return FaultLookup.BrandCodePrefix(thienTruoc[0].Hang) + string.Join(StringTable.jE(), ma1.ToArray()) + (ma1.Count > 1 ? StringTable.je() : StringTable.GetString9());
         }
 
         /// <summary>
         /// Chuỗi nội dung đầy đủ ghi trên dòng mã lỗi.
         /// </summary>
-        public static string A(FaultRecord l, List<y> thienTruoc, string ma) {
+        public static string RowDescription(FaultRecord l, List<FaultCodeEntry> thienTruoc, string ma) {
             string thanhPhan;
             if (l.LaSid) {
-                thanhPhan = s.A(s.b(l.Sa), l.Spn) ?? StringTable.GetString9();
+                thanhPhan = SourceAddresses.SidName(SourceAddresses.SystemOf(l.Sa), l.Spn) ?? StringTable.GetString9();
             } else {
                 if (thienTruoc.Count <= 0) {
-                    thanhPhan = Z.A(l.Spn, ma) ?? StringTable.GetString9();
+                    thanhPhan = FaultLookup.SpnName(l.Spn, ma) ?? StringTable.GetString9();
                 } else {
                     thanhPhan = thienTruoc[0].MoTa ?? StringTable.GetString9();
                 }
                 if (thienTruoc.Count > 0 && thienTruoc[0].Nguon.StartsWith(StringTable.jf())) thanhPhan += StringTable.jG();
             }
-            string muc = Z.a(l.Fmi);
+            string muc = FaultLookup.FmiMeaning(l.Fmi);
             return thanhPhan.Length > 0 ? thanhPhan + StringTable.aPu() + muc : muc;
         }
 
         /// <summary>
         /// Mức cao nhất trong các mục của một mã lỗi.
         /// </summary>
-        public static int A(FaultRecord l, string ma) {
-            List<y> dt = a(l, ma);
+        public static int MaxLevel(FaultRecord l, string ma) {
+            List<FaultCodeEntry> dt = LookupEntries(l, ma);
             int n = 0;
-            foreach (y v in dt) n = Math.Max(n, Z.A(v));
+            foreach (FaultCodeEntry v in dt) n = Math.Max(n, FaultLookup.LevelOf(v));
             return n;
         }
 
         /// <summary>
         /// Danh sách các mục của một mã lỗi.
         /// </summary>
-        public static List<y> a(FaultRecord l, string ma) {
+        public static List<FaultCodeEntry> LookupEntries(FaultRecord l, string ma) {
             // SID-type codes never have entries, which keeps them out of the table lookup.
-            return l != null && l.LaSid ? new List<y>() : Z.A(l.Spn, l.Fmi, ma);
+            return l != null && l.LaSid ? new List<FaultCodeEntry>() : FaultLookup.FindEntries(l.Spn, l.Fmi, ma);
         }
 
         /// <summary>
         /// Nhãn trạng thái theo loại dòng.
         /// </summary>
-        public static string A(int ten) {
+        public static string StatusText(int ten) {
             switch (ten) {
                 case 0: return Formatter.A(StringTable.aPV(), StringTable.vt());
                 case 1: return Formatter.A(StringTable.aPv(), StringTable.aPW());
@@ -296,7 +296,7 @@ namespace App.Caching {
             }
         }
 
-        public static string a(int ten) {
+        public static string ExtendedStatusText(int ten) {
             switch (ten) {
                 case 0: return Formatter.A(StringTable.aPX(), StringTable.vt());
                 case 1: return Formatter.A(StringTable.aPx(), StringTable.aPW());
@@ -309,7 +309,7 @@ namespace App.Caching {
         /// <summary>
         /// Viết hoa chữ cái đầu.
         /// </summary>
-        public static string A(string ten) {
+        public static string CapitalizeFirst(string ten) {
             if (!string.IsNullOrEmpty(ten)) {
                 // Only the first character is upper-cased with the current culture; the rest is
                 // kept as is.
@@ -321,7 +321,7 @@ namespace App.Caching {
         /// <summary>
         /// Tách tên hộp khỏi phần vai trò trên dòng OEM Fault.
         /// </summary>
-        public static void A(string ten, out string tenHop, out string phien) {
+        public static void SplitNameAndRole(string ten, out string tenHop, out string phien) {
             tenHop = ten ?? StringTable.GetString9();
             phien = StringTable.GetString9();
             string phan = StringTable.GetString9();
@@ -353,7 +353,7 @@ namespace App.Caching {
         /// </summary>
         /// <param name="hien">Chuỗi hiện trên dòng.</param>
         /// <param name="soHang">Số hãng; mặc định 1 khi không có đuôi.</param>
-        public static string A(string hien, out int soHang) {
+        public static string StripBrandSuffix(string hien, out int soHang) {
             hien = hien ?? StringTable.GetString9();
             soHang = 1;
             if (hien.EndsWith(StringTable.je(), StringComparison.Ordinal)) {
@@ -365,11 +365,11 @@ namespace App.Caching {
             return hien;
         }
 
-        public static string[] A() { return new[] {
+        public static string[] FaultTableHeaders() { return new[] {
             Formatter.A(StringTable.apa(), StringTable.apB()), Formatter.A(StringTable.apb(), StringTable.apC()), Formatter.A(StringTable.apc(), StringTable.apD()), Formatter.A(StringTable.apd(), StringTable.apE()), StringTable.ne(), StringTable.nF(), Formatter.A(StringTable.ape(), StringTable.apF()), StringTable.apf(),
         }; }
 
-        public static string[] a() { return new[] {
+        public static string[] SourceFilterLabels() { return new[] {
             Formatter.A(StringTable.apG(), StringTable.apg()), Formatter.A(StringTable.apH(), StringTable.aph()),
         }; }
 
@@ -378,21 +378,21 @@ namespace App.Caching {
         /// </summary>
         public static string ChuBangRong { get { return Formatter.A(StringTable.apI(), StringTable.api()); } }
 
-        public static string A(BJ thong) {
+        public static string StatusText(FaultRow thong) {
             // OEM rows in the second group get their own status label instead of the stored-code
             // label.
             if (thong.Oem != null && thong.Tt == 1) return Formatter.A(StringTable.apJ(), StringTable.apj());
-            return A(thong.Tt);
+            return StatusText(thong.Tt);
         }
 
         /// <summary>
         /// Vai trò và tên hộp kèm địa chỉ của một dòng.
         /// </summary>
-        public static void A(BJ thong, out string phien, out string maSa) {
+        public static void RoleAndModule(FaultRow thong, out string phien, out string maSa) {
             bool laHop = (thong.TenHop ?? StringTable.GetString9()).StartsWith(StringTable.ED());
-            phien = A(thong.VaiTro);
+            phien = CapitalizeFirst(thong.VaiTro);
             string tenHop = laHop ? Formatter.A(StringTable.aKS(), StringTable.aKs()) : (thong.TenHop ?? StringTable.GetString9());
-            string maSaChuoi = s.C(thong.L.Sa);
+            string maSaChuoi = SourceAddresses.Label(thong.Loi.Sa);
             // With no role text the box name moves into the role slot and only the address is
             // shown after it.
             if (phien.Length == 0) {
@@ -405,14 +405,14 @@ namespace App.Caching {
         /// <summary>
         /// Chuỗi số thiết bị; rỗng khi không quá một.
         /// </summary>
-        public static string B(int dem) {
+        public static string DeviceCountText(int dem) {
             // Zero or one device returns GetString9, so a single device shows no count.
             return dem <= 1 ? StringTable.GetString9() : dem.ToString() + Formatter.A(StringTable.apK(), StringTable.apk());
         }
 
-        public static string[] a(BJ thong) {
+        public static string[] NumberCells(FaultRow thong) {
             if (thong.Oem == null) return new[] {
-                thong.L.LaSid ? StringTable.Is() + thong.L.Spn.ToString() : thong.L.Spn.ToString(), thong.L.Fmi.ToString(), thong.L.NhanSoLan,
+                thong.Loi.LaSid ? StringTable.Is() + thong.Loi.Spn.ToString() : thong.Loi.Spn.ToString(), thong.Loi.Fmi.ToString(), thong.Loi.NhanSoLan,
             };
             // A negative OEM count shows the Ir text instead of a number.
             return new[] { StringTable.aDc(), StringTable.aDc(), thong.Oem.Count < 0 ? StringTable.Ir() : thong.Oem.Count.ToString() };
@@ -421,30 +421,30 @@ namespace App.Caching {
         /// <summary>
         /// Chi tiết của một mã lỗi.
         /// </summary>
-        public static Bk a(FaultRecord l, List<y> thienTruoc, string hangCua) {
-            thienTruoc = thienTruoc ?? new List<y>();
+        public static FaultDetail BuildDetail(FaultRecord l, List<FaultCodeEntry> thienTruoc, string hangCua) {
+            thienTruoc = thienTruoc ?? new List<FaultCodeEntry>();
             hangCua = hangCua ?? StringTable.GetString9();
-            return new Bk {
-                DongMa = A(l, thienTruoc),
-                NghiaFmi = Z.a(l.Fmi),
-                MoTa = B(l, thienTruoc, hangCua),
-                Nhan = b(l, thienTruoc, hangCua),
-                DongHop = A(l),
-                Muc = A(thienTruoc),
+            return new FaultDetail {
+                DongMa = DetailCodeLine(l, thienTruoc),
+                NghiaFmi = FaultLookup.FmiMeaning(l.Fmi),
+                MoTa = DetailDescription(l, thienTruoc, hangCua),
+                Nhan = LampText(l, thienTruoc, hangCua),
+                DongHop = ModuleLine(l),
+                Muc = MaxLevel(thienTruoc),
             };
         }
 
         /// <summary>
         /// Chi tiết của một dòng.
         /// </summary>
-        public static Bk B(BJ thong) {
-            if (thong.Oem == null) return a(thong.L, thong.Uv, thong.Hang);
-            return new Bk {
+        public static FaultDetail BuildDetail(FaultRow thong) {
+            if (thong.Oem == null) return BuildDetail(thong.Loi, thong.Uv, thong.Hang);
+            return new FaultDetail {
                 DongMa = thong.MaTra,
-                NghiaFmi = U.A(thong.Oem.St),
-                MoTa = A(thong.Oem),
+                NghiaFmi = OemFaultStatus.StatusLabel(thong.Oem.St),
+                MoTa = OemDescription(thong.Oem),
                 Nhan = thong.Oem.LegacyMx ? StringTable.apl() : StringTable.apL(),
-                DongHop = thong.TenHop + StringTable.GetString152() + s.C(thong.L.Sa),
+                DongHop = thong.TenHop + StringTable.GetString152() + SourceAddresses.Label(thong.Loi.Sa),
                 Muc = thong.Muc,
             };
         }
@@ -452,38 +452,38 @@ namespace App.Caching {
         /// <summary>
         /// Mức cao nhất của một nhóm mục.
         /// </summary>
-        public static int A(List<y> thienTruoc) {
+        public static int MaxLevel(List<FaultCodeEntry> thienTruoc) {
             int n = 0;
-            foreach (y v in thienTruoc) {
-                n = Math.Max(n, Z.A(v));
+            foreach (FaultCodeEntry v in thienTruoc) {
+                n = Math.Max(n, FaultLookup.LevelOf(v));
             }
             return n;
         }
 
-        public static string A(FaultRecord l, List<y> thienTruoc) {
+        public static string DetailCodeLine(FaultRecord l, List<FaultCodeEntry> thienTruoc) {
             if (thienTruoc.Count == 0) {
                 return l.NhanSo + StringTable.apM() + l.Fmi.ToString();
             }
             List<string> ma1 = new List<string>();
-            foreach (y v in thienTruoc) {
+            foreach (FaultCodeEntry v in thienTruoc) {
                 if (!string.IsNullOrEmpty(v.Ma) && !ma1.Contains(v.Ma)) ma1.Add(v.Ma);
             }
             if (ma1.Count == 0) {
-                return Z.B(thienTruoc[0].Hang) + StringTable.afw() + l.NhanSo + StringTable.apM() + l.Fmi.ToString();
+                return FaultLookup.BrandName(thienTruoc[0].Hang) + StringTable.afw() + l.NhanSo + StringTable.apM() + l.Fmi.ToString();
             }
-            string chuoi = Z.b(thienTruoc[0].Hang) + string.Join(StringTable.jE(), ma1.ToArray());
+            string chuoi = FaultLookup.BrandCodePrefix(thienTruoc[0].Hang) + string.Join(StringTable.jE(), ma1.ToArray());
             if (ma1.Count > 1) chuoi += StringTable.je();
             return chuoi + StringTable.afw() + l.NhanSo + StringTable.apM() + l.Fmi.ToString();
         }
 
-        public static string B(FaultRecord l, List<y> thienTruoc, string hangCua) {
+        public static string DetailDescription(FaultRecord l, List<FaultCodeEntry> thienTruoc, string hangCua) {
             string noiDung;
             if (thienTruoc.Count == 0) {
                 if (l.LaSid) {
-                    string iso = s.A(s.b(l.Sa), l.Spn);
+                    string iso = SourceAddresses.SidName(SourceAddresses.SystemOf(l.Sa), l.Spn);
                     return iso == null ? Formatter.A(StringTable.apm(), StringTable.apN()) : iso + StringTable.apn();
                 }
-                return Z.A(l.Spn, hangCua) ?? StringTable.GetString9();
+                return FaultLookup.SpnName(l.Spn, hangCua) ?? StringTable.GetString9();
             }
             noiDung = thienTruoc[0].MoTa;
             // An entry whose source starts with jf gets the jG mark appended, the same as in the
@@ -492,19 +492,19 @@ namespace App.Caching {
             return noiDung;
         }
 
-        public static string b(FaultRecord l, List<y> thienTruoc, string hangCua) {
+        public static string LampText(FaultRecord l, List<FaultCodeEntry> thienTruoc, string hangCua) {
             if (thienTruoc.Count > 0) {
-                return string.IsNullOrEmpty(thienTruoc[0].Den) ? Z.B(thienTruoc[0].Hang) + Formatter.A(StringTable.apO(), StringTable.apo()) : Z.c(thienTruoc[0].Den);
+                return string.IsNullOrEmpty(thienTruoc[0].Den) ? FaultLookup.BrandName(thienTruoc[0].Hang) + Formatter.A(StringTable.apO(), StringTable.apo()) : FaultLookup.LampText(thienTruoc[0].Den);
             }
             // Lookups go from the brand's SPN text, to the brand name with a generic suffix, to a
             // fixed fallback.
-            if (Z.A(hangCua, l.Spn).Length > 0) return Z.A(hangCua, l.Spn);
-            if (Z.B(hangCua).Length > 0) return Z.B(hangCua) + Formatter.A(StringTable.wl(), StringTable.apP());
+            if (FaultLookup.BrandSpnName(hangCua, l.Spn).Length > 0) return FaultLookup.BrandSpnName(hangCua, l.Spn);
+            if (FaultLookup.BrandName(hangCua).Length > 0) return FaultLookup.BrandName(hangCua) + Formatter.A(StringTable.wl(), StringTable.apP());
             return Formatter.A(StringTable.app(), StringTable.apQ());
         }
 
-        public static string A(FaultRecord l) {
-            return Formatter.A(StringTable.apq(), StringTable.apR()) + s.C(l.Sa) + Formatter.A(StringTable.apr(), StringTable.apS()) + l.NhanSoLan + Formatter.A(StringTable.aps(), StringTable.apT());
+        public static string ModuleLine(FaultRecord l) {
+            return Formatter.A(StringTable.apq(), StringTable.apR()) + SourceAddresses.Label(l.Sa) + Formatter.A(StringTable.apr(), StringTable.apS()) + l.NhanSoLan + Formatter.A(StringTable.aps(), StringTable.apT());
         }
 
         /// <summary>
@@ -515,9 +515,9 @@ namespace App.Caching {
         /// <summary>
         /// Ghi chú về dữ liệu thu thập của một dòng lỗi.
         /// </summary>
-        public static string b(BJ thong) {
+        public static string FreezeFrameNote(FaultRow thong) {
             if (thong == null) return Formatter.A(StringTable.apV(), StringTable.apv());
-            if (thong.Oem != null || thong.L.La1587) return Formatter.A(StringTable.apW(), StringTable.apw());
+            if (thong.Oem != null || thong.Loi.La1587) return Formatter.A(StringTable.apW(), StringTable.apw());
             switch (thong.Dm4) {
                 case DataAvailability.KhongHoTro: return Formatter.A(StringTable.apX(), StringTable.apx());
                 case DataAvailability.TuChoi: return Formatter.A(StringTable.apY(), StringTable.apy());
@@ -527,7 +527,7 @@ namespace App.Caching {
             }
         }
 
-        public static string b(int dem) {
+        public static string TorqueModeText(int dem) {
             switch (dem) {
                 case 0: return Formatter.A(StringTable.aQC(), StringTable.aQc());
                 case 1: return Formatter.A(StringTable.aDv(), StringTable.ajF());
@@ -548,27 +548,27 @@ namespace App.Caching {
             }
         }
 
-        public static string[] B() { return new[] {
+        public static string[] FreezeFrameHeaders() { return new[] {
             Formatter.A(StringTable.agd(), StringTable.agE()), Formatter.A(StringTable.aEb(), StringTable.YT()), Formatter.A(StringTable.aEo(), StringTable.Yq()), Formatter.A(StringTable.agf(), StringTable.aQG()), Formatter.A(StringTable.aEQ(), StringTable.Yl()), Formatter.A(StringTable.aQg(), StringTable.aQH()),
         }; }
 
-        public static string[] A(ExtendedFault tap) {
+        public static string[] FreezeFrameValues(ExtendedFault tap) {
             return new[] {
                 tap.CoVongQuay ? tap.VongQuay.ToString(StringTable.GetString182()) + StringTable.GetString247() + Formatter.A(StringTable.KX(), StringTable.Kx()) : StringTable.aDc(),
                 tap.CoTai ? tap.Tai.ToString(StringTable.GetString182()) + StringTable.Jh() : StringTable.aDc(),
-                tap.CoNhietNuoc ? A(tap.NhietNuoc, StringTable.ki(), StringTable.GetString182()) : StringTable.aDc(),
-                tap.CoTocDo ? A(tap.TocDo, StringTable.Fb(), StringTable.GetString182()) : StringTable.aDc(),
-                tap.CoTangAp ? A(tap.TangAp, StringTable.eN(), StringTable.GetString182()) : StringTable.aDc(),
-                b(tap.CheDoMomen),
+                tap.CoNhietNuoc ? FormatWithUnit(tap.NhietNuoc, StringTable.ki(), StringTable.GetString182()) : StringTable.aDc(),
+                tap.CoTocDo ? FormatWithUnit(tap.TocDo, StringTable.Fb(), StringTable.GetString182()) : StringTable.aDc(),
+                tap.CoTangAp ? FormatWithUnit(tap.TangAp, StringTable.eN(), StringTable.GetString182()) : StringTable.aDc(),
+                TorqueModeText(tap.CheDoMomen),
             };
         }
 
-        public static string a(ExtendedFault tap) {
+        public static string OccurrenceText(ExtendedFault tap) {
             // A count of 0x7F shows the Ir text instead of the number.
             return Formatter.A(StringTable.aQh(), StringTable.aQI()) + (tap.SoLan == 0x7F ? StringTable.Ir() : tap.SoLan.ToString());
         }
 
-        private static string A(double v, string don, string o) {
+        private static string FormatWithUnit(double v, string don, string o) {
             // The value is converted to the display unit and formatted with the invariant culture,
             // so the decimal mark does not follow the user's locale.
             return UnitConverter.A(v, don).ToString(o, System.Globalization.CultureInfo.InvariantCulture) + StringTable.GetString247() + UnitConverter.A(don);

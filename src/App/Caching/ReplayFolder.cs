@@ -134,7 +134,7 @@ internal sealed class ReplayFolder {
             return FrameStatus.Missing;
         }
         string g;
-        LogHub.bbg h;
+        LogHub.FrameLogReader h;
         bool i;
         bool j;
         try {
@@ -144,7 +144,7 @@ internal sealed class ReplayFolder {
             if (string.IsNullOrWhiteSpace(g)) {
                 return FrameStatus.Empty;
             }
-            h = new LogHub.bbg(g);
+            h = new LogHub.FrameLogReader(g);
             if (!h.HopLe) {
                 return FrameStatus.Unreadable;
             }
@@ -159,7 +159,7 @@ internal sealed class ReplayFolder {
                 }
                 d.ThrowIfCancellationRequested();
                 if (!string.IsNullOrWhiteSpace(l)) {
-                    if (h.A(l, out Frame _, out _)) {
+                    if (h.TryParseLine(l, out Frame _, out _)) {
                         i = true;
                     } else {
                         j = true;
@@ -179,7 +179,7 @@ internal sealed class ReplayFolder {
                 while ((m = f.ReadLine()) != null) {
                     d.ThrowIfCancellationRequested();
                     if (!string.IsNullOrWhiteSpace(m)) {
-                        if (h.A(m, out Frame _, out _)) {
+                        if (h.TryParseLine(m, out Frame _, out _)) {
                             i = true;
                         } else {
                             j = true;

@@ -36,7 +36,7 @@ internal sealed class TimeBandChart : Control
     /// <summary>
     /// A reading whose formatted unit is empty falls back to a default label.
     /// </summary>
-    internal static string GetUnitLabel(SignalReading reading) { UnitFormatter.A(reading.SignalName, 0.0, reading.Unit, out _, out string text); return text.Length > 0 ? text : StringTable.arT(); }
+    internal static string GetUnitLabel(SignalReading reading) { UnitFormatter.FormatValue(reading.SignalName, 0.0, reading.Unit, out _, out string text); return text.Length > 0 ? text : StringTable.arT(); }
 
     private static double ConvertValue(double value, SignalReading reading) {
         double v = value;
