@@ -35,7 +35,7 @@ public class GuidedTestTests
         Assert.Equal("▶", grid.Children.OfType<TextBlock>().Single(t => Grid.GetRow(t) == run.ViTri && Grid.GetColumn(t) == 0).Text);
         Assert.True(Pump.Until(() => run.Xong));
         Assert.Equal(new[] { Alerts.TaskStatus.Dat, Alerts.TaskStatus.Dat, Alerts.TaskStatus.BoQua, Alerts.TaskStatus.Dat }, run.Rows.Select(r => r.Trang));
-        Assert.Contains(LogHub.Lines(), l => l.EndsWith(StringTable.MapOpened() + Formatter.A("Bước ", "Step ") + "4: " + run.Rows[3].Ten));
+        Assert.Contains(LogHub.Lines(), l => l.EndsWith(StringTable.MapOpened() + Formatter.Localize("Bước ", "Step ") + "4: " + run.Rows[3].Ten));
         double xong = w.Phien.Giay;
         Assert.True(Pump.Until(() => Field<bool>(w.Phien, "_xongTest")));
         Assert.InRange(w.Phien.Giay - xong, 2, 10);
@@ -83,7 +83,7 @@ public class GuidedTestTests
         var view = new HintView();
         ClearCodesFlow.Start(trial, run, view);
         trial.Ngat();
-        Assert.Equal(Formatter.A("Chạy thử: không xoá được mã lỗi", "Trial run: the codes can't be cleared"), view.Text);
+        Assert.Equal(Formatter.Localize("Chạy thử: không xoá được mã lỗi", "Trial run: the codes can't be cleared"), view.Text);
         run.Advance(0, Rpm(50));
         Assert.Equal(0, run.ViTri);
         view.Callback!();

@@ -98,7 +98,7 @@ public class LiveTests
         Assert.True(SpinWait.SpinUntil(() => run.MocPhatLaiMs > 1000, 10000));
         Assert.True(run.XoaMa());
         Assert.True(run.WaitForExit(10000));
-        Assert.Equal(Formatter.A("đủ thời gian", "time limit reached"), result!.GhiChuGui);
+        Assert.Equal(Formatter.Localize("đủ thời gian", "time limit reached"), result!.GhiChuGui);
         Assert.InRange(run.MocPhatLaiMs, 7000, 8000);
         Assert.Contains(File.ReadAllLines(sent), l => l.EndsWith(",00EA0006F9FFD3FE00"));
     }

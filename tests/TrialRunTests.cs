@@ -113,7 +113,7 @@ public class TrialRunTests
         run.PhienXong = r => result = r;
         run.StartFolderReplay(Pump.SampleFolder, 100);
         Assert.True(run.WaitForExit(20000));
-        Assert.Equal(Formatter.A("đủ thời gian", "time limit reached"), result!.GhiChuGui);
+        Assert.Equal(Formatter.Localize("đủ thời gian", "time limit reached"), result!.GhiChuGui);
         Assert.InRange(run.MocPhatLaiMs, 29000, 30000);
     }
 }

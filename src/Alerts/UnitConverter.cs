@@ -19,12 +19,10 @@ internal static class UnitConverter
     internal static double Convert(double value, string unit) =>
         UseImperial && unit != null && Imperial.TryGetValue(unit, out var c) ? value * c.Factor + c.Offset : value;
 
-    internal static double A(double value, string unit) => Convert(value, unit);
 
     internal static string UnitLabel(string unit) =>
         UseImperial && unit != null && Imperial.TryGetValue(unit, out var c) ? c.Label : unit ?? "";
 
-    internal static string A(string unit) => UnitLabel(unit);
 }
 
 /// <summary>Signal names and values with their display units.</summary>
@@ -32,7 +30,6 @@ internal static class UnitFormatter
 {
     internal static string FormatSignal(string signal) => signal ?? "";
 
-    internal static string Format(string name) => FormatSignal(name);
 
     internal static void FormatValue(string signal, double value, string unit, out string valueText, out string unitText)
     {

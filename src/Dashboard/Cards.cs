@@ -43,7 +43,7 @@ internal static class CardBuilder
         m.Hop.Where(h => AnyLampOn(h.Dm1Lamp)).Select(h => h.SourceAddress).Concat(m.DsLoi.Select(f => f.Sa))
             .Distinct().OrderBy(sa => sa).Select(sa => new AlertSource { Sa = sa }).ToList();
 
-    internal static string NoAlertsText() => Formatter.A("Không có đèn báo hay mã lỗi đang bật", "No active lamps or codes");
+    internal static string NoAlertsText() => Formatter.Localize("Không có đèn báo hay mã lỗi đang bật", "No active lamps or codes");
 
     internal static void GetCardData(Measurement m, int sa, out EcuSummary summary, out Dictionary<string, double> values, out Dictionary<string, string> texts)
     {
@@ -59,7 +59,7 @@ internal static class CardBuilder
         {
             int state = lamp < 0 ? 3 : lamp >> l.Shift & 3, flash = lamp < 0 ? 3 : lamp >> 8 >> l.Shift & 3;
             var tt = state == 1 ? SwitchState.Bat : state == 0 ? SwitchState.Tat : SwitchState.KhongCo;
-            return new WarningEntry { Hinh = l.Hinh, Status = tt, Level = l.Muc, Text = Formatter.A(l.Vi, l.En), Nhay = tt == SwitchState.Bat && flash < 2 };
+            return new WarningEntry { Hinh = l.Hinh, Status = tt, Level = l.Muc, Text = Formatter.Localize(l.Vi, l.En), Nhay = tt == SwitchState.Bat && flash < 2 };
         }).ToArray();
         string ten = string.Join(" · ", new[] { ModuleNames.RoleName(summary), ModuleNames.ModelName(summary), SourceAddresses.Label(alert.Sa) }.Where(x => x.Length > 0));
         return new CardModel { Ten = ten, Den = den, Ma = compact ? texts.Values.Take(3).ToList() : texts.Values.ToList() };
@@ -104,8 +104,8 @@ internal sealed class CardView : Border
             item.Update(e.Status, e.Level, e.Text, e.Nhay);
             d.Fill = RenderHelpers.FindBrush(this, item.Status != SwitchState.Bat ? StringTable.BrushIdle()
                 : item.Level == AlertLevel.Do ? StringTable.GetString4510() : StringTable.BrushYellow());
-            t.Text = item.Text + ": " + (item.Status == SwitchState.Bat ? Formatter.A("bật", "on") : item.Status == SwitchState.Tat ? Formatter.A("tắt", "off") : "—")
-                + (item.Nhay ? Formatter.A(", nhấp nháy", ", blinking") : "");
+            t.Text = item.Text + ": " + (item.Status == SwitchState.Bat ? Formatter.Localize("bật", "on") : item.Status == SwitchState.Tat ? Formatter.Localize("tắt", "off") : "—")
+                + (item.Nhay ? Formatter.Localize(", nhấp nháy", ", blinking") : "");
         }
         while (_ma.Children.Count > model.Ma.Count) _ma.Children.RemoveAt(_ma.Children.Count - 1);
         for (int i = 0; i < model.Ma.Count; i++)

@@ -32,7 +32,7 @@ internal abstract class ChartBase : Control, App.Caching.IGradeInfo
         return num;
     }
 
-    protected Color ResolveColor(string key) => App.Caching.RenderHelpers.a(this, key);
+    protected Color ResolveColor(string key) => App.Caching.RenderHelpers.GetColor(this, key);
 
     protected override Size MeasureOverride(Size s)
     {

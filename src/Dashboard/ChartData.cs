@@ -47,7 +47,7 @@ internal sealed class ChartData
     internal static ChartData FromSource(ChartSource? source)
     {
         var (mau, chuan) = source?.Copy() ?? (new List<(double, double)>(), null);
-        if (mau.Count == 0) return new ChartData { ChuTrong = Formatter.A("Chưa có dữ liệu vòng tua và mô-men", "No engine speed and torque data yet") };
+        if (mau.Count == 0) return new ChartData { ChuTrong = Formatter.Localize("Chưa có dữ liệu vòng tua và mô-men", "No engine speed and torque data yet") };
         // Power in kW is torque in Nm × engine speed in rad/s / 1000.
         var diem = mau.GroupBy(m => Math.Floor(m.Rpm / Bin)).OrderBy(g => g.Key).Select(g =>
             new DataPoint((g.Key + 0.5) * Bin, g.Average(m => m.Nm * m.Rpm * Math.PI / 30 / 1000), g.Average(m => m.Nm), g.Count() >= DuMau)).ToList();
@@ -58,7 +58,7 @@ internal sealed class ChartData
             _rpmMax = Math.Max(Math.Ceiling(diem[^1].Rpm / 500) * 500, Math.Floor(diem[0].Rpm / 500) * 500 + 500),
             _kwMax = Math.Max(50, Math.Ceiling(diem.Max(p => p.Kw) / 50) * 50),
             _nmMax = Math.Max(500, Math.Ceiling(diem.Max(p => p.Nm) / 500) * 500),
-            ChuChan = mau.Count + Formatter.A(" mẫu · mô-men chuẩn ", " samples · reference torque ") + chuan?.ToString("0") + " Nm",
+            ChuChan = mau.Count + Formatter.Localize(" mẫu · mô-men chuẩn ", " samples · reference torque ") + chuan?.ToString("0") + " Nm",
         };
         for (int k = 0; k <= 4; k++)
         {
@@ -69,8 +69,8 @@ internal sealed class ChartData
         var dinh = diem.Where(p => p.DuMau).OrderByDescending(p => p.Kw).FirstOrDefault();
         d.CoDinh = dinh.DuMau;
         d.RpmDinh = dinh.Rpm;
-        d.ChuDinh = d.CoDinh ? Formatter.A("Công suất đỉnh ", "Peak power ") + dinh.Kw.ToString("0") + " kW @ " + dinh.Rpm.ToString("0") + " rpm"
-            : Formatter.A("Chưa đủ mẫu để tìm đỉnh", "Not enough samples for a peak yet");
+        d.ChuDinh = d.CoDinh ? Formatter.Localize("Công suất đỉnh ", "Peak power ") + dinh.Kw.ToString("0") + " kW @ " + dinh.Rpm.ToString("0") + " rpm"
+            : Formatter.Localize("Chưa đủ mẫu để tìm đỉnh", "Not enough samples for a peak yet");
         return d;
     }
 

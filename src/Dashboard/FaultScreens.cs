@@ -101,7 +101,7 @@ internal sealed class ErrorScreen : UserControl
 
     internal ErrorScreen(MainWindow w)
     {
-        var back = new Button { Content = Formatter.A("Quay lại", "Back") };
+        var back = new Button { Content = Formatter.Localize("Quay lại", "Back") };
         back.Click += (_, _) => w.ReturnFromErrorScreen();
         Content = new ScrollViewer { Content = new StackPanel { Margin = new Thickness(16), Spacing = 12, Children = { back, _truong, _ffTieuDe, _ff, _ghiChu } } };
     }
@@ -113,9 +113,9 @@ internal sealed class ErrorScreen : UserControl
         _truong.RowDefinitions.Clear();
         (string, string)[] truong =
         [
-            (Formatter.A("Mã", "Code"), ct.DongMa), (Formatter.A("Ý nghĩa FMI", "FMI meaning"), ct.NghiaFmi),
-            (Formatter.A("Mô tả", "Description"), ct.MoTa), (Formatter.A("Đèn", "Lamp"), ct.Nhan),
-            (Formatter.A("Hộp", "Module"), ct.DongHop), (Formatter.A("Mức", "Level"), ct.Muc.ToString()),
+            (Formatter.Localize("Mã", "Code"), ct.DongMa), (Formatter.Localize("Ý nghĩa FMI", "FMI meaning"), ct.NghiaFmi),
+            (Formatter.Localize("Mô tả", "Description"), ct.MoTa), (Formatter.Localize("Đèn", "Lamp"), ct.Nhan),
+            (Formatter.Localize("Hộp", "Module"), ct.DongHop), (Formatter.Localize("Mức", "Level"), ct.Muc.ToString()),
         ];
         foreach (var (nhan, giaTri) in truong) Add(_truong, _truong.RowDefinitions.Count, nhan, giaTri);
         _ff.Children.Clear();

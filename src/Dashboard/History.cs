@@ -24,13 +24,13 @@ internal sealed record TraceEntry(
 
     internal string Title => Kind switch
     {
-        "SPN" => Formatter.T( "Thêm SPN", "SPN added" ),
-        "SPN hết" => Formatter.T( "SPN hết", "SPN cleared" ),
-        "Lỗi" => Formatter.T( "Thêm lỗi", "Fault added" ),
-        "Mã lỗi hết" => Formatter.T( "Mã lỗi hết", "Fault cleared" ),
-        "Mất kết nối" => Formatter.T( "Mất kết nối", "Disconnected" ),
-        "HeavyStopped" => Formatter.T( "Dừng nạp dài", "Heavy stopped" ),
-        "HeavySkipped" => Formatter.T( "Bỏ qua dài", "Heavy skipped" ),
+        "SPN" => Formatter.Localize( "Thêm SPN", "SPN added" ),
+        "SPN hết" => Formatter.Localize( "SPN hết", "SPN cleared" ),
+        "Lỗi" => Formatter.Localize( "Thêm lỗi", "Fault added" ),
+        "Mã lỗi hết" => Formatter.Localize( "Mã lỗi hết", "Fault cleared" ),
+        "Mất kết nối" => Formatter.Localize( "Mất kết nối", "Disconnected" ),
+        "HeavyStopped" => Formatter.Localize( "Dừng nạp dài", "Heavy stopped" ),
+        "HeavySkipped" => Formatter.Localize( "Bỏ qua dài", "Heavy skipped" ),
         _=> Kind
     };
 

@@ -17,7 +17,7 @@ internal sealed class HomeScreen : UserControl, IResultSink
     readonly Grid _vehicle = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), ColumnSpacing = 14, RowSpacing = 3 };
     readonly List<(PidEntry Entry, SignalMonitor Model, DongHoX Gauge)> _gauges = new();
     readonly List<(PidEntry Entry, ValueRow Row, TextBlock Value)> _rows = new();
-    readonly SignalMonitor _rpm = new SignalMonitor(FrameDecoder.EngineSpeed, Formatter.A("Vòng tua", "Engine speed"), "rpm",
+    readonly SignalMonitor _rpm = new SignalMonitor(FrameDecoder.EngineSpeed, Formatter.Localize("Vòng tua", "Engine speed"), "rpm",
         new GaugeScale { Min = 0, Max = 3000, Vach = 500, ChiaNhan = 100, VungDoTu = 2500, DonVi = "rpm" });
 
     internal HomeScreen()
@@ -27,7 +27,7 @@ internal sealed class HomeScreen : UserControl, IResultSink
         var values = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 14, RowSpacing = 3 };
         foreach (var e in DiagnosticChecks.EntryTable)
         {
-            string ten = Formatter.A(e.NhanVi, e.NhanEn);
+            string ten = Formatter.Localize(e.NhanVi, e.NhanEn);
             if (e.ThayKim)
             {
                 var model = new SignalMonitor(e.Khoa, ten, e.DvSi, new GaugeScale { Min = 0, Max = 100, Vach = 20, DonVi = UnitConverter.UnitLabel(e.DvSi) });

@@ -16,7 +16,7 @@ internal sealed class LogScreen : UserControl, IResultSink
 
     internal LogScreen(MainWindow w)
     {
-        var back = new Button { Content = Formatter.A("Quay lại", "Back") };
+        var back = new Button { Content = Formatter.Localize("Quay lại", "Back") };
         back.Click += (_, _) => w.RestorePreviousScreen();
         _overlay.Bind(TextBlock.ForegroundProperty, _overlay.GetResourceObservable(global::Resources.StringTable.BrushYellow()));
         _scroll = new ScrollViewer { Content = _lines };

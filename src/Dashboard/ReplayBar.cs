@@ -32,8 +32,8 @@ namespace Dashboard
         internal ReplayBar()
         {
             _play = CreateButton("");
-            _timeline = CreateButton(Formatter.A("Timeline", "Timeline"));
-            _stop = CreateButton(Formatter.A("Stop", "Stop"));
+            _timeline = CreateButton(Formatter.Localize("Timeline", "Timeline"));
+            _stop = CreateButton(Formatter.Localize("Stop", "Stop"));
             _speed = new() { MinWidth = 70 };
             _position = new() { MinWidth = 110, Maximum = 1, SmallChange = 1000, LargeChange = 5000 };
             _status = new() { VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
@@ -41,8 +41,8 @@ namespace Dashboard
             Bind(BackgroundProperty, this.GetResourceObservable("PanelHoverBrush"));
             Bind(BorderBrushProperty, this.GetResourceObservable("PanelBorderBrush"));
             _speed.ItemsSource = _rates.Select(c => "x" + c.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)).ToArray();
-            AutomationProperties.SetName(_speed, Formatter.A("Replay speed", "Hız"));
-            AutomationProperties.SetName(_position, Formatter.A("Replay position", "Konum"));
+            AutomationProperties.SetName(_speed, Formatter.Localize("Replay speed", "Hız"));
+            AutomationProperties.SetName(_position, Formatter.Localize("Replay position", "Konum"));
             // Toggles pause on the session's own replay; a null session or replay makes the click
             // do nothing.
             _play.Click += (_, _) => { CaptureSession? state = _owner?.Phien.ActiveSession; ReplayState? replay = state?.Replay; if (replay != null) state!.SetReplayPaused(!replay.Paused); };
@@ -88,7 +88,7 @@ namespace Dashboard
                 _play.IsEnabled = _speed.IsEnabled = !replay!.Loading;
                 _timeline.IsEnabled = !replay.Loading && replay.Events.Count > 0;
                 _position.IsEnabled = !replay.Loading && replay.DurationMs > 0;
-                _play.Content = replay.AtEnd ? Formatter.A("Replay", "Tekrar") : replay.Paused ? Formatter.A("Play", "Oynat") : Formatter.A("Pause", "Duraklat");
+                _play.Content = replay.AtEnd ? Formatter.Localize("Replay", "Tekrar") : replay.Paused ? Formatter.Localize("Play", "Oynat") : Formatter.Localize("Pause", "Duraklat");
                 // A speed not in _rates gives index -1, which clears the selection; the speed
                 // handler ignores negative indices. The maximum is at least 1 so a zero-length
                 // capture still has a valid range.
@@ -98,9 +98,9 @@ namespace Dashboard
                 if (!_pointer)
                 {
                     _position.Value = replay.PositionMs;
-                    _status.Text = replay.Loading ? Formatter.A("Preparing replay…", "Replay hazırlanıyor…") :
-                        replay.Seeking ? Formatter.A("Seeking replay…", "Replay konumlandırılıyor…") :
-                        TraceEntry.FormatDuration(replay.PositionMs) + " / " + TraceEntry.FormatDuration(replay.DurationMs) + (replay.SkippedRows == 0 ? "" : " · " + replay.SkippedRows + Formatter.A(" event(s) skipped", replay.SkippedRows == 1 ? " atlanıyor" : " atlanıyor"));
+                    _status.Text = replay.Loading ? Formatter.Localize("Preparing replay…", "Replay hazırlanıyor…") :
+                        replay.Seeking ? Formatter.Localize("Seeking replay…", "Replay konumlandırılıyor…") :
+                        TraceEntry.FormatDuration(replay.PositionMs) + " / " + TraceEntry.FormatDuration(replay.DurationMs) + (replay.SkippedRows == 0 ? "" : " · " + replay.SkippedRows + Formatter.Localize(" event(s) skipped", replay.SkippedRows == 1 ? " atlanıyor" : " atlanıyor"));
                 }
             }
             finally { _setting = false; }
@@ -114,7 +114,7 @@ namespace Dashboard
             state!.SetReplayPaused(true);
             Window dialog = new()
             {
-                Title = Formatter.A("Replay Timeline", "Replay Zaman Çizelgesi"),
+                Title = Formatter.Localize("Replay Timeline", "Replay Zaman Çizelgesi"),
                 Width = Math.Clamp(_owner.ClientSize.Width - 40, 350, 820), Height = Math.Clamp(_owner.ClientSize.Height - 40, 260, 560),
                 ShowInTaskbar = false, WindowStartupLocation = WindowStartupLocation.CenterOwner
             };
@@ -124,8 +124,8 @@ namespace Dashboard
                 ItemsSource = replay.Events, ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<TraceEntry>((item, _) => item == null ? null :
                     new TextBlock { Text = TraceEntry.FormatDuration(item.Milliseconds) + " · " + item.Title + (string.IsNullOrEmpty(item.Source) ? "" : " · " + item.Source) + (string.IsNullOrEmpty(item.Name) ? "" : " · " + item.Name) + (string.IsNullOrEmpty(item.DisplayDetail) ? "" : " · " + item.DisplayDetail), TextWrapping = TextWrapping.Wrap })
             };
-            Button go = CreateButton(Formatter.A("Go", "Git")); go.IsDefault = true;
-            Button cancel = CreateButton(Formatter.A("Cancel", "İptal")); cancel.IsCancel = true;
+            Button go = CreateButton(Formatter.Localize("Go", "Git")); go.IsDefault = true;
+            Button cancel = CreateButton(Formatter.Localize("Cancel", "İptal")); cancel.IsCancel = true;
             cancel.Click += (_, _) => dialog.Close();
             go.Click += (_, _) => { if (list.SelectedItem is TraceEntry item) dialog.Close(item); };
             list.SelectionChanged += (_, _) => go.IsEnabled = list.SelectedItem != null;

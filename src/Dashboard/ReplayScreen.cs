@@ -15,21 +15,21 @@ internal sealed class ReplayScreen : UserControl, IResultSink
     internal ReplayScreen(MainWindow w)
     {
         _w = w;
-        var choose = new Button { Content = Formatter.A("Chọn phiên…", "Choose a session…") };
+        var choose = new Button { Content = Formatter.Localize("Chọn phiên…", "Choose a session…") };
         choose.Click += async (_, _) =>
         {
             var chosen = await new SessionBrowserWindow(_w).ShowDialog<ReplayFolder?>(_w);
             if (chosen?.CanReplay == true) _w.OpenReplay(chosen.Folder, MainWindow.ReadNumericSetting());
         };
-        _exit = new Button { Content = Formatter.A("Thoát phát lại", "Exit the replay") };
+        _exit = new Button { Content = Formatter.Localize("Thoát phát lại", "Exit the replay") };
         _exit.Click += (_, _) => _w.ExitReplay();
-        var back = new Button { Content = Formatter.A("Quay lại", "Back") };
+        var back = new Button { Content = Formatter.Localize("Quay lại", "Back") };
         back.Click += (_, _) => _w.RestorePreviousScreen();
         var buttons = new WrapPanel { ItemSpacing = 8, LineSpacing = 8, Children = { choose, _exit, back } };
         Content = new StackPanel
         {
             Margin = new Thickness(20), Spacing = 12,
-            Children = { new TextBlock { Text = Formatter.A("Phát lại một phiên đã ghi", "Replay a recorded session"), FontSize = 18 }, buttons },
+            Children = { new TextBlock { Text = Formatter.Localize("Phát lại một phiên đã ghi", "Replay a recorded session"), FontSize = 18 }, buttons },
         };
         Handle(_w.Phien);
     }

@@ -31,15 +31,15 @@ internal sealed class ScatterChart : ChartBase
         // Reset the smallest-font tracker each pass; every FitFontSize call below can only lower
         // it, so after Render it holds the smallest size used in this draw.
         Ratio = double.MaxValue;
-        context.DrawRectangle(RenderHelpers.A(this, StringTable.aRl()), null, new Rect(0, 0, width, height));
+        context.DrawRectangle(RenderHelpers.FindBrush(this, StringTable.aRl()), null, new Rect(0, 0, width, height));
         // The background is painted first, so a control below 80x60 still shows a filled area,
         // just with no chart.
         if (width < 80 || height < 60) { return; }
 
         ChartData data = _bd;
 
-        IBrush textBrush = RenderHelpers.A(this, StringTable.aRP()), titleBrush = RenderHelpers.A(this, StringTable.aRo()),
-               kwBrush = RenderHelpers.A(this, StringTable.aRq()), nmBrush = RenderHelpers.A(this, StringTable.aRS());
+        IBrush textBrush = RenderHelpers.FindBrush(this, StringTable.aRP()), titleBrush = RenderHelpers.FindBrush(this, StringTable.aRo()),
+               kwBrush = RenderHelpers.FindBrush(this, StringTable.aRq()), nmBrush = RenderHelpers.FindBrush(this, StringTable.aRS());
         double bodySize = FitFontSize(14), smallSize = FitFontSize(12.7), titleSize = FitFontSize(18);
 
         // Không có dữ liệu — 1 ô chữ tối giản
@@ -47,7 +47,7 @@ internal sealed class ScatterChart : ChartBase
         {
             // When the empty-state text is set, it replaces the whole chart and nothing else is
             // drawn.
-            FormattedText emptyText = RenderHelpers.A(data.ChuTrong, bodySize, textBrush, FontWeight.Normal, null, FontStretch.Normal);
+            FormattedText emptyText = RenderHelpers.MakeText(data.ChuTrong, bodySize, textBrush, FontWeight.Normal, null, FontStretch.Normal);
             emptyText.MaxTextWidth = Math.Max(1, width - 20); emptyText.TextAlignment = TextAlignment.Center;
             context.DrawText(emptyText, new Point(10, (height - emptyText.Height) / 2));
             return;
@@ -61,7 +61,7 @@ internal sealed class ScatterChart : ChartBase
         if (vungW < 20 || vungH < 20) { return; }
 
         Func<double, double> mapX = MapX, mapY = MapY, mapSecondaryY = MapSecondaryY;
-        Pen pen = new Pen(RenderHelpers.A(this, StringTable.aRn()));
+        Pen pen = new Pen(RenderHelpers.FindBrush(this, StringTable.aRn()));
 
         // Lưới ngang (Công suất · Mô-men) + nhãn trục
         for (int k = 0; k <= 4; k++)
@@ -70,9 +70,9 @@ internal sealed class ScatterChart : ChartBase
             // The indices 0..4 expect NhanKw and NhanNm to hold at least five labels each.
             double y = Math.Round(plotTop + vungH * k / 4.0) + 0.5;
             context.DrawLine(pen, new Point(plotLeft, y), new Point(width - rightMargin, y));
-            FormattedText kwLabel = RenderHelpers.A(data.NhanKw[k], smallSize, kwBrush, FontWeight.Normal, null, FontStretch.Normal);
+            FormattedText kwLabel = RenderHelpers.MakeText(data.NhanKw[k], smallSize, kwBrush, FontWeight.Normal, null, FontStretch.Normal);
             context.DrawText(kwLabel, new Point(4, y - kwLabel.Height / 2.0));
-            FormattedText nmLabel = RenderHelpers.A(data.NhanNm[k], smallSize, nmBrush, FontWeight.Normal, null, FontStretch.Normal);
+            FormattedText nmLabel = RenderHelpers.MakeText(data.NhanNm[k], smallSize, nmBrush, FontWeight.Normal, null, FontStretch.Normal);
             context.DrawText(nmLabel, new Point(width - rightMargin + 6, y - nmLabel.Height / 2.0));
         }
         // Lưới dọc + nhãn trục Vòng tua
@@ -80,14 +80,14 @@ internal sealed class ScatterChart : ChartBase
         {
             double x = Math.Round(mapX(rpm)) + 0.5;
             context.DrawLine(pen, new Point(x, plotTop), new Point(x, plotTop + vungH));
-            FormattedText rpmLabel = RenderHelpers.A(rpm.ToString(), smallSize, textBrush, FontWeight.Normal, null, FontStretch.Normal);
+            FormattedText rpmLabel = RenderHelpers.MakeText(rpm.ToString(), smallSize, textBrush, FontWeight.Normal, null, FontStretch.Normal);
             context.DrawText(rpmLabel, new Point(x - rpmLabel.Width / 2.0, plotTop + vungH + 4));
         }
         context.DrawLine(new Pen(textBrush), new Point(plotLeft, plotTop + vungH), new Point(width - rightMargin, plotTop + vungH));
         // Tên 2 trục + nhãn Vòng tua
-        context.DrawText(RenderHelpers.A(StringTable.Gb(), smallSize, kwBrush, FontWeight.Normal, null, FontStretch.Normal), new Point(4, 6));
-        context.DrawText(RenderHelpers.A(StringTable.kM(), smallSize, nmBrush, FontWeight.Normal, null, FontStretch.Normal), new Point(width - rightMargin + 6, 6));
-        context.DrawText(RenderHelpers.A(data.NhanRpm, smallSize, textBrush, FontWeight.Normal, null, FontStretch.Normal), new Point(width - rightMargin + 6, plotTop + vungH + 4));
+        context.DrawText(RenderHelpers.MakeText(StringTable.Gb(), smallSize, kwBrush, FontWeight.Normal, null, FontStretch.Normal), new Point(4, 6));
+        context.DrawText(RenderHelpers.MakeText(StringTable.kM(), smallSize, nmBrush, FontWeight.Normal, null, FontStretch.Normal), new Point(width - rightMargin + 6, 6));
+        context.DrawText(RenderHelpers.MakeText(data.NhanRpm, smallSize, textBrush, FontWeight.Normal, null, FontStretch.Normal), new Point(width - rightMargin + 6, plotTop + vungH + 4));
 
         // Both series share the same points and X mapping. Only the Y mapping differs: power uses
         // the left axis and torque uses the right axis.
@@ -96,17 +96,17 @@ internal sealed class ScatterChart : ChartBase
 
         if (data.CoDinh)
         {
-            context.DrawText(RenderHelpers.A(data.ChuDinh, titleSize, titleBrush, width - plotLeft - 12, FontWeight.Bold, null), new Point(plotLeft + 6, 4));
+            context.DrawText(RenderHelpers.MakeText(data.ChuDinh, titleSize, titleBrush, width - plotLeft - 12, FontWeight.Bold, null), new Point(plotLeft + 6, 4));
             double peakX = mapX(data.RpmDinh);
             // The dashed vertical line marks the peak speed in the power colour.
             context.DrawLine(new Pen(kwBrush, 1, new DashStyle(new double[] { 4, 2 }, 0)), new Point(peakX, plotTop), new Point(peakX, plotTop + vungH));
         }
         else
         {
-            context.DrawText(RenderHelpers.A(data.ChuDinh, bodySize, textBrush, width - plotLeft - 12, FontWeight.Normal, null), new Point(plotLeft + 6, 6));
+            context.DrawText(RenderHelpers.MakeText(data.ChuDinh, bodySize, textBrush, width - plotLeft - 12, FontWeight.Normal, null), new Point(plotLeft + 6, 6));
         }
 
-        context.DrawText(RenderHelpers.A(data.ChuChan, smallSize, textBrush, width - plotLeft - 12, FontWeight.Normal, null), new Point(plotLeft + 6, height - 22));
+        context.DrawText(RenderHelpers.MakeText(data.ChuChan, smallSize, textBrush, width - plotLeft - 12, FontWeight.Normal, null), new Point(plotLeft + 6, height - 22));
 
         // These local functions capture the plot rectangle. data.A, data.a and data.B are expected
         // to return fractions of the axis span, so 0 maps to the bottom or left edge and 1 to the

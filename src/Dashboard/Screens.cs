@@ -12,7 +12,7 @@ internal sealed class UnknownScreen : UserControl
 {
     internal UnknownScreen(string tag)
     {
-        var back = new Button { Content = Formatter.A("Quay lại", "Back") };
+        var back = new Button { Content = Formatter.Localize("Quay lại", "Back") };
         back.Click += (_, _) => (TopLevel.GetTopLevel(this) as MainWindow)?.RestorePreviousScreen();
         Content = new StackPanel
         {

@@ -333,7 +333,7 @@ internal sealed class SignalDashboardView:UserControl,IResultSink
    var value=sample.ThoiDiemMs<=toMs?SamplePoint.FiniteValueOf(sample):null;var state=value.HasValue?sample.Classify(toMs,item.FreshMs):DataFreshness.HetHan;
    var stale=sample.ThoiDiemMs<=toMs?(sample.AgeMs(toMs)/1000.0).ToString(StringTable.GetString187())+StringTable.GetString5403():StringTable.GetString5402();
    _value.Text=(value.HasValue?FormatValue(value.Value,sample)+(unit==StringTable.GetString4562()?StringTable.GetString9():StringTable.GetString247()+unit):StringTable.GetString5404())+StringTable.GetString152()+(state==DataFreshness.Cu?StringTable.GetString5405():StringTable.GetString9())+stale;
-   _value.Foreground=RenderHelpers.ResolveBrush(this,state==DataFreshness.Cu?StringTable.GetString4508():StringTable.GetString4501());
+   _value.Foreground=RenderHelpers.FindBrush(this,state==DataFreshness.Cu?StringTable.GetString4508():StringTable.GetString4501());
    // When there is no min/max in the window, the window length in seconds is shown instead.
    _stats.Text=item.Min==null?StringTable.GetString5406()+((toMs-fromMs)/1000.0).ToString(StringTable.GetString269())+StringTable.GetString158():
     string.Concat(StringTable.GetString5407(),FormatValue(item.Min.Value,item.Seed),StringTable.GetString5408(),FormatValue(item.Max!.Value,item.Seed),unit==StringTable.GetString4562()?StringTable.GetString9():StringTable.GetString247()+unit,item.Partial?StringTable.GetString5409():StringTable.GetString9());

@@ -19,13 +19,13 @@ internal sealed class RefreshableScreen : UserControl
     internal RefreshableScreen(MainWindow w)
     {
         _w = w;
-        var live = new Button { Content = Formatter.A("Kết nối xe", "Connect to the vehicle") };
+        var live = new Button { Content = Formatter.Localize("Kết nối xe", "Connect to the vehicle") };
         live.Click += (_, _) => _w.Phien.Launch();
-        _sample = new Button { Content = Formatter.A("Chạy thử dữ liệu mẫu", "Trial run of the sample data") };
+        _sample = new Button { Content = Formatter.Localize("Chạy thử dữ liệu mẫu", "Trial run of the sample data") };
         _sample.Click += (_, _) => _w.StartSessionFromFolder(MainWindow.FindDataDirectory(), MainWindow.ReadNumericSetting());
-        var replay = new Button { Content = Formatter.A("Phát lại phiên", "Replay a session") };
+        var replay = new Button { Content = Formatter.Localize("Phát lại phiên", "Replay a session") };
         replay.Click += (_, _) => _w.NavigateTo(StringTable.TagReplayScreen());
-        var log = new Button { Content = Formatter.A("Nhật ký", "Log") };
+        var log = new Button { Content = Formatter.Localize("Nhật ký", "Log") };
         log.Click += (_, _) => _w.NavigateTo(StringTable.TagLogScreen());
         var buttons = new WrapPanel { ItemSpacing = 8, LineSpacing = 8 };
         foreach (var b in new[] { live, _sample, replay, log }) { b.Padding = new Thickness(14, 8); buttons.Children.Add(b); }

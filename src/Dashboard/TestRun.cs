@@ -59,7 +59,7 @@ internal sealed class TestRun
         Steps = steps;
         Rows = steps.Steps.Select((b, i) => new ProcedureStep
         {
-            Index = i, Ten = Formatter.A(b.Vi, b.En), GiuGiay = b.Seconds, TrangThai = Text(Alerts.TaskStatus.ChuaToi),
+            Index = i, Ten = Formatter.Localize(b.Vi, b.En), GiuGiay = b.Seconds, TrangThai = Text(Alerts.TaskStatus.ChuaToi),
             ChiTiet = b.Signal == null ? "" : b.Signal + " " + b.Min + "–" + b.Max + ", " + b.Seconds + " s",
         }).ToList();
     }
@@ -71,23 +71,23 @@ internal sealed class TestRun
 
     static string Text(Alerts.TaskStatus t) => t switch
     {
-        Alerts.TaskStatus.DangLam => Formatter.A("Đang làm", "In progress"),
-        Alerts.TaskStatus.Dat => Formatter.A("Đạt", "Passed"),
-        Alerts.TaskStatus.BoQua => Formatter.A("Bỏ qua", "Skipped"),
-        _ => Formatter.A("Chưa tới", "Pending"),
+        Alerts.TaskStatus.DangLam => Formatter.Localize("Đang làm", "In progress"),
+        Alerts.TaskStatus.Dat => Formatter.Localize("Đạt", "Passed"),
+        Alerts.TaskStatus.BoQua => Formatter.Localize("Bỏ qua", "Skipped"),
+        _ => Formatter.Localize("Chưa tới", "Pending"),
     };
 
     /// <summary>Starts a step; the message says what to do.</summary>
     public void Begin(int step)
     {
-        if (step >= Rows.Count) { Xong = true; ThongBao = Formatter.A("Hoàn tất bài thử", "Test complete"); return; }
+        if (step >= Rows.Count) { Xong = true; ThongBao = Formatter.Localize("Hoàn tất bài thử", "Test complete"); return; }
         ViTri = step;
         _tu = -1;
         var row = Rows[step];
         row.LaHienTai = true;
         row.Trang = Alerts.TaskStatus.DangLam;
         row.TrangThai = Text(row.Trang);
-        ThongBao = Formatter.A("Bước ", "Step ") + (step + 1) + ": " + row.Ten;
+        ThongBao = Formatter.Localize("Bước ", "Step ") + (step + 1) + ": " + row.Ten;
         if (Steps.Steps[step].ClearCodes) { _dangXoa = true; CanKhoiDongXoa = true; }
     }
 
@@ -133,9 +133,9 @@ internal static class ClearCodesFlow
     {
         view.HintEnabled = true;
         bool cleared = !session.ChayThu && session.XoaMa();
-        view.HintText = cleared ? Formatter.A("Đã gửi lệnh xoá mã lỗi", "Clear-codes request sent")
-            : session.ChayThu ? Formatter.A("Chạy thử: không xoá được mã lỗi", "Trial run: the codes can't be cleared")
-            : Formatter.A("Không gửi được lệnh xoá mã lỗi", "The clear-codes request could not be sent");
+        view.HintText = cleared ? Formatter.Localize("Đã gửi lệnh xoá mã lỗi", "Clear-codes request sent")
+            : session.ChayThu ? Formatter.Localize("Chạy thử: không xoá được mã lỗi", "Trial run: the codes can't be cleared")
+            : Formatter.Localize("Không gửi được lệnh xoá mã lỗi", "The clear-codes request could not be sent");
         view.SetCallback(() => run.EndClear(cleared));
     }
 }

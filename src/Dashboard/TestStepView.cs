@@ -15,7 +15,7 @@ internal sealed class TestStepView : UserControl, IResultSink
     readonly Grid _buoc = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto,Auto"), ColumnSpacing = 14, RowSpacing = 4 };
     readonly ToggleSwitch _cheDo = new ToggleSwitch
     {
-        IsChecked = DriveModeSettings.TestDuong, OnContent = Formatter.A("Thử đường", "Road test"), OffContent = Formatter.A("Thử tại chỗ", "Stationary test"),
+        IsChecked = DriveModeSettings.TestDuong, OnContent = Formatter.Localize("Thử đường", "Road test"), OffContent = Formatter.Localize("Thử tại chỗ", "Stationary test"),
     };
     readonly TextBlock _thongBao = new TextBlock { TextWrapping = TextWrapping.Wrap };
     readonly ScatterChart _chart = new ScatterChart { Height = 320 };
@@ -31,7 +31,7 @@ internal sealed class TestStepView : UserControl, IResultSink
             {
                 // Set back once this handler has returned, so the switch's template follows.
                 Avalonia.Threading.Dispatcher.UIThread.Post(() => _cheDo.IsChecked = DriveModeSettings.TestDuong);
-                _thongBao.Text = Formatter.A("Không đổi chế độ khi phiên đang chạy", "The mode can't change while a run is going");
+                _thongBao.Text = Formatter.Localize("Không đổi chế độ khi phiên đang chạy", "The mode can't change while a run is going");
             }
         };
         Content = new ScrollViewer

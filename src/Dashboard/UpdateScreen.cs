@@ -22,8 +22,8 @@ internal sealed class UpdateScreen : UserControl, IResultSink
     public void Handle(SessionController session)
     {
         var kq = session.Result;
-        _title.Text = kq == null ? Formatter.A("Chưa có kết quả", "No result yet") : Formatter.A("Kết quả phiên", "Session result");
+        _title.Text = kq == null ? Formatter.Localize("Chưa có kết quả", "No result yet") : Formatter.Localize("Kết quả phiên", "Session result");
         _text.Text = kq == null ? "" : string.Join(Environment.NewLine,
-            kq.GhiChuGui, Formatter.A("Biên bản: ", "Report: ") + kq.BienBan, Formatter.A("Thư mục: ", "Folder: ") + kq.ThuMuc);
+            kq.GhiChuGui, Formatter.Localize("Biên bản: ", "Report: ") + kq.BienBan, Formatter.Localize("Thư mục: ", "Folder: ") + kq.ThuMuc);
     }
 }

@@ -112,13 +112,13 @@ internal sealed class CaptureSession
 
     void RunTrial(string folder, double speed)
     {
-        string note = Formatter.A("hết bản ghi", "end of recording");
+        string note = Formatter.Localize("hết bản ghi", "end of recording");
         try
         {
             using var reader = File.OpenText(Path.Combine(folder, Resources.StringTable.GetString87()));
             var hub = new LogHub.FrameLogReader(reader.ReadLine());
-            if (!hub.HopLe) throw new InvalidDataException(Formatter.A("Tệp khung không đúng dạng", "The frame log has no valid header"));
-            Begin(Formatter.A("Đang chạy thử ", "Trial run of ") + Path.GetFileName(Path.TrimEndingDirectorySeparator(folder)));
+            if (!hub.HopLe) throw new InvalidDataException(Formatter.Localize("Tệp khung không đúng dạng", "The frame log has no valid header"));
+            Begin(Formatter.Localize("Đang chạy thử ", "Trial run of ") + Path.GetFileName(Path.TrimEndingDirectorySeparator(folder)));
             var clock = Stopwatch.StartNew();
             double? dau = null;
             string? line;
@@ -126,14 +126,14 @@ internal sealed class CaptureSession
             {
                 if (!hub.TryParseLine(line, out var f, out var d)) continue;
                 dau ??= f.ThoiDiemMs;
-                if (Limit(f.ThoiDiemMs - dau.Value)) { note = Formatter.A("đủ thời gian", "time limit reached"); break; }
+                if (Limit(f.ThoiDiemMs - dau.Value)) { note = Formatter.Localize("đủ thời gian", "time limit reached"); break; }
                 // Frames are paced by their own times, scaled by the speed.
                 while (!_dung && clock.Elapsed.TotalMilliseconds < (f.ThoiDiemMs - dau.Value) / speed)
                     Thread.Sleep((int)Math.Clamp((f.ThoiDiemMs - dau.Value) / speed - clock.Elapsed.TotalMilliseconds, 1, 50));
                 if (_dung) break;
                 Feed(f, d);
             }
-            if (_dung) note = Formatter.A("đã ngắt", "stopped");
+            if (_dung) note = Formatter.Localize("đã ngắt", "stopped");
             Finish(note);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException)
@@ -215,7 +215,7 @@ internal sealed class CaptureSession
             using (var reader = File.OpenText(Path.Combine(ThuMucPhien, Resources.StringTable.GetString87())))
             {
                 var hub = new LogHub.FrameLogReader(reader.ReadLine());
-                if (!hub.HopLe) throw new InvalidDataException(Formatter.A("Tệp khung không đúng dạng", "The frame log has no valid header"));
+                if (!hub.HopLe) throw new InvalidDataException(Formatter.Localize("Tệp khung không đúng dạng", "The frame log has no valid header"));
                 string? line;
                 while (!_dung && (line = reader.ReadLine()) != null)
                     if (hub.TryParseLine(line, out var f, out var d)) _frames.Add((f, d));
@@ -229,7 +229,7 @@ internal sealed class CaptureSession
                 replay.DurationMs = _frames.Count == 0 ? 0 : _frames[^1].F.ThoiDiemMs - _frames[0].F.ThoiDiemMs;
                 replay.Loading = false;
             }
-            KetNoiOk?.Invoke(Formatter.A("Đang phát lại ", "Replaying ") + Path.GetFileName(ThuMucPhien));
+            KetNoiOk?.Invoke(Formatter.Localize("Đang phát lại ", "Replaying ") + Path.GetFileName(ThuMucPhien));
             var clock = Stopwatch.StartNew();
             while (!_dung)
             {
@@ -329,7 +329,7 @@ internal sealed class CaptureSession
     void RunLive(Alerts.VendorRecord? vendor, int deviceId, string protocol)
     {
         Alerts.ApiClient api;
-        try { api = new Alerts.ApiClient(vendor ?? throw new DllNotFoundException(Formatter.A("Chưa cấu hình thư viện bộ giao tiếp", "No adapter library is configured"))); }
+        try { api = new Alerts.ApiClient(vendor ?? throw new DllNotFoundException(Formatter.Localize("Chưa cấu hình thư viện bộ giao tiếp", "No adapter library is configured"))); }
         catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException or BadImageFormatException or ArgumentException)
         {
             Fail(e.Message);
@@ -341,10 +341,10 @@ internal sealed class CaptureSession
             if (client < 0 || client > 127) { Fail(api.ErrorText(client)); return; }
             var dev = new DeviceInfo { Vendor = vendor!, Api = api, ClientId = client, DeviceName = vendor!.Name, DeviceId = deviceId, ProtocolUsed = protocol };
             VendorSong = dev;
-            string note = Formatter.A("đã ngắt", "stopped");
+            string note = Formatter.Localize("đã ngắt", "stopped");
             try
             {
-                Begin(Formatter.A("Đã kết nối ", "Connected to ") + dev.DeviceName);
+                Begin(Formatter.Localize("Đã kết nối ", "Connected to ") + dev.DeviceName);
                 var roll = new TimestampRollover();
                 var hoi = new PgnRequestScheduler();
                 var buf = new byte[1796];
@@ -366,10 +366,10 @@ internal sealed class CaptureSession
                     if (n == 0 || !Alerts.ApiClient.Parse(buf, n, dev.SoKenhJ1939, out uint ts, out var f, out var d)) { Thread.Sleep(5); continue; }
                     f.ThoiDiemMs = roll.ToElapsedSeconds(ts, 1) * 1000;
                     dau ??= f.ThoiDiemMs;
-                    if (Limit(f.ThoiDiemMs - dau.Value)) { note = Formatter.A("đủ thời gian", "time limit reached"); break; }
+                    if (Limit(f.ThoiDiemMs - dau.Value)) { note = Formatter.Localize("đủ thời gian", "time limit reached"); break; }
                     Feed(f, d);
                     hoi.Poll((f.ThoiDiemMs - dau.Value) / 1000, () => !DangXoaMa,
-                        (pgn, dich) => { if (!Request(pgn, dich)) throw new IOException(Formatter.A("Bộ giao tiếp không gửi được", "The adapter did not send")); }, LogHub.Log);
+                        (pgn, dich) => { if (!Request(pgn, dich)) throw new IOException(Formatter.Localize("Bộ giao tiếp không gửi được", "The adapter did not send")); }, LogHub.Log);
                 }
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)

@@ -5,10 +5,7 @@ internal static class Formatter
 {
     internal static bool En => Settings.SettingsStore.Get("lang", "vi") == "en";
 
-    internal static string A(string vi, string en) => En ? en : vi;
-    internal static string T(string vi, string en) => A(vi, en);
-    internal static string Localize(string vi, string en) => A(vi, en);
-    internal static string Pick(string vi, string en) => A(vi, en);
+    internal static string Localize(string vi, string en) => En ? en : vi;
 
     internal static string Join(string first, string second) => first + second;
 

@@ -61,7 +61,6 @@ internal static class LogHub
     }
 
     /// <summary>Upper-case hex of a byte slice, two digits a byte.</summary>
-    internal static string A(byte[] data, int offset, int length) => Convert.ToHexString(data, offset, length);
 
     /// <summary>Reads the lines of a frame log: <c>time_ms,channel,can_id,data</c>.</summary>
     internal sealed class FrameLogReader

@@ -24,10 +24,10 @@ internal static class PhienBanApp
 /// <summary>Texts of the stop button.</summary>
 internal static class UiResources
 {
-    internal static string NutNgat => Formatter.A("Ngắt", "Stop");
-    internal static string HoiNgat => Formatter.A("Ngắt phiên đang chạy?", "Stop the running session?");
-    internal static string DangNgat => Formatter.A("Đang ngắt…", "Stopping…");
-    internal static string DaNgat => Formatter.A("Đã ngắt phiên", "Session stopped");
+    internal static string NutNgat => Formatter.Localize("Ngắt", "Stop");
+    internal static string HoiNgat => Formatter.Localize("Ngắt phiên đang chạy?", "Stop the running session?");
+    internal static string DangNgat => Formatter.Localize("Đang ngắt…", "Stopping…");
+    internal static string DaNgat => Formatter.Localize("Đã ngắt phiên", "Session stopped");
 }
 
 /// <summary>Flags set by features outside this code (flashing, regeneration, held names).</summary>

@@ -9,14 +9,14 @@ namespace App.Caching;
 internal static class ConfirmDialog
 {
     internal static Task<bool> ShowAsync(Window? owner, string title, string text, string? id) =>
-        Show(owner, title, text + (string.IsNullOrEmpty(id) ? "" : Environment.NewLine + Environment.NewLine + Formatter.A("Mã báo cáo: ", "Report ID: ") + id), true);
+        Show(owner, title, text + (string.IsNullOrEmpty(id) ? "" : Environment.NewLine + Environment.NewLine + Formatter.Localize("Mã báo cáo: ", "Report ID: ") + id), true);
 
     internal static async Task<bool> Show(Window? owner, string title, string text, bool withCancel)
     {
         var dialog = new Window { Title = title, Width = 460, SizeToContent = SizeToContent.Height, MaxHeight = 600, CanResize = false,
             WindowStartupLocation = owner != null ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen };
-        var ok = new Button { Content = Formatter.A("Đồng ý", "OK"), IsDefault = true, MinWidth = 80 };
-        var cancel = new Button { Content = Formatter.A("Huỷ", "Cancel"), IsCancel = true, MinWidth = 80, IsVisible = withCancel };
+        var ok = new Button { Content = Formatter.Localize("Đồng ý", "OK"), IsDefault = true, MinWidth = 80 };
+        var cancel = new Button { Content = Formatter.Localize("Huỷ", "Cancel"), IsCancel = true, MinWidth = 80, IsVisible = withCancel };
         ok.Click += (_, _) => dialog.Close(true);
         cancel.Click += (_, _) => dialog.Close(false);
         dialog.Content = new StackPanel

@@ -48,7 +48,7 @@ internal static class EvidenceCapture
         public readonly string Ten = ten;
         public readonly string DonVi = donVi;
         public readonly int ToiDaMs = toiDaMs;
-        public string Nhan => UnitFormatter.Format(Ten);
+        public string Nhan => UnitFormatter.FormatSignal(Ten);
         /// <summary>
         /// A reading counts only if it comes from the same session, protocol, channel, address,
         /// J1939 name and CECU component as the chosen endpoint.

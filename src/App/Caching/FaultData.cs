@@ -59,9 +59,9 @@ internal static class FaultLookup
 
     /// <summary>The meaning of an FMI: 0–21 as defined, 22–30 reserved, 31 condition exists.</summary>
     internal static string FmiMeaning(int fmi) =>
-        fmi >= 0 && fmi < Fmi.Length ? Formatter.A(Fmi[fmi].Vi, Fmi[fmi].En)
-        : fmi == 31 ? Formatter.A("Tình trạng đang tồn tại", "Condition exists")
-        : Formatter.A("Dành riêng", "Reserved");
+        fmi >= 0 && fmi < Fmi.Length ? Formatter.Localize(Fmi[fmi].Vi, Fmi[fmi].En)
+        : fmi == 31 ? Formatter.Localize("Tình trạng đang tồn tại", "Condition exists")
+        : Formatter.Localize("Dành riêng", "Reserved");
 
     internal static string BrandCodePrefix(string hang) => "";
     internal static string LampText(string den) => den;
@@ -71,7 +71,7 @@ internal static class FaultLookup
 internal static class OemFaultStatus
 {
     internal static bool IsActive(int st) => st == 0;
-    internal static string StatusLabel(int st) => IsActive(st) ? Formatter.A("Đang có", "Active") : Formatter.A("Đã lưu", "Stored");
+    internal static string StatusLabel(int st) => IsActive(st) ? Formatter.Localize("Đang có", "Active") : Formatter.Localize("Đã lưu", "Stored");
 }
 
 /// <summary>Source addresses: the label with its number; no SID tables.</summary>

@@ -33,7 +33,7 @@ internal sealed class LogoIcon : Control
         for (int i = 0; i < 6; i++)
         {
             // The text must have at least six characters, or Substring throws.
-            letters[i] = new FormattedText(text.Substring(i, 1), CultureInfo.InvariantCulture, FlowDirection.LeftToRight, new Typeface(new FontFamily(fontName), FontStyle.Normal, FontWeight.Black, FontStretch.Normal), fontSize, RenderHelpers.A(this) ? RenderHelpers.A(this, StringTable.aRo()) : Brushes.White);
+            letters[i] = new FormattedText(text.Substring(i, 1), CultureInfo.InvariantCulture, FlowDirection.LeftToRight, new Typeface(new FontFamily(fontName), FontStyle.Normal, FontWeight.Black, FontStretch.Normal), fontSize, RenderHelpers.IsLightTheme(this) ? RenderHelpers.FindBrush(this, StringTable.aRo()) : Brushes.White);
             // The spacing of 0.16 x fontSize goes between letters only, not after the last one.
             total += letters[i].WidthIncludingTrailingWhitespace + ((i < 5) ? (fontSize * 0.16) : 0);
         }

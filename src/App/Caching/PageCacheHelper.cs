@@ -11,15 +11,15 @@ namespace App.Caching {
         /// <summary>
         /// Tiêu đề trang.
         /// </summary>
-        public static string TieuDeTrang { get { return Formatter.A(StringTable.aPA(), StringTable.aPa()); } }
+        public static string TieuDeTrang { get { return Formatter.Localize(StringTable.aPA(), StringTable.aPa()); } }
 
         public static string SessionStatusText(CaptureSession st, SessionResult hs) {
-            if (st == null) return Formatter.A(StringTable.aPB(), StringTable.aPb());
-            if (st.ChayThu) return hs != null ? Formatter.A(StringTable.aPE(), StringTable.aPe()) : (st.DangChay ? Formatter.A(StringTable.aPG(), StringTable.aPg()) : Formatter.A(StringTable.aPF(), StringTable.aPf()));
-            return st.DangChay ? Formatter.A(StringTable.aPD(), StringTable.aPd()) : Formatter.A(StringTable.aPC(), StringTable.aPc());
+            if (st == null) return Formatter.Localize(StringTable.aPB(), StringTable.aPb());
+            if (st.ChayThu) return hs != null ? Formatter.Localize(StringTable.aPE(), StringTable.aPe()) : (st.DangChay ? Formatter.Localize(StringTable.aPG(), StringTable.aPg()) : Formatter.Localize(StringTable.aPF(), StringTable.aPf()));
+            return st.DangChay ? Formatter.Localize(StringTable.aPD(), StringTable.aPd()) : Formatter.Localize(StringTable.aPC(), StringTable.aPc());
         }
 
-        public static string FilterNote { get { return Formatter.A(StringTable.aPH(), StringTable.aPh()); } }
+        public static string FilterNote { get { return Formatter.Localize(StringTable.aPH(), StringTable.aPh()); } }
 
         /// <summary>
         /// Dựng danh sách mã lỗi gộp theo mã phiên đang xem; tóm tắt cho vùng đầu trang.
@@ -60,7 +60,7 @@ namespace App.Caching {
                     // with the brackets trimmed as the role.
                     if (h.SourceAddress == diaChi) return (h.DisplayName ?? StringTable.GetString9()).StartsWith(StringTable.ED()) ? ModuleNames.ModelName(h).Trim('[', ']') : ModuleNames.RoleName(h);
                 }
-                return diaChi == 0 ? Formatter.A(StringTable.aFt(), StringTable.aFU()) : StringTable.GetString9();
+                return diaChi == 0 ? Formatter.Localize(StringTable.aFt(), StringTable.aFU()) : StringTable.GetString9();
             };
             Dictionary<string, ExtendedFault> ffTheoKhoa = new Dictionary<string, ExtendedFault>();
             HashSet<int> boxesWithFf = new HashSet<int>();
@@ -96,14 +96,14 @@ namespace App.Caching {
                     if (!hang.Contains(ten)) hang.Add(ten);
                 }
             }
-            string hangNhom = hang.Count > 0 ? Formatter.A(StringTable.aPK(), StringTable.aPk()) + string.Join(StringTable.GetString228(), hang.ToArray()) : (chuaBao ? Formatter.A(StringTable.aPJ(), StringTable.aPj()) : Formatter.A(StringTable.aPI(), StringTable.aPi()));
+            string hangNhom = hang.Count > 0 ? Formatter.Localize(StringTable.aPK(), StringTable.aPk()) + string.Join(StringTable.GetString228(), hang.ToArray()) : (chuaBao ? Formatter.Localize(StringTable.aPJ(), StringTable.aPj()) : Formatter.Localize(StringTable.aPI(), StringTable.aPi()));
             FaultTable ketQua = new FaultTable();
             // Any negative filter is normalised to -1, meaning all units.
             ketQua.LocSa = sa >= 0 ? sa : -1;
-            ketQua.Tom = (sa >= 0 ? Formatter.A(StringTable.aPL(), StringTable.aPl()) + sa.ToString(StringTable.GetString165()) + StringTable.GetString152() : StringTable.GetString9())
-                + (danh.Count == 0 ? Formatter.A(StringTable.aPm(), StringTable.aPN()) : danh.Count.ToString() + Formatter.A(StringTable.aPM(), StringTable.amZ()) + hangNhom)
-                + (cu.Count > 0 ? StringTable.akE() + cu.Count.ToString() + Formatter.A(StringTable.aPn(), StringTable.aKv()) : StringTable.GetString9())
-                + (voVong.Count > 0 ? StringTable.akE() + voVong.Count.ToString() + Formatter.A(StringTable.aPO(), StringTable.aPO()) : StringTable.GetString9())
+            ketQua.Tom = (sa >= 0 ? Formatter.Localize(StringTable.aPL(), StringTable.aPl()) + sa.ToString(StringTable.GetString165()) + StringTable.GetString152() : StringTable.GetString9())
+                + (danh.Count == 0 ? Formatter.Localize(StringTable.aPm(), StringTable.aPN()) : danh.Count.ToString() + Formatter.Localize(StringTable.aPM(), StringTable.amZ()) + hangNhom)
+                + (cu.Count > 0 ? StringTable.akE() + cu.Count.ToString() + Formatter.Localize(StringTable.aPn(), StringTable.aKv()) : StringTable.GetString9())
+                + (voVong.Count > 0 ? StringTable.akE() + voVong.Count.ToString() + Formatter.Localize(StringTable.aPO(), StringTable.aPO()) : StringTable.GetString9())
                 + (ffTheoKhoa.Count > 0 ? StringTable.akE() + ffTheoKhoa.Count.ToString() + StringTable.aPo() : StringTable.GetString9());
             List<FaultRow> dong = new List<FaultRow>();
             Action<List<FaultRecord>, int> them = (ngon, tt) => {
@@ -176,7 +176,7 @@ namespace App.Caching {
             // row or a non-empty read status, so a status message still shows even when no OEM
             // fault matched the filter.
             if (buocThu + canXep.Count > 0 || !string.IsNullOrEmpty(source.OemReadStatus)) {
-                ketQua.Tom = StringTable.aPP() + ketQua.Tom + StringTable.aPp() + buocThu.ToString() + Formatter.A(StringTable.aPQ(), StringTable.aPq()) + canXep.Count.ToString() + Formatter.A(StringTable.aPR(), StringTable.aPr());
+                ketQua.Tom = StringTable.aPP() + ketQua.Tom + StringTable.aPp() + buocThu.ToString() + Formatter.Localize(StringTable.aPQ(), StringTable.aPq()) + canXep.Count.ToString() + Formatter.Localize(StringTable.aPR(), StringTable.aPr());
                 if (!string.IsNullOrEmpty(source.OemReadStatus)) ketQua.Tom += StringTable.GetString152() + source.OemReadStatus;
             }
             ketQua.Dong = dong;
@@ -206,12 +206,12 @@ namespace App.Caching {
             }
             if (hangBan == StringTable.GetString283() && l.Sa == 0) return StringTable.aPS();
             string ten = FaultLookup.BrandName(hangBan);
-            return ten.Length > 0 ? ten : Formatter.A(StringTable.aPs(), StringTable.aPT());
+            return ten.Length > 0 ? ten : Formatter.Localize(StringTable.aPs(), StringTable.aPT());
         }
 
         private static string OemDescription(OemFault l) {
             if (!string.IsNullOrEmpty(l.MoTa)) return l.MoTa;
-            return Formatter.A(StringTable.aPt(), StringTable.aPU());
+            return Formatter.Localize(StringTable.aPt(), StringTable.aPU());
         }
 
         /// <summary>
@@ -234,7 +234,7 @@ namespace App.Caching {
                 string ngon = FaultLookup.BrandSpnName(ma, spn);
                 if (ngon.Length > 0) return ngon;
                 string vm = FaultLookup.BrandName(ma);
-                return vm.Length > 0 ? vm + Formatter.A(StringTable.wl(), StringTable.wM()) : StringTable.aDc();
+                return vm.Length > 0 ? vm + Formatter.Localize(StringTable.wl(), StringTable.wM()) : StringTable.aDc();
             }
             List<string> ma1 = new List<string>();
             foreach (FaultCodeEntry v in thienTruoc) {
@@ -290,18 +290,18 @@ namespace App.Caching {
         /// </summary>
         public static string StatusText(int ten) {
             switch (ten) {
-                case 0: return Formatter.A(StringTable.aPV(), StringTable.vt());
-                case 1: return Formatter.A(StringTable.aPv(), StringTable.aPW());
+                case 0: return Formatter.Localize(StringTable.aPV(), StringTable.vt());
+                case 1: return Formatter.Localize(StringTable.aPv(), StringTable.aPW());
                 default: return StringTable.aPw();
             }
         }
 
         public static string ExtendedStatusText(int ten) {
             switch (ten) {
-                case 0: return Formatter.A(StringTable.aPX(), StringTable.vt());
-                case 1: return Formatter.A(StringTable.aPx(), StringTable.aPW());
-                case 3: return Formatter.A(StringTable.aPY(), StringTable.aPy());
-                case 4: return Formatter.A(StringTable.aPZ(), StringTable.aPz());
+                case 0: return Formatter.Localize(StringTable.aPX(), StringTable.vt());
+                case 1: return Formatter.Localize(StringTable.aPx(), StringTable.aPW());
+                case 3: return Formatter.Localize(StringTable.aPY(), StringTable.aPy());
+                case 4: return Formatter.Localize(StringTable.aPZ(), StringTable.aPz());
                 default: return StringTable.apA();
             }
         }
@@ -366,22 +366,22 @@ namespace App.Caching {
         }
 
         public static string[] FaultTableHeaders() { return new[] {
-            Formatter.A(StringTable.apa(), StringTable.apB()), Formatter.A(StringTable.apb(), StringTable.apC()), Formatter.A(StringTable.apc(), StringTable.apD()), Formatter.A(StringTable.apd(), StringTable.apE()), StringTable.ne(), StringTable.nF(), Formatter.A(StringTable.ape(), StringTable.apF()), StringTable.apf(),
+            Formatter.Localize(StringTable.apa(), StringTable.apB()), Formatter.Localize(StringTable.apb(), StringTable.apC()), Formatter.Localize(StringTable.apc(), StringTable.apD()), Formatter.Localize(StringTable.apd(), StringTable.apE()), StringTable.ne(), StringTable.nF(), Formatter.Localize(StringTable.ape(), StringTable.apF()), StringTable.apf(),
         }; }
 
         public static string[] SourceFilterLabels() { return new[] {
-            Formatter.A(StringTable.apG(), StringTable.apg()), Formatter.A(StringTable.apH(), StringTable.aph()),
+            Formatter.Localize(StringTable.apG(), StringTable.apg()), Formatter.Localize(StringTable.apH(), StringTable.aph()),
         }; }
 
         /// <summary>
         /// Tiêu đề bảng Danh sách lỗi.
         /// </summary>
-        public static string ChuBangRong { get { return Formatter.A(StringTable.apI(), StringTable.api()); } }
+        public static string ChuBangRong { get { return Formatter.Localize(StringTable.apI(), StringTable.api()); } }
 
         public static string StatusText(FaultRow thong) {
             // OEM rows in the second group get their own status label instead of the stored-code
             // label.
-            if (thong.Oem != null && thong.Tt == 1) return Formatter.A(StringTable.apJ(), StringTable.apj());
+            if (thong.Oem != null && thong.Tt == 1) return Formatter.Localize(StringTable.apJ(), StringTable.apj());
             return StatusText(thong.Tt);
         }
 
@@ -391,7 +391,7 @@ namespace App.Caching {
         public static void RoleAndModule(FaultRow thong, out string phien, out string maSa) {
             bool laHop = (thong.TenHop ?? StringTable.GetString9()).StartsWith(StringTable.ED());
             phien = CapitalizeFirst(thong.VaiTro);
-            string tenHop = laHop ? Formatter.A(StringTable.aKS(), StringTable.aKs()) : (thong.TenHop ?? StringTable.GetString9());
+            string tenHop = laHop ? Formatter.Localize(StringTable.aKS(), StringTable.aKs()) : (thong.TenHop ?? StringTable.GetString9());
             string maSaChuoi = SourceAddresses.Label(thong.Loi.Sa);
             // With no role text the box name moves into the role slot and only the address is
             // shown after it.
@@ -407,7 +407,7 @@ namespace App.Caching {
         /// </summary>
         public static string DeviceCountText(int dem) {
             // Zero or one device returns GetString9, so a single device shows no count.
-            return dem <= 1 ? StringTable.GetString9() : dem.ToString() + Formatter.A(StringTable.apK(), StringTable.apk());
+            return dem <= 1 ? StringTable.GetString9() : dem.ToString() + Formatter.Localize(StringTable.apK(), StringTable.apk());
         }
 
         public static string[] NumberCells(FaultRow thong) {
@@ -481,7 +481,7 @@ namespace App.Caching {
             if (thienTruoc.Count == 0) {
                 if (l.LaSid) {
                     string iso = SourceAddresses.SidName(SourceAddresses.SystemOf(l.Sa), l.Spn);
-                    return iso == null ? Formatter.A(StringTable.apm(), StringTable.apN()) : iso + StringTable.apn();
+                    return iso == null ? Formatter.Localize(StringTable.apm(), StringTable.apN()) : iso + StringTable.apn();
                 }
                 return FaultLookup.SpnName(l.Spn, hangCua) ?? StringTable.GetString9();
             }
@@ -494,67 +494,67 @@ namespace App.Caching {
 
         public static string LampText(FaultRecord l, List<FaultCodeEntry> thienTruoc, string hangCua) {
             if (thienTruoc.Count > 0) {
-                return string.IsNullOrEmpty(thienTruoc[0].Den) ? FaultLookup.BrandName(thienTruoc[0].Hang) + Formatter.A(StringTable.apO(), StringTable.apo()) : FaultLookup.LampText(thienTruoc[0].Den);
+                return string.IsNullOrEmpty(thienTruoc[0].Den) ? FaultLookup.BrandName(thienTruoc[0].Hang) + Formatter.Localize(StringTable.apO(), StringTable.apo()) : FaultLookup.LampText(thienTruoc[0].Den);
             }
             // Lookups go from the brand's SPN text, to the brand name with a generic suffix, to a
             // fixed fallback.
             if (FaultLookup.BrandSpnName(hangCua, l.Spn).Length > 0) return FaultLookup.BrandSpnName(hangCua, l.Spn);
-            if (FaultLookup.BrandName(hangCua).Length > 0) return FaultLookup.BrandName(hangCua) + Formatter.A(StringTable.wl(), StringTable.apP());
-            return Formatter.A(StringTable.app(), StringTable.apQ());
+            if (FaultLookup.BrandName(hangCua).Length > 0) return FaultLookup.BrandName(hangCua) + Formatter.Localize(StringTable.wl(), StringTable.apP());
+            return Formatter.Localize(StringTable.app(), StringTable.apQ());
         }
 
         public static string ModuleLine(FaultRecord l) {
-            return Formatter.A(StringTable.apq(), StringTable.apR()) + SourceAddresses.Label(l.Sa) + Formatter.A(StringTable.apr(), StringTable.apS()) + l.NhanSoLan + Formatter.A(StringTable.aps(), StringTable.apT());
+            return Formatter.Localize(StringTable.apq(), StringTable.apR()) + SourceAddresses.Label(l.Sa) + Formatter.Localize(StringTable.apr(), StringTable.apS()) + l.NhanSoLan + Formatter.Localize(StringTable.aps(), StringTable.apT());
         }
 
         /// <summary>
         /// Tiêu đề hộp Chi tiết lỗi.
         /// </summary>
-        public static string TieuDeFreeze { get { return StringTable.apt() + Formatter.A(StringTable.apU(), StringTable.apu()); } }
+        public static string TieuDeFreeze { get { return StringTable.apt() + Formatter.Localize(StringTable.apU(), StringTable.apu()); } }
 
         /// <summary>
         /// Ghi chú về dữ liệu thu thập của một dòng lỗi.
         /// </summary>
         public static string FreezeFrameNote(FaultRow thong) {
-            if (thong == null) return Formatter.A(StringTable.apV(), StringTable.apv());
-            if (thong.Oem != null || thong.Loi.La1587) return Formatter.A(StringTable.apW(), StringTable.apw());
+            if (thong == null) return Formatter.Localize(StringTable.apV(), StringTable.apv());
+            if (thong.Oem != null || thong.Loi.La1587) return Formatter.Localize(StringTable.apW(), StringTable.apw());
             switch (thong.Dm4) {
-                case DataAvailability.KhongHoTro: return Formatter.A(StringTable.apX(), StringTable.apx());
-                case DataAvailability.TuChoi: return Formatter.A(StringTable.apY(), StringTable.apy());
-                case DataAvailability.Ban: return Formatter.A(StringTable.apZ(), StringTable.apz());
-                case DataAvailability.ChuaCoDuLieu: return Formatter.A(StringTable.aQA(), StringTable.aQa());
-                default: return Formatter.A(StringTable.aQB(), StringTable.aQb());
+                case DataAvailability.KhongHoTro: return Formatter.Localize(StringTable.apX(), StringTable.apx());
+                case DataAvailability.TuChoi: return Formatter.Localize(StringTable.apY(), StringTable.apy());
+                case DataAvailability.Ban: return Formatter.Localize(StringTable.apZ(), StringTable.apz());
+                case DataAvailability.ChuaCoDuLieu: return Formatter.Localize(StringTable.aQA(), StringTable.aQa());
+                default: return Formatter.Localize(StringTable.aQB(), StringTable.aQb());
             }
         }
 
         public static string TorqueModeText(int dem) {
             switch (dem) {
-                case 0: return Formatter.A(StringTable.aQC(), StringTable.aQc());
-                case 1: return Formatter.A(StringTable.aDv(), StringTable.ajF());
+                case 0: return Formatter.Localize(StringTable.aQC(), StringTable.aQc());
+                case 1: return Formatter.Localize(StringTable.aDv(), StringTable.ajF());
                 case 2: return StringTable.hM();
                 case 3: return StringTable.hm();
-                case 4: return Formatter.A(StringTable.ajg(), StringTable.ajH());
+                case 4: return Formatter.Localize(StringTable.ajg(), StringTable.ajH());
                 case 5: return StringTable.hn();
-                case 6: return Formatter.A(StringTable.aQD(), StringTable.ajI());
+                case 6: return Formatter.Localize(StringTable.aQD(), StringTable.ajI());
                 case 7: return StringTable.ho();
-                case 8: return Formatter.A(StringTable.ajJ(), StringTable.ajj());
-                case 9: return Formatter.A(StringTable.aQd(), StringTable.ajk());
-                case 10: return Formatter.A(StringTable.aQE(), StringTable.ajl());
-                case 11: return Formatter.A(StringTable.aQe(), StringTable.ajm());
-                case 12: return Formatter.A(StringTable.aQF(), StringTable.aDV());
-                case 14: return Formatter.A(StringTable.ajO(), StringTable.ajo());
-                case 15: return Formatter.A(StringTable.Ly(), StringTable.aQf());
+                case 8: return Formatter.Localize(StringTable.ajJ(), StringTable.ajj());
+                case 9: return Formatter.Localize(StringTable.aQd(), StringTable.ajk());
+                case 10: return Formatter.Localize(StringTable.aQE(), StringTable.ajl());
+                case 11: return Formatter.Localize(StringTable.aQe(), StringTable.ajm());
+                case 12: return Formatter.Localize(StringTable.aQF(), StringTable.aDV());
+                case 14: return Formatter.Localize(StringTable.ajO(), StringTable.ajo());
+                case 15: return Formatter.Localize(StringTable.Ly(), StringTable.aQf());
                 default: return dem.ToString();
             }
         }
 
         public static string[] FreezeFrameHeaders() { return new[] {
-            Formatter.A(StringTable.agd(), StringTable.agE()), Formatter.A(StringTable.aEb(), StringTable.YT()), Formatter.A(StringTable.aEo(), StringTable.Yq()), Formatter.A(StringTable.agf(), StringTable.aQG()), Formatter.A(StringTable.aEQ(), StringTable.Yl()), Formatter.A(StringTable.aQg(), StringTable.aQH()),
+            Formatter.Localize(StringTable.agd(), StringTable.agE()), Formatter.Localize(StringTable.aEb(), StringTable.YT()), Formatter.Localize(StringTable.aEo(), StringTable.Yq()), Formatter.Localize(StringTable.agf(), StringTable.aQG()), Formatter.Localize(StringTable.aEQ(), StringTable.Yl()), Formatter.Localize(StringTable.aQg(), StringTable.aQH()),
         }; }
 
         public static string[] FreezeFrameValues(ExtendedFault tap) {
             return new[] {
-                tap.CoVongQuay ? tap.VongQuay.ToString(StringTable.GetString182()) + StringTable.GetString247() + Formatter.A(StringTable.KX(), StringTable.Kx()) : StringTable.aDc(),
+                tap.CoVongQuay ? tap.VongQuay.ToString(StringTable.GetString182()) + StringTable.GetString247() + Formatter.Localize(StringTable.KX(), StringTable.Kx()) : StringTable.aDc(),
                 tap.CoTai ? tap.Tai.ToString(StringTable.GetString182()) + StringTable.Jh() : StringTable.aDc(),
                 tap.CoNhietNuoc ? FormatWithUnit(tap.NhietNuoc, StringTable.ki(), StringTable.GetString182()) : StringTable.aDc(),
                 tap.CoTocDo ? FormatWithUnit(tap.TocDo, StringTable.Fb(), StringTable.GetString182()) : StringTable.aDc(),
@@ -565,13 +565,13 @@ namespace App.Caching {
 
         public static string OccurrenceText(ExtendedFault tap) {
             // A count of 0x7F shows the Ir text instead of the number.
-            return Formatter.A(StringTable.aQh(), StringTable.aQI()) + (tap.SoLan == 0x7F ? StringTable.Ir() : tap.SoLan.ToString());
+            return Formatter.Localize(StringTable.aQh(), StringTable.aQI()) + (tap.SoLan == 0x7F ? StringTable.Ir() : tap.SoLan.ToString());
         }
 
         private static string FormatWithUnit(double v, string don, string o) {
             // The value is converted to the display unit and formatted with the invariant culture,
             // so the decimal mark does not follow the user's locale.
-            return UnitConverter.A(v, don).ToString(o, System.Globalization.CultureInfo.InvariantCulture) + StringTable.GetString247() + UnitConverter.A(don);
+            return UnitConverter.Convert(v, don).ToString(o, System.Globalization.CultureInfo.InvariantCulture) + StringTable.GetString247() + UnitConverter.UnitLabel(don);
         }
     }
 }

@@ -13,16 +13,12 @@ internal static class RenderHelpers
     internal static readonly FontFamily ChuSo = new FontFamily("DejaVu Sans Mono, Consolas, monospace");
 
     internal static bool IsLightTheme(Control c) => c.ActualThemeVariant != ThemeVariant.Dark;
-    internal static bool A(Control c) => IsLightTheme(c);
 
     /// <summary>The brush under a resource key for the control's theme; grey when there is none.</summary>
     internal static IBrush FindBrush(Control c, string key) =>
         c.TryFindResource(key, c.ActualThemeVariant, out var v) && v is IBrush b ? b : Brushes.Gray;
-    internal static IBrush A(Control c, string key) => FindBrush(c, key);
-    internal static IBrush ResolveBrush(Control c, string key) => FindBrush(c, key);
 
     internal static Color GetColor(Control c, string key) => FindBrush(c, key) is ISolidColorBrush s ? s.Color : Colors.Gray;
-    internal static Color a(Control c, string key) => GetColor(c, key);
 
     internal static IBrush Brush(Color color) => new SolidColorBrush(color);
 
@@ -59,12 +55,6 @@ internal static class RenderHelpers
     internal static FormattedText MakeText(string text, double size, IBrush brush, FontWeight weight, FontFamily? family, double maxWidth) =>
         MakeText(text, size, brush, maxWidth, weight, family);
     internal static FormattedText MakeText(string text, double size, IBrush brush, FontWeight weight, FontFamily? family, FontStretch stretch) =>
-        MakeText(text, size, brush, 0, weight, family);
-    internal static FormattedText A(string text, double size, IBrush brush, double maxWidth, FontWeight weight, FontFamily? family) =>
-        MakeText(text, size, brush, maxWidth, weight, family);
-    internal static FormattedText A(string text, double size, IBrush brush, FontWeight weight, FontFamily? family, double maxWidth) =>
-        MakeText(text, size, brush, maxWidth, weight, family);
-    internal static FormattedText A(string text, double size, IBrush brush, FontWeight weight, FontFamily? family, FontStretch stretch) =>
         MakeText(text, size, brush, 0, weight, family);
 
     internal static void DrawCentered(DrawingContext g, FormattedText text, Point center) =>

@@ -32,7 +32,7 @@ internal sealed class TimeBandChart : Control
     /// <summary>
     /// The index must be in the range 0..5. Larger values throw.
     /// </summary>
-    internal static IBrush GetColorBrush(Control control, int index) => RenderHelpers.A(control, ColorKeys[index])!;
+    internal static IBrush GetColorBrush(Control control, int index) => RenderHelpers.FindBrush(control, ColorKeys[index])!;
     /// <summary>
     /// A reading whose formatted unit is empty falls back to a default label.
     /// </summary>
@@ -42,7 +42,7 @@ internal sealed class TimeBandChart : Control
         double v = value;
         // One unit value is mapped to another unit before conversion, so it plots on a shared
         // scale.
-        return UnitConverter.A(v, reading.Unit == StringTable.Fz() ? StringTable.kM() : (reading.Unit ?? StringTable.GetString9()));
+        return UnitConverter.Convert(v, reading.Unit == StringTable.Fz() ? StringTable.kM() : (reading.Unit ?? StringTable.GetString9()));
     }
 
     internal void SetData(SeriesSnapshot[] snapshots, IReadOnlyDictionary<SignalReference, int> colors, Marker[] markers, double start, double end)
@@ -66,9 +66,9 @@ internal sealed class TimeBandChart : Control
         {
             return;
         }
-        var brush = RenderHelpers.A(this, StringTable.aRQ());
-        var gridPen = new Pen(RenderHelpers.A(this, StringTable.aRO()));
-        var markPen = new Pen(RenderHelpers.A(this, StringTable.aRQ()), 1, new DashStyle(new double[] { 2, 3 }, 0));
+        var brush = RenderHelpers.FindBrush(this, StringTable.aRQ());
+        var gridPen = new Pen(RenderHelpers.FindBrush(this, StringTable.aRO()));
+        var markPen = new Pen(RenderHelpers.FindBrush(this, StringTable.aRQ()), 1, new DashStyle(new double[] { 2, 3 }, 0));
         // The layout uses 78px for the labels on the left and 17px on the right.
         double xMin = 78, width = Bounds.Width - xMin - 17;
         int splits = width >= 470 ? 4 : 2;
@@ -87,13 +87,13 @@ internal sealed class TimeBandChart : Control
             foreach (var marker in _markers)
                 if (marker.time_ms >= _start && marker.time_ms <= _end)
                     context.DrawLine(markPen, new Point(X(marker.time_ms), yMin), new Point(X(marker.time_ms), yMax));
-            context.DrawText(RenderHelpers.A(GetUnitLabel(rows[0].Seed), 12, brush, 70, FontWeight.SemiBold, null), new Point(0, ySeed + 28));
+            context.DrawText(RenderHelpers.MakeText(GetUnitLabel(rows[0].Seed), 12, brush, 70, FontWeight.SemiBold, null), new Point(0, ySeed + 28));
             // The infinities stay inverted when no row has a range, so such a band gets only its
             // grid and name.
             if (!(vMin > vMax))
             {
-                context.DrawText(RenderHelpers.A(FormatValue(vMax), 12, brush, 70, FontWeight.Normal, null), new Point(0, yMin - 7));
-                if (vMax > vMin) context.DrawText(RenderHelpers.A(FormatValue(vMin), 12, brush, 70, FontWeight.Normal, null), new Point(0, yMax - 7));
+                context.DrawText(RenderHelpers.MakeText(FormatValue(vMax), 12, brush, 70, FontWeight.Normal, null), new Point(0, yMin - 7));
+                if (vMax > vMin) context.DrawText(RenderHelpers.MakeText(FormatValue(vMin), 12, brush, 70, FontWeight.Normal, null), new Point(0, yMax - 7));
                 foreach (var row in rows)
                 {
                     // Every row key must be present in the colour map, or the lookup throws.
@@ -117,7 +117,7 @@ internal sealed class TimeBandChart : Control
         }
         for (int i = 0; i <= splits; i++)
         {
-            var label = RenderHelpers.A(((_start + i * (_end - _start) / splits) / 1000.0).ToString(StringTable.GetString187(), CultureInfo.InvariantCulture) + StringTable.GetString158(), 12, brush, FontWeight.Normal, null, 0.0);
+            var label = RenderHelpers.MakeText(((_start + i * (_end - _start) / splits) / 1000.0).ToString(StringTable.GetString187(), CultureInfo.InvariantCulture) + StringTable.GetString158(), 12, brush, FontWeight.Normal, null, 0.0);
             // Clamping keeps the first and last time labels inside the control.
             double x = Math.Clamp(xMin + i * width / splits - label.Width / 2, 0, Math.Max(0, Bounds.Width - label.Width));
             context.DrawText(label, new Point(x, Height - 25));

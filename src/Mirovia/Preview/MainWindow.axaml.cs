@@ -244,7 +244,7 @@ public partial class MainWindow : Window
         try
         {
             bool dongY = await ConfirmDialog.ShowAsync(this, StringTable.ConfirmTitle(),
-                Formatter.Pick(StringTable.ForceExitText1(), StringTable.ForceExitText2()), null);
+                Formatter.Localize(StringTable.ForceExitText1(), StringTable.ForceExitText2()), null);
             var bom = Phien.ActiveSession;
             // The state is checked again after the dialog, because the session may have stopped or
             // a flash write may have started while the user was answering.
@@ -320,7 +320,7 @@ public partial class MainWindow : Window
     {
         if (!Phien.DangXemReplay) return;
         Phien.Close();
-        Phien.SetStatus(Formatter.Pick(StringTable.ReplayStoppedText1(), StringTable.ReplayStoppedText2()));
+        Phien.SetStatus(Formatter.Localize(StringTable.ReplayStoppedText1(), StringTable.ReplayStoppedText2()));
         SelectTab(StringTable.TagStartScreen());
     }
 
