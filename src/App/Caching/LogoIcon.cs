@@ -42,10 +42,9 @@ internal sealed class LogoIcon : Control
 
     protected override Size MeasureOverride(Size s)
     {
-        FormattedText[] array;
         // The width is the icon square (1.36 x IconSize, including the gap) plus the letters plus
         // 2px.
-        return new Size(IconSize * 1.36 + MeasureLetters(out array) + 2, IconSize);
+        return new Size(IconSize * 1.36 + MeasureLetters(out _) + 2, IconSize);
     }
 
     public override void Render(DrawingContext context)

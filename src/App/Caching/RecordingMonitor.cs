@@ -209,7 +209,7 @@ internal sealed class RecordingMonitor
         // Captured locally so that a later EndRun replacing _last does not change which run this
         // task saves.
         var capture = _last;
-        _save = Task.Run(() => { try { capture!.Save(); return (Exception?)null; } catch (Exception e) { return e; } });
+        _save = Task.Run(() => { try { capture!.Save(); return null; } catch (Exception e) { return e; } });
     }
 
     void UpdateSubscription() => Subscribe(_bom is not null && (_series.Count > 0 || _active is not null));

@@ -393,7 +393,7 @@ internal sealed class ReplayFolder {
                 _ = c._image.TryGetValue(k, out string w);
                 // Delta is B minus A (for example, "1.5" and "4" give 2.5). It is null when either
                 // value is missing or unparseable, or when the difference is not finite.
-                yield return (k.Item1, k.Item2, v, w, !double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out double t) || !double.TryParse(w, NumberStyles.Float, CultureInfo.InvariantCulture, out double u) || !double.IsFinite(u - t) ? (double?)null : u - t);
+                yield return (k.Item1, k.Item2, v, w, !double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out double t) || !double.TryParse(w, NumberStyles.Float, CultureInfo.InvariantCulture, out double u) || !double.IsFinite(u - t) ? null : u - t);
             }
         }
     }
