@@ -61,8 +61,7 @@ internal sealed record TraceEntry(
 
 internal static class TraceReader
 {
-    const string MonitorCsv =
-        "session_directory,capture_id,time_ms,protocol,channel,source_address,j1939_name,component_id,pgn,spn,pid,signal,value_si,unit_si,quality";
+    const string MonitorCsv = App.Caching.SessionRecorder.CsvHeader;
 
     internal static bool IsValidTime( double ms ) => double.IsFinite( ms ) && ms >= 0 && ms <= 1e12;
 

@@ -37,7 +37,7 @@ internal sealed class SignalDashboardView:UserControl,IResultSink
   _regenerationScope=CreateText(StringTable.GetString4551(),StringTable.GetString5210());
   _watch=new(){Spacing=5};_chart=new();
   _startStop=CreateButton(StringTable.GetString5211());_mark=CreateButton(StringTable.GetString5212());_export=CreateButton(StringTable.GetString5213());_retry=CreateButton(StringTable.GetString5214());
-  _label=new(){Watermark=StringTable.GetString5215(),MaxLength=80,Width=225};_markers=new(){PlaceholderText=StringTable.GetString5216(),MaxWidth=330,MinWidth=165};
+  _label=new(){Watermark=StringTable.GetString5215(),MaxLength=SessionRecorder.MarkerLength,Width=225};_markers=new(){PlaceholderText=StringTable.GetString5216(),MaxWidth=330,MinWidth=165};
   _before=CreateSecondsInput(5);_after=CreateSecondsInput(10);
   _recordStatus=CreateText(StringTable.GetString4528());_exportStatus=CreateText(StringTable.GetString4551());
   _startStop.Classes.Add(StringTable.GetString4556());_retry.IsVisible=false;
@@ -132,7 +132,7 @@ internal sealed class SignalDashboardView:UserControl,IResultSink
    var index=option.FindIndex(p=>p.Key==selected);_signals.SelectedIndex=index<0&&option.Count==1?0:index;
   }
   _browseStatus.Text=_available.Count==0?StringTable.GetString5236()
-   :$"{option.Count}{StringTable.GetString5234()}{pinned.Count}{StringTable.GetString868()}{6}{StringTable.GetString5235()}";
+   :$"{option.Count}{StringTable.GetString5234()}{pinned.Count}{StringTable.GetString868()}{RecordingMonitor.WatchLimit}{StringTable.GetString5235()}";
   UpdatePinButtons();
  }
  static bool MatchesSearch(SignalOption option,string[] terms)
@@ -169,10 +169,10 @@ internal sealed class SignalDashboardView:UserControl,IResultSink
   SensorStatus.KhacCauHinh=>StringTable.GetString5240(),SensorStatus.NhieuKenh=>StringTable.GetString5241(),SensorStatus.ChuaXacDinh=>StringTable.GetString5242(),
   _=>string.Join(StringTable.GetString152(),new[]{StringTable.GetString5243(),StringTable.GetString4696()+cabin.Nguon.Kenh.ToString(),StringTable.GetString5244()}.Concat(cabin.Dong.Where(p=>p.TrangThai!=ReadingValidity.CoMau).Select(p=>p.Tin.Nhan+(p.TrangThai==ReadingValidity.Cu?StringTable.GetString5410():p.TrangThai==ReadingValidity.KhongHopLe?StringTable.GetString5411():StringTable.GetString5412()))))};
  /// <summary>
- /// The watch list holds at most 6 pinned series. The value 6 here has to stay in step with the six
- /// colour slots and the "of 6" count in the browse status.
+ /// The watch list holds at most <see cref="RecordingMonitor.WatchLimit"/> (6) pinned series, which has to
+ /// stay in step with the six colour slots.
  /// </summary>
- void UpdatePinButtons(){bool preset=_preset.SelectedIndex>0;int available=6-(_session?.Monitor.GetSeriesKeys().Length??0);int candidates=_signals.Items.Count;
+ void UpdatePinButtons(){bool preset=_preset.SelectedIndex>0;int available=RecordingMonitor.WatchLimit-(_session?.Monitor.GetSeriesKeys().Length??0);int candidates=_signals.Items.Count;
   _signals.IsEnabled=candidates>0;_pin.IsEnabled=available>0&&_signals.SelectedItem!=null;
   // "Pin all" is offered only when a preset is chosen, and it is enabled only when every listed
   // candidate fits in the free slots. No partial pin is attempted.
@@ -236,8 +236,8 @@ internal sealed class SignalDashboardView:UserControl,IResultSink
   var monitor=_session?.Monitor;var status=monitor?.GetRunState();bool on=status?.Item1==true;bool saving=monitor?.Saving==true;var error=monitor?.SaveError;
   var blocked=RecordingMonitor.CheckReadiness(_session?.CurrentSample,_session?.MonitorLive==true);
   // Stop is always allowed during a run. Start is blocked while saving, after a save error, or
-  // when readiness reports a reason. Markers are capped below 32 per run.
-  _startStop.Content=on?StringTable.GetString5251():StringTable.GetString5211();_startStop.IsEnabled=on||(!saving&&error==null&&blocked==null);_mark.IsEnabled=on&&status!.Value.Item4.Length<32;
+  // when readiness reports a reason. Markers are capped below MarkerLimit per run.
+  _startStop.Content=on?StringTable.GetString5251():StringTable.GetString5211();_startStop.IsEnabled=on||(!saving&&error==null&&blocked==null);_mark.IsEnabled=on&&status!.Value.Item4.Length<SessionRecorder.MarkerLimit;
   _label.IsEnabled=_mark.IsEnabled;_retry.IsVisible=error!=null;_retry.IsEnabled=error!=null&&!saving;
   _recordStatus.Text=on?string.Concat(StringTable.GetString91(),(Math.Max(0,monitor!.ResolvePlaybackMs(_session!.CurrentSample)-status!.Value.Item3)/1000.0).ToString(StringTable.GetString182()),StringTable.GetString3874(),status.Value.Item2.ToString(StringTable.GetString1620()),StringTable.GetString5257())
    :!saving?error==null?monitor?.Last is not{} last?blocked??StringTable.GetString5252()

@@ -129,9 +129,9 @@ internal sealed class RecordingMonitor
         // Only live sessions (ChayThu false) with a session folder, no save in progress and no
         // unresolved save error can start a run.
         if (CheckReadiness(c, dangChay) is not null || _bom?.ChayThu != false || Saving || SaveError is not null || string.IsNullOrEmpty(_bom.ThuMucPhien)) return false;
-        // Run limits are passed as 120000 ms and 300, and the start time comes from the resolved
+        // Run limits are the recorder's sample limit and duration, and the start time comes from the resolved
         // playback time.
-        return TryActivate(new SessionRecorder(_bom.ThuMucPhien, ResolvePlaybackMs(c), c!.VongQuay.TrangThai == PowerState.DaTat ? T.EngineOffLabel() : T.EngineRunningLabel(), 120000, 300));
+        return TryActivate(new SessionRecorder(_bom.ThuMucPhien, ResolvePlaybackMs(c), c!.VongQuay.TrangThai == PowerState.DaTat ? T.EngineOffLabel() : T.EngineRunningLabel(), SessionRecorder.SampleLimit, SessionRecorder.DurationSeconds));
     }
 
     bool TryActivate(SessionRecorder c)
