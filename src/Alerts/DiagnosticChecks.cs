@@ -643,7 +643,7 @@ namespace Alerts
 
         public static FaultInfo[] BuildInfoRows(Measurement m, bool passive)
         {
-            string l1 = null;
+            string vehicleText = null;
             bool replay = m.MocPhatLaiMs.HasValue;
             string model = VehicleModel(m.Vin, replay);
             if (model != null)
@@ -652,11 +652,11 @@ namespace Alerts
                 VehicleCatalogEntry entry = VehicleCatalog.Find(m.Vin, replay);
                 string series = entry != null && entry.Series != null && entry.Model != null
                     ? StringTable.GetString251() + entry.Series + StringTable.GetString8() : StringTable.GetString9();
-                l1 = model + series + (year > 0
+                vehicleText = model + series + (year > 0
                     ? Formatter.Localize(StringTable.GetString3229(), StringTable.GetString3230()) + year.ToString()
                     : StringTable.GetString9());
             }
-            string l2 = CalibrationDisplay(m), l3 = null, l7 = null;
+            string calibrationText = CalibrationDisplay(m), throttleText = null, loadText = null;
             if (m.Gt.TryGetValue(StringTable.GetString97(), out double throttle))
             {
                 Dictionary<string, double> page;
@@ -664,19 +664,19 @@ namespace Alerts
                 // 49, so the row is tagged as coming from the fallback page.
                 bool fromPage49 = (!m.GtHop.TryGetValue(23, out page) || !page.ContainsKey(StringTable.GetString97()))
                     && m.GtHop.TryGetValue(49, out page) && page.ContainsKey(StringTable.GetString97());
-                l3 = UnitConverter.Convert(throttle, StringTable.GetString549()).ToString(StringTable.GetString3231(), CultureInfo.InvariantCulture)
+                throttleText = UnitConverter.Convert(throttle, StringTable.GetString549()).ToString(StringTable.GetString3231(), CultureInfo.InvariantCulture)
                     + StringTable.GetString247() + UnitConverter.UnitLabel(StringTable.GetString549())
                     + (fromPage49 ? Formatter.Localize(StringTable.GetString3232(), StringTable.GetString3233()) : StringTable.GetString9());
             }
             else if (m.Gt.TryGetValue(StringTable.GetString96(), out throttle))
             {
-                l3 = UnitConverter.Convert(throttle, StringTable.GetString549()).ToString(StringTable.GetString3231(), CultureInfo.InvariantCulture)
+                throttleText = UnitConverter.Convert(throttle, StringTable.GetString549()).ToString(StringTable.GetString3231(), CultureInfo.InvariantCulture)
                     + StringTable.GetString247() + UnitConverter.UnitLabel(StringTable.GetString549())
                     + Formatter.Localize(StringTable.GetString3234(), StringTable.GetString3235());
             }
 
             if (m.Gt.TryGetValue(StringTable.GetString95(), out double load))
-                l7 = load.ToString(StringTable.GetString3231(), CultureInfo.InvariantCulture) + StringTable.GetString3036();
+                loadText = load.ToString(StringTable.GetString3231(), CultureInfo.InvariantCulture) + StringTable.GetString3036();
 
             var rows = new[] {
                 Formatter.Localize(StringTable.GetString3236(), StringTable.GetString3184()),
@@ -692,29 +692,29 @@ namespace Alerts
             };
             // The family from the code takes precedence; the catalogue engine spec is used only
             // when the family is null.
-            var vals = new[] { l1, m.Vin, GetVehicleFamily(m.DauXuong) ?? EngineSpec(m.Vin, replay), m.SoMay, m.MaEcm,
-                               SoftwareVersionText(m), l2, m.HopSo, l3, l7 };
+            var vals = new[] { vehicleText, m.Vin, GetVehicleFamily(m.DauXuong) ?? EngineSpec(m.Vin, replay), m.SoMay, m.MaEcm,
+                               SoftwareVersionText(m), calibrationText, m.HopSo, throttleText, loadText };
             string okt = StringTable.GetString2960();
             string tcmLabel = Formatter.Localize(StringTable.GetString3246(), StringTable.GetString3247());
             // One status for the module at address 0 and PGN 65259 is computed once and reused for
             // several rows.
-            string am1 = ModuleStatus(m, 0, 65259, okt, passive);
+            string engineStatus = ModuleStatus(m, 0, 65259, okt, passive);
             string twin = passive ? Formatter.Localize(StringTable.GetString3250(), StringTable.GetString3251())
                                   : Formatter.Localize(StringTable.GetString3248(), StringTable.GetString3249());
             // One status per row, in the same order as rows and vals.
-            var st0 = new[] {
+            var statuses = new[] {
                 twin, twin,
-                am1, am1,
-                am1, ModuleStatus(m, 0, 65242, okt, passive),
-                am1,
+                engineStatus, engineStatus,
+                engineStatus, ModuleStatus(m, 0, 65242, okt, passive),
+                engineStatus,
                 ModuleStatus(m, 3, 65259, tcmLabel, passive),
                 passive ? Formatter.Localize(StringTable.GetString3254(), StringTable.GetString3255()) : Formatter.Localize(StringTable.GetString3252(), StringTable.GetString3253()),
                 ModuleStatus(m, 0, 65253, okt, passive)
             };
             var arr = new FaultInfo[SO_DONG];
-            for (int k2 = 0; k2 < SO_DONG; k2++)
-                arr[k2] = new FaultInfo { Nhan = rows[k2], Value = vals[k2], Reason = st0[k2],
-                                          LaVietDiesel = k2 == 6 && CalibrationParser.IsVietDiesel(m.CalibrationDescription) };
+            for (int k = 0; k < SO_DONG; k++)
+                arr[k] = new FaultInfo { Nhan = rows[k], Value = vals[k], Reason = statuses[k],
+                                          LaVietDiesel = k == 6 && CalibrationParser.IsVietDiesel(m.CalibrationDescription) };
             return arr;
         }
     }

@@ -166,13 +166,13 @@ internal static class TraceReader
                     if( jsonStream.Length > 65536 )
                         continue;
                     using var doc = JsonDocument.Parse( jsonStream );
-                    var root2 = doc.RootElement;
-                    if( !PropertyIs( root2, "formatVersion", JsonValueKind.Number, out var version ) || !version.TryGetInt32( out var v ) || v != 1 )
+                    var manifestRoot = doc.RootElement;
+                    if( !PropertyIs( manifestRoot, "formatVersion", JsonValueKind.Number, out var version ) || !version.TryGetInt32( out var v ) || v != 1 )
                         continue;
-                    if( !PropertyIs( root2, "captureId", JsonValueKind.String, out var cid ) || cid.GetString() != id ||
-                        !PropertyIs( root2, "sessionDirectory", JsonValueKind.String, out var session ) || !string.Equals( session.GetString(), Path.GetFileName( dir ), StringComparison.OrdinalIgnoreCase ) ||
-                        !TimeRange( root2, out var min, out var max ) ||
-                        !PropertyIs( root2, "entityCounts", JsonValueKind.Array, out var counts ) || counts.GetArrayLength() > 32 )
+                    if( !PropertyIs( manifestRoot, "captureId", JsonValueKind.String, out var cid ) || cid.GetString() != id ||
+                        !PropertyIs( manifestRoot, "sessionDirectory", JsonValueKind.String, out var session ) || !string.Equals( session.GetString(), Path.GetFileName( dir ), StringComparison.OrdinalIgnoreCase ) ||
+                        !TimeRange( manifestRoot, out var min, out var max ) ||
+                        !PropertyIs( manifestRoot, "entityCounts", JsonValueKind.Array, out var counts ) || counts.GetArrayLength() > 32 )
                         continue;
                     using var reader = File.OpenText( csv );
                     if( reader.ReadLine() != MonitorCsv )

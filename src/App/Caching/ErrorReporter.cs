@@ -33,7 +33,7 @@ namespace App.Caching {
         [System.Runtime.InteropServices.DllImport(
             "user32.dll", EntryPoint = "MessageBoxW", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
         private static extern int DaBaoLoi(
-            nint p0, string p1, string p2, uint p3);
+            nint hWnd, string text, string caption, uint type);
 
         public static void HookUnhandledExceptions() {
             ReportWriter.SetDialogHandler((site, detail, writing, regen, id) =>

@@ -210,7 +210,7 @@ public partial class MainWindow : Window
         // without the closing suffix.
         _titleBeforeSessionClose = Title;
         Title += StringTable.ClosingTitleSuffix();
-        var t0 = DateTime.UtcNow;
+        var closingSince = DateTime.UtcNow;
         // Polls every 200 ms; each tick re-sends Stop until the session reports it is no longer
         // running.
         _choDong = new Avalonia.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(200) };
@@ -223,9 +223,9 @@ public partial class MainWindow : Window
                 // After 25 seconds of waiting the user may force an exit, but never while a flash
                 // write or a critical regeneration is in progress; _dangHoiTreo keeps a second
                 // dialog from opening while one is shown.
-                if (!_dangHoiTreo && (DateTime.UtcNow - t0).TotalSeconds >= 25
+                if (!_dangHoiTreo && (DateTime.UtcNow - closingSince).TotalSeconds >= 25
                     && !RuntimeFlags.FlashDangGhi && !RuntimeFlags.RegenerationCritical)
-                    AskForceExit(() => t0 = DateTime.UtcNow);
+                    AskForceExit(() => closingSince = DateTime.UtcNow);
                 return;
             }
             _choDong!.Stop();
