@@ -19,17 +19,14 @@ internal static class UnitConverter
     internal static double Convert(double value, string unit) =>
         UseImperial && unit != null && Imperial.TryGetValue(unit, out var c) ? value * c.Factor + c.Offset : value;
 
-
     internal static string UnitLabel(string unit) =>
         UseImperial && unit != null && Imperial.TryGetValue(unit, out var c) ? c.Label : unit ?? "";
-
 }
 
 /// <summary>Signal names and values with their display units.</summary>
 internal static class UnitFormatter
 {
     internal static string FormatSignal(string signal) => signal ?? "";
-
 
     internal static void FormatValue(string signal, double value, string unit, out string valueText, out string unitText)
     {

@@ -227,10 +227,10 @@ internal sealed class SignalDashboardView:UserControl,IResultSink
  }
  void ToggleRecording()
  {
-  if(_session==null)return;var monitor=_session.Monitor;if(monitor.GetRunState().Item1)monitor.EndRun(StringTable.GetString5249(),null);else monitor.TryBeginRun(_session.ActiveSession?.CurrentMeasurement(),_session.MonitorLive);
+  if(_session==null)return;var monitor=_session.Monitor;if(monitor.GetRunState().Item1)monitor.EndRun(StringTable.GetString5249(),null);else monitor.TryBeginRun(_session.ActiveSession?.Snapshot(),_session.MonitorLive);
   _exportStatus.Text=StringTable.GetString9();UpdateRecordingState();
  }
- void AddMarker(){if(_session==null)return;if(_session.Monitor.TryAddMarker(string.IsNullOrWhiteSpace(_label.Text)?StringTable.GetString5250():_label.Text,_session.ActiveSession?.CurrentMeasurement()))_label.Text=StringTable.GetString9();UpdateRecordingState();RefreshWatch();}
+ void AddMarker(){if(_session==null)return;if(_session.Monitor.TryAddMarker(string.IsNullOrWhiteSpace(_label.Text)?StringTable.GetString5250():_label.Text,_session.ActiveSession?.Snapshot()))_label.Text=StringTable.GetString9();UpdateRecordingState();RefreshWatch();}
  void UpdateRecordingState()
  {
   var monitor=_session?.Monitor;var status=monitor?.GetRunState();bool on=status?.Item1==true;bool saving=monitor?.Saving==true;var error=monitor?.SaveError;

@@ -88,8 +88,6 @@ internal sealed class CaptureSession
         }
     }
 
-    public Measurement CurrentMeasurement() => Snapshot();
-
     public Measurement SnapshotWithReplay(out ReplayState? replay)
     {
         replay = Replay;
@@ -409,8 +407,6 @@ internal sealed class CaptureSession
         try { return Request(65235, 255); }
         finally { DangXoaMa = false; }
     }
-
-    public void Stop() => Ngat();
 
     /// <summary>Asks the run to end; a trial or live run still writes its folder.</summary>
     public void Ngat() => _dung = true;

@@ -60,8 +60,6 @@ internal static class LogHub
         return fields.ToArray();
     }
 
-    /// <summary>Upper-case hex of a byte slice, two digits a byte.</summary>
-
     /// <summary>Reads the lines of a frame log: <c>time_ms,channel,can_id,data</c>.</summary>
     internal sealed class FrameLogReader
     {

@@ -183,7 +183,7 @@ internal sealed class RecordingMonitor
     public void EndRun(string c, double? d = null)
     {
         if (_active is null) return;
-        var at = d ?? ResolvePlaybackMs(_bom?.CurrentMeasurement());
+        var at = d ?? ResolvePlaybackMs(_bom?.Snapshot());
         lock (_gate)
         {
             // Double-checked: another thread may have ended the run between the first check and

@@ -219,7 +219,7 @@ public partial class MainWindow : Window
             var dangChay = Phien.ActiveSession;
             if (dangChay != null && dangChay.DangChay)
             {
-                dangChay.Stop();
+                dangChay.Ngat();
                 // After 25 seconds of waiting the user may force an exit, but never while a flash
                 // write or a critical regeneration is in progress; _dangHoiTreo keeps a second
                 // dialog from opening while one is shown.
