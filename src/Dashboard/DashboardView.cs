@@ -30,7 +30,7 @@ internal sealed class DashboardView : UserControl, IResultSink
     private readonly List<CardView> _the = new();
     private SignalDashboardView? _monitor;
     private bool _monitorVisible;
-    private SessionController? _p;
+    private SessionController? _phien;
 
     internal DashboardView(Mirovia.Preview.MainWindow mainWindow)
     {
@@ -86,9 +86,9 @@ internal sealed class DashboardView : UserControl, IResultSink
         _monitorButton.Content = (visible ? StringTable.aZE() : StringTable.aZD());
         // Re-rendering the last session fills the newly shown page straight away instead of
         // waiting for the next result.
-        if (_p != null)
+        if (_phien != null)
         {
-            Handle(_p);
+            Handle(_phien);
         }
     }
 
@@ -98,7 +98,7 @@ internal sealed class DashboardView : UserControl, IResultSink
 
     public void Handle(SessionController session)
     {
-        _p = session;
+        _phien = session;
         // While the monitor is showing, the session goes only to the monitor and the cards are
         // left as they were.
         if (_monitorVisible)
@@ -154,9 +154,9 @@ internal sealed class DashboardView : UserControl, IResultSink
 
     private void Refresh()
     {
-        if (_p != null)
+        if (_phien != null)
         {
-            Handle(_p);
+            Handle(_phien);
         }
     }
 

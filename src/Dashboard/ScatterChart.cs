@@ -16,14 +16,14 @@ internal sealed class ScatterChart : ChartBase
     /// <summary>
     /// Starts from the no-source chart data, so Render never sees a null chart.
     /// </summary>
-    private ChartData _bd = ChartData.FromSource(null);
-    internal ChartData Data => _bd;
+    private ChartData _data = ChartData.FromSource(null);
+    internal ChartData Data => _data;
 
-    public void LoadSource(ChartSource c) { _bd = ChartData.FromSource(c); InvalidateVisual(); }
+    public void LoadSource(ChartSource c) { _data = ChartData.FromSource(c); InvalidateVisual(); }
     /// <summary>
     /// A null argument falls back to the same no-source chart data as the initial state.
     /// </summary>
-    internal void SetData(ChartData c) { _bd = c ?? ChartData.FromSource(null); InvalidateVisual(); }
+    internal void SetData(ChartData c) { _data = c ?? ChartData.FromSource(null); InvalidateVisual(); }
 
     public override void Render(DrawingContext context)
     {
@@ -36,7 +36,7 @@ internal sealed class ScatterChart : ChartBase
         // just with no chart.
         if (width < 80 || height < 60) { return; }
 
-        ChartData data = _bd;
+        ChartData data = _data;
 
         IBrush textBrush = RenderHelpers.FindBrush(this, StringTable.aRP()), titleBrush = RenderHelpers.FindBrush(this, StringTable.aRo()),
                kwBrush = RenderHelpers.FindBrush(this, StringTable.aRq()), nmBrush = RenderHelpers.FindBrush(this, StringTable.aRS());

@@ -11,7 +11,7 @@ namespace Dashboard;
 sealed class SessionController
 {
     public event System.Action Nhip = () => { }, DoiTrangThai = () => { };
-    readonly DispatcherTimer _t =
+    readonly DispatcherTimer _timer =
         new() { Interval = TimeSpan.FromMilliseconds(100) };
 
     bool _xongTest;
@@ -21,7 +21,7 @@ sealed class SessionController
 
     public SessionController()
     {
-        _t.Tick += OnTimerTick;
+        _timer.Tick += OnTimerTick;
     }
 
     public CaptureSession ActiveSession { get; private set; }
@@ -86,7 +86,7 @@ sealed class SessionController
         if (!CanStart()) return;
         PrepareSession(source, speed, false);
         ActiveSession.StartFolderReplay(source, speed);
-        _t.Start();
+        _timer.Start();
     }
 
     public bool TryStartReplay(string source, double speed)
@@ -103,7 +103,7 @@ sealed class SessionController
         }
         PrepareSession(source, speed, true);
         ActiveSession.StartReplay(source, speed);
-        _t.Start();
+        _timer.Start();
         return true;
     }
 
@@ -129,7 +129,7 @@ sealed class SessionController
         }
         PrepareSession(StringTable.LiveSourceName(), 1.0);
         ActiveSession.ConnectLive(null, -1, null);
-        _t.Start();
+        _timer.Start();
     }
 
     public bool DangSong => ActiveSession is { ChayThu: false, DangChay: true };
@@ -305,7 +305,7 @@ sealed class SessionController
                 Speed = frameOut.Speed;
             if (!ActiveSession.DangChay)
             {
-                _t.Stop();
+                _timer.Stop();
                 IsConnected = false;
                 DoiTrangThai();
             }
@@ -354,11 +354,11 @@ sealed class SessionController
     /// </summary>
     private sealed class SessionView : IHintView
     {
-        private readonly SessionController _p;
+        private readonly SessionController _owner;
 
         public SessionView(SessionController owner)
         {
-            _p = owner;
+            _owner = owner;
         }
 
         public bool HintEnabled
@@ -371,15 +371,15 @@ sealed class SessionController
         {
             set
             {
-                _p.TrangThai = value;
-                _p.DoiTrangThai();
+                _owner.TrangThai = value;
+                _owner.DoiTrangThai();
             }
         }
 
         public double GetLevel()
         {
-            if (_p.ActiveSession == null) return 0;
-            return _p.ActiveSession.Snapshot().GiayPhien;
+            if (_owner.ActiveSession == null) return 0;
+            return _owner.ActiveSession.Snapshot().GiayPhien;
         }
 
         public void SetCallback(Action action)

@@ -65,7 +65,7 @@ internal sealed class FrameDecoder
     readonly Dictionary<int, EcuRecord> _ecu = new Dictionary<int, EcuRecord>();
     readonly Dictionary<int, List<FaultRecord>> _dm1 = new Dictionary<int, List<FaultRecord>>(), _dm2 = new Dictionary<int, List<FaultRecord>>();
     readonly Dictionary<string, ExtendedFault> _ff = new Dictionary<string, ExtendedFault>();
-    readonly Dictionary<int, Transfer> _tp = new Dictionary<int, Transfer>();
+    readonly Dictionary<int, Transfer> _transfers = new Dictionary<int, Transfer>();
 
     internal J1939Session Session { get; }
 
@@ -100,7 +100,7 @@ internal sealed class FrameDecoder
         // BAM (32) and RTS (16) open a transfer from this source to its destination.
         if (data.Length < 8 || (data[0] != 32 && data[0] != 16)) return;
         int size = data[1] | data[2] << 8;
-        _tp[frame.SourceAddress << 8 | frame.DestinationAddress] = new Transfer
+        _transfers[frame.SourceAddress << 8 | frame.DestinationAddress] = new Transfer
         {
             Size = size, Packets = data[3], Pgn = data[5] | data[6] << 8 | data[7] << 16, Data = new byte[data[3] * 7],
         };
@@ -109,14 +109,14 @@ internal sealed class FrameDecoder
     void ContinueTransfer(Frame frame, byte[] data, J1939Session.SourceState state, EcuRecord rec, double ms)
     {
         int key = frame.SourceAddress << 8 | frame.DestinationAddress;
-        if (data.Length < 2 || !_tp.TryGetValue(key, out var t)) return;
+        if (data.Length < 2 || !_transfers.TryGetValue(key, out var t)) return;
         int seq = data[0];
         // Packets arrive numbered from 1; one out of order ends the transfer.
-        if (seq != t.Received + 1 || seq > t.Packets) { _tp.Remove(key); return; }
+        if (seq != t.Received + 1 || seq > t.Packets) { _transfers.Remove(key); return; }
         Array.Copy(data, 1, t.Data, (seq - 1) * 7, Math.Min(7, data.Length - 1));
         t.Received = seq;
         if (seq < t.Packets) return;
-        _tp.Remove(key);
+        _transfers.Remove(key);
         Message(state, rec, t.Pgn, t.Data.AsSpan(0, Math.Min(t.Size, t.Data.Length)).ToArray(), ms);
     }
 
