@@ -24,12 +24,12 @@ internal abstract class ChartBase : Control, App.Caching.IGradeInfo
     /// </summary>
     protected double FitFontSize(double size)
     {
-        double num = Math.Max(ChuMin, size);
-        if (num < Ratio)
+        double fitted = Math.Max(ChuMin, size);
+        if (fitted < Ratio)
         {
-            Ratio = num;
+            Ratio = fitted;
         }
-        return num;
+        return fitted;
     }
 
     protected Color ResolveColor(string key) => App.Caching.RenderHelpers.GetColor(this, key);

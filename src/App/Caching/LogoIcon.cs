@@ -58,16 +58,16 @@ internal sealed class LogoIcon : Control
             context.DrawLine(new Pen(new SolidColorBrush(KimVang), 5.5, null, PenLineCap.Round, PenLineJoin.Miter), new Point(32, 35), new Point(44.5, 20.5));
             context.DrawEllipse(Brushes.White, null, new Point(32, 35), 5, 5);
         }
-        FormattedText[] array;
+        FormattedText[] letters;
         // The letters are re-measured on every render, so the brush follows the current theme.
-        this.MeasureLetters(out array);
+        this.MeasureLetters(out letters);
         // This offsets by the first letter's baseline so the text sits vertically centred against
         // the icon.
-        double fontSize = IconSize * 0.46 / 0.7, x = IconSize * 1.36, y = (IconSize - IconSize * 0.46) / 2 - (array[0].Baseline - IconSize * 0.46);
+        double fontSize = IconSize * 0.46 / 0.7, x = IconSize * 1.36, y = (IconSize - IconSize * 0.46) / 2 - (letters[0].Baseline - IconSize * 0.46);
         for (int i = 0; i < 6; i++)
         {
-            context.DrawText(array[i], new Point(x, y));
-            x += array[i].WidthIncludingTrailingWhitespace + fontSize * 0.16;
+            context.DrawText(letters[i], new Point(x, y));
+            x += letters[i].WidthIncludingTrailingWhitespace + fontSize * 0.16;
         }
     }
 }
